@@ -1,0 +1,32 @@
+using Briraria.Platform.GraphQL.Services.Extensions;
+
+using GraphQL.Execution;
+using GraphQL.Types;
+
+namespace Briraria.Platform.GraphQL.Services.Types;
+
+public class BrirariaInputObjectGraphType : InputObjectGraphType
+{
+    /// <summary>
+    /// Array values whose first element is a flags enum are folded into one combined flag value
+    /// before the base parse. The type of the first element decides for the whole array, and empty
+    /// arrays are left as they are.
+    /// </summary>
+    public override object? ParseDictionary(IDictionary<string, object?> value)
+    {
+        foreach (var key in value.Keys)
+        {
+            if (value[key]?.GetType().IsArray == true && value[key] is IEnumerable<object> source && source.Any()) 
+            {
+                var first = source.FirstOrDefault().GetType();
+                if (first is not null && first.IsEnumFlag())
+                {
+                    var arr = source.ToArray();
+                    var flagCombo = EnumExtensions.FromFlagsArray(arr, first);
+                    value[key] = flagCombo;
+                }
+            }
+        }
+        return base.ParseDictionary(value);
+    }
+}
