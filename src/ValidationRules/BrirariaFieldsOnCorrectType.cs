@@ -11,7 +11,7 @@ namespace Briraria.Platform.GraphQL.Services.ValidationRules;
 /// Replaces the core unknown-field rule so that the reported error carries the parent type name and
 /// the field name.
 /// </summary>
-public class BrirariaFieldsOnCorrectType : IValidationRule
+public class BrirariaFieldsOnCorrectType : ValidationRuleBase
 {
     public static readonly BrirariaFieldsOnCorrectType Instance = new();
 
@@ -38,7 +38,7 @@ public class BrirariaFieldsOnCorrectType : IValidationRule
         }
     });
 
-    public ValueTask<INodeVisitor?> ValidateAsync(ValidationContext context) => new(_nodeVisitor);
+    public override ValueTask<INodeVisitor?> GetPreNodeVisitorAsync(ValidationContext context) => new(_nodeVisitor);
 
     /// <summary>
     /// Go through all of the implementations of type, as well as the interface,

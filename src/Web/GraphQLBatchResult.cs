@@ -1,6 +1,6 @@
 namespace Briraria.Platform.GraphQL.Services.Web
 {
-    using GraphQL;
+    using global::GraphQL;
     using Microsoft.AspNetCore.Mvc;
     using Microsoft.Extensions.DependencyInjection;
     using System.Collections.Generic;
