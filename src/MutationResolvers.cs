@@ -49,7 +49,7 @@ public class MutationResolvers
         // needs its own IMutationManager registration.
         var mutationManagerInterface = typeof(IMutationManager<>).MakeGenericType(dataContextType);
         var mutationManager = (IMutationManager)provider.GetRequiredService(mutationManagerInterface);
-        var input = (MutationEntityArgument)resolveContext.GetArgument(argumentType, MutationArgument)!;
+        var input = (MutationEntityArgument)resolveContext.GetArgument(argumentType, Briraria.Platform.GraphQL.Services.Common.GqlFieldNames.MutationArgument)!;
         var resolverArgs = new ResolverArgs(resolveContext, dataContext);
 
         // Custom argument values are added before the resolver args are returned, so the change

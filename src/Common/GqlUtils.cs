@@ -1,5 +1,4 @@
 using Briraria.Platform.GraphQL.Common;
-using Briraria.Platform.GraphQL.Common.Utils;
 using Briraria.Platform.GraphQL.Connections;
 using Briraria.Platform.GraphQL.Exceptions;
 using Briraria.Platform.GraphQL.Extensions;

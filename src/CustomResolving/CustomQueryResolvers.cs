@@ -226,7 +226,7 @@ public class CustomQueryResolvers : BaseCustomResolvers
                     // whatever filters the method built.
                     data = orderByPKContainer.AddOrderBy(data, false, true);
                     return await data.ToListAsync(serviceProvider, new QueryContext<TEntity>(resolverArgs.BaseContext));
-                }), configName);
+                }).AsEnumerableTask(), configName);
         }
         else
         {

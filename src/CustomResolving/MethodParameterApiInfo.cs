@@ -1,4 +1,3 @@
-using Briraria.Platform.GraphQL.ClientParsing;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.Extensions;
 using Briraria.Platform.GraphQL.Services.Common;

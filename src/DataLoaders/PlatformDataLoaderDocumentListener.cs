@@ -1,3 +1,4 @@
+using Briraria.Platform.GraphQL.Services.DataLoaders.Configuration;
 using GraphQL;
 using GraphQL.Execution;
 using GraphQL.Validation;

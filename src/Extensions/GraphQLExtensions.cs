@@ -4,7 +4,6 @@ using Briraria.Platform.GraphQL.Services.GqlTypeAdapters;
 using Briraria.Platform.GraphQL.Services.GqlTypeAdapters.PropertyInfo;
 using Briraria.Platform.GraphQL.Services.GqlTypeAdapters.PropertyInfo.Abstractions;
 using Briraria.Platform.GraphQL.Services.Resolvers;
-using Briraria.Platform.GraphQL.Services.Middleware;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using GraphQL;
@@ -14,8 +13,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Middleware;
-using Briraria.Platform.Metadata.Context.Abstractions;
-using Briraria.Platform.GraphQL.Abstractions.TypeAdapters;
 
 namespace Briraria.Platform.GraphQL.Services.Extensions;
 

@@ -1,8 +1,6 @@
 using Briraria.Platform.GraphQL.Services.Common;
 using Briraria.Platform.GraphQL.Services.Mutations.MutationNodes;
-using Briraria.Platform.Logging.Extensions;
 using Briraria.Platform.Storage;
-using Briraria.Platform.Storage.Common;
 using Briraria.Platform.Storage.Middleware;
 using GraphQL;
 using GraphQL.Execution;
@@ -139,6 +137,12 @@ public static class IResolveFieldContextExtension
 
         return FindOuterMiddlewareContextRecursive(resolveContext.Parent);
     }
+
+    /// <summary>
+    /// The hashes of the field's arguments as written in the request document.
+    /// </summary>
+    public static string GetArgumentsHash(this IResolveFieldContext resolveContext) =>
+        string.Join(",", resolveContext.FieldAst.Arguments?.Items.Select(resolveContext.GetArgumentHash) ?? []);
 
     private static int GetArgumentHash(this IResolveFieldContext resolveContext, GraphQLParser.AST.GraphQLArgument graphQlArgument)
     {

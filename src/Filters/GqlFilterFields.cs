@@ -3,7 +3,6 @@ using Briraria.Platform.GraphQL.Services.Properties;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Filters;
-using Briraria.Platform.Storage.PropertyInfos.Conditions.Extensions;
 using GraphQL.Types;
 
 namespace Briraria.Platform.GraphQL.Services.Filters

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GraphQL.Types;
-using Briraria.Platform.GraphQL.ProxyQueries.Types;
-using Briraria.Platform.GraphQL.Services.BaseGTs;
-using Briraria.Platform.GraphQL.Services.Connections.Edges;
 using Briraria.Platform.GraphQL.Services.CustomArgumentResolving;
 using Briraria.Platform.GraphQL.Services.CustomResolving;
 using Briraria.Platform.GraphQL.Services.Extensions;
@@ -121,7 +118,7 @@ namespace Briraria.Platform.GraphQL.Services.GqlTypeAdapters
             RootEntities = Metadata.RootEntities.Select(root => new GqlEntityAdapter(root)).ToList();
             // AllEntities flattens each root and all its derived entities. MappedEntities keeps
             // only the mapped ones, and only those get query and mutation fields.
-            AllEntities = RootEntities.SelectMany(r => r.GetDerivedEntitiesFlat()).ToList();
+            AllEntities = RootEntities.SelectMany(r => r.GetDerivedEntitiesFlat(true)).ToList();
             MappedEntities = AllEntities.Where(entity => entity.Mapped).ToList();
 
             // ToDictionary throws on a duplicate key, so every entity's FullName must be unique
@@ -144,7 +141,7 @@ namespace Briraria.Platform.GraphQL.Services.GqlTypeAdapters
         public void Build(IGqlFactoryService gqlFactoryService)
         {
             RootEntities = Metadata.RootEntities.Select(root => gqlFactoryService.CreateGqlEntityAdapter(root)).ToList();
-            AllEntities = RootEntities.SelectMany(r => r.GetDerivedEntitiesFlat()).ToList();
+            AllEntities = RootEntities.SelectMany(r => r.GetDerivedEntitiesFlat(true)).ToList();
             MappedEntities = AllEntities.Where(entity => entity.Mapped).ToList();
 
             Registry = new GqlTypesRegistry(
@@ -367,7 +364,7 @@ namespace Briraria.Platform.GraphQL.Services.GqlTypeAdapters
                 objectGT.AddField(field);
             }
 
-            interfaceGt.PossibleTypes.Add(objectGT);
+            interfaceGt.AddPossibleType(objectGT);
         }
 
         public void SetResolversAssembly<TAnyResolversType>()

@@ -1,4 +1,5 @@
 using Briraria.Platform.GraphQL.Mutations;
+using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.Middleware;
 using System.Threading.Tasks;
 
@@ -12,4 +13,11 @@ public interface IMutationManager
     Task<MutationPayload> AddAsync(MutationEntityArgument argument, IMiddlewareContext baseContextData);
     Task<MutationPayload> UpdateAsync(MutationEntityArgument argument, IMiddlewareContext baseContextData);
     Task<MutationPayload> DeleteAsync(MutationEntityArgument argument, IMiddlewareContext baseContextData);
+}
+
+/// <summary>
+/// The mutation manager of one data context.
+/// </summary>
+public interface IMutationManager<TDbContext> : IMutationManager where TDbContext : IDbContext
+{
 }

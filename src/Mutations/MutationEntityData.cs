@@ -14,7 +14,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading.Tasks;
-using Briraria.Platform.Extensions;
 using Briraria.Platform.Storage.Middleware;
 using Briraria.Platform.GraphQL.Services.Mutations.MutationVisitors;
 

@@ -36,7 +36,7 @@ namespace Briraria.Platform.GraphQL.Services.Queries
             var qs = context.CreateQueryStrategy<TEntity>();
 
             var result = await qs.GetDictionaryPlatformConnectionAsync(queryableBySelectMany: queryableBySelectMany,
-                queryableByExists: queryableByExists, getForeignKey: getForeignKey, foreignKeys: foreignKeys);
+                queryableByExists: queryableByExists, getKey: getForeignKey, pks: foreignKeys);
 
             return result;
         }

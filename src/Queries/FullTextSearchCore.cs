@@ -8,7 +8,6 @@ using Briraria.Platform.GraphQL.Services.Types.PagingTypes;
 using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.Comparision;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
-using Briraria.Platform.Storage.Filters.Extensions;
 using Briraria.Platform.Storage.Filters.FilterItems;
 using Briraria.Platform.Storage.FullText;
 using Briraria.Platform.Storage.Middleware;
@@ -591,7 +590,7 @@ internal sealed class FullTextSearchCore<TEntity>
 		// Score is always added as the last sort field when absent, giving the index a tie-breaker
 		// for search-after cursors. The default here is descending and is not inverted.
 		if (!hasFtScore)
-			sortFields.Add(new Tuple<string, SortDirection>("_FtScore", SortDirection.Descending));
+			sortFields.Add(new Tuple<string, SortDirection>("_FtScore", Briraria.Platform.Storage.Ordering.SortDirection.Descending));
 
 		return sortFields;
 	}

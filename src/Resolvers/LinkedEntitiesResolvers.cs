@@ -97,7 +97,7 @@ public abstract class LinkedEntitiesResolvers
         // The loader is shared across all parents under the same key, so keys from sibling fields
         // are combined into one database call. The key doubles as the statistics configuration
         // name.
-        return resolverArgs.DLContext.GetOrAddCollectionBatchLoader(loaderKeyAndConfigName,
+        return resolverArgs.DLContext.GetOrAddCollectionBatchLoader<TCurrentPk, TLinked>(loaderKeyAndConfigName,
             (pks, _) =>
                 getLinkedAsync(query, pks, resolverArgs.BaseContext),
             configName: loaderKeyAndConfigName)
@@ -236,7 +236,7 @@ public abstract class LinkedEntitiesResolvers
 
         // Here the callback returns a dictionary keyed by owner key, so no separate key selector
         // is passed.
-        return resolverArgs.DLContext.GetOrAddBatchLoader(loaderKeyAndConfigName,
+        return resolverArgs.DLContext.GetOrAddBatchLoader<TOwnerPk, TLinked>(loaderKeyAndConfigName,
             (pks, _) =>
                 getLinkedAsync(query, pks, resolverArgs.BaseContext),
             configName: loaderKeyAndConfigName)

@@ -145,7 +145,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
         /// </summary>
         protected IGraphType GetComplexInputType(Type argType)
         {
-            (Type parent, Type child) = Schema.TypeMappings.LastOrDefault(instance => instance.parent == argType);
+            (Type parent, Type child) = Schema.TypeMappings.LastOrDefault(instance => instance.clrType == argType);
             if (parent != null || child != null)
             {
                 var additionalInstance = Schema.AdditionalTypeInstances.LastOrDefault(instance => instance.GetType() == child);

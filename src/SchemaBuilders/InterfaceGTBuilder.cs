@@ -17,7 +17,6 @@ using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Briraria.Platform.Metadata;
-using GeneralPurposeLib;
 using GraphQL.Types;
 
 using Microsoft.Extensions.DependencyInjection;

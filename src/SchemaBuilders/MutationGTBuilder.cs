@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Briraria.Platform.GraphQL.Services.Base;
 using Briraria.Platform.GraphQL.Services.Common;
 using Briraria.Platform.GraphQL.Services.CustomArgumentResolving;
 using Briraria.Platform.GraphQL.Services.GqlTypeAdapters;

@@ -98,7 +98,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
             // The list includes the entity itself and all derived entities at any depth. Read-only
             // ones stay in because a many-to-one link may attach an existing record it can only
             // read.
-            var actualSubitems = entity.GetDerivedEntitiesFlat(deep: true)
+            var actualSubitems = entity.GetDerivedEntitiesFlat(includeCurrent: true)
                 .Where(adapter => adapter.CanModify || adapter.CanRead)
                 .ToArray();
             foreach (var subentity in actualSubitems)
@@ -168,7 +168,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
 
                 // This includes the entity itself and every derived entity; unlike creation,
                 // read-only ones are skipped here.
-                foreach (var subentity in entity.GetDerivedEntitiesFlat(deep: true)
+                foreach (var subentity in entity.GetDerivedEntitiesFlat(includeCurrent: true)
                     .Where(adapter => adapter.CanModify))
                 {
                     if (propertyInfo.CanCreateLinkToMutateContainer)

@@ -3,12 +3,10 @@ using GraphQL.Builders;
 using GraphQL.Instrumentation;
 using GraphQL.Resolvers;
 using GraphQL.Types;
-using Briraria.Platform.GraphQL;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.Connections;
 using Briraria.Platform.GraphQL.Extensions;
 using Briraria.Platform.GraphQL.Services;
-using Briraria.Platform.GraphQL.Services.Api;
 using Briraria.Platform.GraphQL.Services.Common;
 using Briraria.Platform.GraphQL.Services.Extensions;
 using Briraria.Platform.GraphQL.Services.GqlTypeAdapters;
@@ -52,7 +50,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
         // A handle whose source is a HandleSource points to another handle. It is unwrapped once,
         // and the owning entity changes to that handle's entity, so the null check and the key
         // values below apply to the target and not to the referencing entity.
-        if (handle.GetSource() is HandleSources.HandleSource handleSource
+        if (handle.GetSource() is Briraria.Platform.Storage.Blob.HandleSources.HandleSource handleSource
             && handleSource != null)
         {
           handle = handleSource.Value;

@@ -28,3 +28,17 @@ public interface IGraphQLMutationEvents<TArgument>
     /// <param name="middlewareContext">The middleware context associated with the mutation.</param>
     Task EndSuccessfulOperationAsync(IMiddlewareContext middlewareContext);
 }
+
+/// <summary>
+/// Events of the standard (create, update, delete) mutations.
+/// </summary>
+public interface IGraphQLStandardMutationEvents : IGraphQLMutationEvents<GraphQLStandardMutationEventsArgs>
+{
+}
+
+/// <summary>
+/// Events of the custom [Api] mutations.
+/// </summary>
+public interface IGraphQLCustomMutationEvents : IGraphQLMutationEvents<GraphQLCustomMutationEventsArgs>
+{
+}

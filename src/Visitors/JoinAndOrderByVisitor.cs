@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using Briraria.Platform.GraphQL.Services.Extensions;
 using Briraria.Platform.Storage;
-using Briraria.Platform.Storage.DisplayFilters;
 using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Ordering;
 using Briraria.Platform.Storage.Predicates;

@@ -1,5 +1,4 @@
 using Briraria.Platform.GraphQL.Services.Common;
-using Briraria.Platform.GraphQL.Services.Exceptions;
 using Briraria.Platform.GraphQL.Services.Extensions;
 using Briraria.Platform.GraphQL.Services.Ordering;
 using Briraria.Platform.GraphQL.Services.ResolveFieldContexts;
@@ -8,16 +7,13 @@ using Briraria.Platform.GraphQL.Services.Types.PagingTypes.DataObjects;
 using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
 using Briraria.Platform.Storage.Extensions;
-using Briraria.Platform.Storage.Filters.FilterExpressionItems;
 using Briraria.Platform.Storage.FullText;
 using Briraria.Platform.Storage.Middleware;
 using Briraria.Platform.Storage.Ordering;
 using Microsoft.EntityFrameworkCore;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
-using Briraria.Platform.Common.Extensions;
 using Briraria.Platform.Storage.Filters.FilterItems;
-using Briraria.Platform.Storage.Middleware.UserContext.DataObjects;
 
 namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 {

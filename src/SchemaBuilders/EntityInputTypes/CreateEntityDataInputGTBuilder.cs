@@ -121,8 +121,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 		/// type name.
 		/// </summary>
 		protected override Func<GqlTypeWithPropertiesAdapter, string> GetTypeDescription => (type) => Get<string>(type,
-				entity => Descriptions.EntityDataForMutation_Description(GetResourceManager(entity), entity, Mutations.MutationActionType.Create), 
-				component => component.GetGqlTypeLocalizedName(GetResourceManager(component), isInputName: true));
+				entity => Descriptions.EntityDataForMutation_Description(GetResourceManager(entity), entity, Briraria.Platform.GraphQL.Mutations.MutationActionType.Create), 
+				component => component.GetGqlTypeLocalizedName(GetResourceManager(component), true));
 
 		protected override void AddPKFieldsToGT(GqlEntityAdapter entity, ComplexGraphType<object> entityGT, bool? isPKNullable = null)
 		{

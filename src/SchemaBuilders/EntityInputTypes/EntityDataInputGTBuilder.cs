@@ -5,7 +5,6 @@ using Briraria.Platform.GraphQL.Services.GqlTypeAdapters;
 using Briraria.Platform.GraphQL.Services.GqlTypeAdapters.PropertyInfo;
 using Briraria.Platform.GraphQL.Services.GqlTypeAdapters.PropertyInfo.Abstractions;
 using Briraria.Platform.GraphQL.Services.Properties;
-using Briraria.Platform.GraphQL.Services.SchemaBuilders.ObjectGTs;
 using Briraria.Platform.GraphQL.Services.Types;
 using Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;

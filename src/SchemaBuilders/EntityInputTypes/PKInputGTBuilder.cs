@@ -1,6 +1,7 @@
 using Briraria.Platform.GraphQL.Services.Common;
 using Briraria.Platform.GraphQL.Services.Extensions;
 using Briraria.Platform.GraphQL.Services.GqlTypeAdapters;
+using Briraria.Platform.GraphQL.Services.Types;
 using GraphQL.Types;
 using System.Reflection.Metadata;
 

@@ -1,14 +1,11 @@
 using System.Linq.Expressions;
 using System.Reflection;
-using Briraria.Platform.Common.Extensions;
-using Briraria.Platform.Common.Helpers;
 using Briraria.Platform.GraphQL.Exceptions;
 using Briraria.Platform.GraphQL.Services.Ordering;
 using Briraria.Platform.GraphQL.Services.ResolveFieldContexts;
 using Briraria.Platform.GraphQL.Services.Visitors;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
 using Briraria.Platform.Storage.Extensions;
-using Briraria.Platform.Storage.Filters.FilterExpressionItems;
 using Briraria.Platform.Storage.Middleware;
 using Microsoft.EntityFrameworkCore;
 using Thinktecture;
@@ -237,19 +234,19 @@ public static class LinqExtensions
     {
         if (first is < 0)
         {
-            throw new ClientCodeException(Resources.ParameterCantBeLessThanZero.F(nameof(first)));
+            throw new ClientCodeException(Briraria.Platform.GraphQL.Services.Properties.Resources.ParameterCantBeLessThanZero.F(nameof(first)));
         }
         if (last is < 0)
         {
-            throw new ClientCodeException(Resources.ParameterCantBeLessThanZero.F(nameof(last)));
+            throw new ClientCodeException(Briraria.Platform.GraphQL.Services.Properties.Resources.ParameterCantBeLessThanZero.F(nameof(last)));
         }
         if (after is < -1)
         {
-            throw new ClientCodeException(Resources.ParameterCantBeLessThanValue.F(nameof(after), -1));
+            throw new ClientCodeException(Briraria.Platform.GraphQL.Services.Properties.Resources.ParameterCantBeLessThanValue.F(nameof(after), -1));
         }
         if (before is < 0)
         {
-            throw new ClientCodeException(Resources.ParameterCantBeLessThanZero.F(nameof(before)));
+            throw new ClientCodeException(Briraria.Platform.GraphQL.Services.Properties.Resources.ParameterCantBeLessThanZero.F(nameof(before)));
         }
         var (invert, offset, pageSize) = CalcInvertOffsetPageSize(after, first, before, last);
         
@@ -387,7 +384,7 @@ public static class LinqExtensions
         // ROW_NUMBER is cast to int to fit the last key record slot, which
         // GetRequiredKeyRecordsTypes declares as int.
         var callRowNumber = Expression.Convert(Expression.Call(
-            typeof(RelationalDbFunctionsExtensions).GetMethod(nameof(RelationalDbFunctionsExtensions.RowNumber),
+            typeof(Thinktecture.RelationalDbFunctionsExtensions).GetMethod(nameof(Thinktecture.RelationalDbFunctionsExtensions.RowNumber),
                 new[] { typeof(DbFunctions), typeof(WindowFunctionOrderByClause) })!,
             Expression.Constant(EF.Functions),
             GetOrderExpression(entityParameter, orderItemsContainer, invertSorting, serviceProvider)), typeof(int));
@@ -490,7 +487,7 @@ public static class LinqExtensions
             if (result == null)
             {
                 result = Expression.Call(
-                    typeof(RelationalDbFunctionsExtensions)
+                    typeof(Thinktecture.RelationalDbFunctionsExtensions)
                         .GetMethod(direction == SortDirection.Asc ? "OrderBy" : "OrderByDescending")!
                         .MakeGenericMethod(memberExpression.Type),
                     Expression.Constant(EF.Functions), memberExpression);
@@ -500,13 +497,13 @@ public static class LinqExtensions
 
             if (direction == SortDirection.Asc)
             {
-                thenByMethod ??= typeof(RelationalDbFunctionsExtensions).GetMethod("ThenBy");
+                thenByMethod ??= typeof(Thinktecture.RelationalDbFunctionsExtensions).GetMethod("ThenBy");
                 result = Expression.Call(thenByMethod!.MakeGenericMethod(memberExpression.Type), result,
                     memberExpression);
                 continue;
             }
 
-            thenByDescendingMethod ??= typeof(RelationalDbFunctionsExtensions).GetMethod("ThenByDescending");
+            thenByDescendingMethod ??= typeof(Thinktecture.RelationalDbFunctionsExtensions).GetMethod("ThenByDescending");
             result = Expression.Call(thenByDescendingMethod!.MakeGenericMethod(memberExpression.Type), result,
                 memberExpression);
         }

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 
+using GraphQL;
 using GraphQL.Types;
 using GraphQL.Resolvers;
 

@@ -28,5 +28,10 @@ public enum PlatformRelationLoadedCountToTotal
     /// There are more related items in the database than have been loaded so far.
     /// Client code should use paging arguments to fetch additional items if needed.
     /// </summary>
-    Greater
+    Greater,
+
+    /// <summary>
+    /// It is not known how the loaded count of related items compares to the total.
+    /// </summary>
+    Unknown
 }

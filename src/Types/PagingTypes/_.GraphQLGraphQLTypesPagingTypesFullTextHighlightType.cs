@@ -17,14 +17,14 @@ public class FullTextHighlightType : ObjectGraphType
         Name = TypeName;
         Description = Resources.FullTextHighlight;
 
-        _ = Field<NonNullGraphType<StringGraphType>>(nameof(Briraria.Platform.Storage.FullTextHighlight.Field).ToFLLC())
+        _ = Field<NonNullGraphType<StringGraphType>>(nameof(Briraria.Platform.GraphQL.Services.Types.PagingTypes.DataObjects.FullTextHighlight.Field).ToFLLC())
             .Description(Resources.FullTextHighlightField);
 
         // Matches is a nullable list whose items are also nullable, unlike Field, which is
         // non-null.
         AddField(new FieldType
         {
-            Name = nameof(Briraria.Platform.Storage.FullTextHighlight.Matches).ToFLLC(),
+            Name = nameof(Briraria.Platform.GraphQL.Services.Types.PagingTypes.DataObjects.FullTextHighlight.Matches).ToFLLC(),
             Description = Resources.FullTextHighlightMatches,
             ResolvedType = new ListGraphType(new StringGraphType()),
         });
