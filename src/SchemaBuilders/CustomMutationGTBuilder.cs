@@ -85,7 +85,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
 			}
 			else
 			{
-				throw new CustomCodeException(string.Format(Resources.CustomMutationMethodLogicalArgsCount, mi.Name));
+				throw new CustomCodeException(string.Format(Resources.CustomMutationMethodLogicalArgsCount, mi.Name,
+					nameof(IMutationArgument)));
 			}
 
 			// AutoInput<> is closed over the resolved argument type at runtime. A method named

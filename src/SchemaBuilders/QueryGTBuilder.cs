@@ -122,7 +122,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
             // description or resolver.
             if (entity.GqlPK.Properties.Count > 0)
             {
-                getEntityByPK.Description = Resources.GetsEntityByPK.F(getEntityByPK.ResolvedType?.Name);
+                getEntityByPK.Description = Resources.GetsEntityByPK.F(getEntityByPK.ResolvedType?.Name,
+                    string.Join(", ", entity.GqlPK.Properties.Select(property => property.Name)));
 
                 var arguments = new List<QueryArgument>();
 
