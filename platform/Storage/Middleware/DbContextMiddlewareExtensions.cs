@@ -1,0 +1,44 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace Briraria.Platform.Storage.Middleware;
+
+public static class DbContextMiddlewareExtensions
+{
+    /// <summary>
+    /// Saves the changes of a mutation with the context's cancellation token and returns the number of state
+    /// entries written.
+    /// <para>
+    /// When the mutation linked records through polymorphic links (the context's polymorphic parent-child map has
+    /// (owner, linked record) pairs), an owner created by the mutation may get its key from the database only in
+    /// this save, after its linked records took their link values from it. So, in one transaction, the linked
+    /// records are written again after the first save, with the values they then give (a linked record computes
+    /// its link values from the owner it refers to, read by EF Core through the properties), and the map is emptied.
+    /// </para>
+    /// </summary>
+    public static async Task<int> SaveChangesAsync(this IDbContext db, IServiceProvider serviceProvider, MutationContext mutationContext)
+    {
+        var cancellationToken = mutationContext.CancellationToken;
+        if (!mutationContext.UserData.TryGetValue(MiddlewareContextBase.PolymorphicParentChildMapKey, out var value)
+            || value is not List<KeyValuePair<object, object>> { Count: > 0 } map)
+            return await db.SaveChangesAsync(cancellationToken);
+
+        try
+        {
+            await using var transaction = db.Database.CurrentTransaction == null
+                ? await db.Database.BeginTransactionAsync(cancellationToken)
+                : null;
+            var count = await db.SaveChangesAsync(cancellationToken);
+            foreach (var entry in map.Select(pair => db.Entry(pair.Value)).Where(entry => entry.State == EntityState.Unchanged))
+                entry.State = EntityState.Modified;
+            count += await db.SaveChangesAsync(cancellationToken);
+            if (transaction != null)
+                await transaction.CommitAsync(cancellationToken);
+
+            return count;
+        }
+        finally
+        {
+            map.Clear();
+        }
+    }
+}

@@ -1,0 +1,94 @@
+using Briraria.Platform.Storage;
+using Briraria.Platform.Storage.Comparision;
+using Briraria.Platform.Storage.Middleware;
+using Briraria.Platform.Storage.Utilities;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+namespace Briraria.Platform.GraphQL.Services.Tests.Storage;
+
+public class StorageQueryTests : IDisposable
+{
+    public interface IItem : IKeyedEntity
+    {
+        long Id { get; }
+        string Name { get; }
+    }
+
+    public class Owner
+    {
+        public long Id { get; set; }
+        public Guid Key { get; set; }
+        public List<Item> Items { get; set; } = [];
+    }
+
+    public class Item : IItem
+    {
+        public long Id { get; set; }
+        public string Name { get; set; } = "";
+        public long OwnerId { get; set; }
+    }
+
+    private class Db(DbContextOptions<Db> options) : DbContext(options), IDbContext
+    {
+        public DbSet<Owner> Owners => Set<Owner>();
+    }
+
+    private readonly SqliteConnection _connection = new("Data Source=:memory:");
+    private readonly Db _db;
+
+    public StorageQueryTests()
+    {
+        _connection.Open();
+        _db = new Db(new DbContextOptionsBuilder<Db>().UseSqlite(_connection).Options);
+        _db.Database.EnsureCreated();
+        for (var o = 1; o <= 3; o++)
+            _db.Add(new Owner { Key = new Guid(o, 0, 0, new byte[8]), Items = [.. "abcd".Select(c => new Item { Name = $"{o}{c}" })] });
+        _db.SaveChanges();
+    }
+
+    public void Dispose()
+    {
+        _db.Dispose();
+        _connection.Dispose();
+    }
+
+    [Fact]
+    public async Task PagingOfABatchedQueryIsAppliedToEachParent()
+    {
+        IQueryable<IItem> items = _db.Owners.Where(o => o.Id != 2).SelectMany<Owner, IItem>(o => o.Items);
+
+        var page = await items
+            .ModifyQueryInsidePaging(q => q.Where(i => !i.Name.EndsWith("a")))
+            .ModifyQueryInsidePaging(q => q.OrderByDescending(i => i.Name).Take(2))
+            .ToListAsync(null!, new QueryContext<IItem>());
+
+        Assert.Equal(["1c", "1d", "3c", "3d"], page.Select(i => i.Name).Order());
+    }
+
+    [Fact]
+    public async Task StringAndGuidComparisonsRunInTheDatabase()
+    {
+        var key = new Guid(2, 0, 0, new byte[8]);
+        var context = new QueryContext<Owner>();
+
+        Assert.Equal(1, await _db.Owners.Where(o => EFCompare.GreaterThan(o.Key, key)).CountAsync(null!, context));
+        Assert.Equal(1, await _db.Owners.Where(o => EFCompare.LessThan(o.Key, key)).CountAsync(null!, context));
+        Assert.Equal(["3c", "3d"], (await _db.Owners.SelectMany(o => o.Items)
+            .Where(i => EFCompare.GreaterThan(i.Name, "3b")).ToListAsync(null!, new QueryContext<Item>())).Select(i => i.Name).Order());
+    }
+
+    [Fact]
+    public void CursorValuesKeepTheirTypesThroughTheSerializer()
+    {
+        object?[] values = [42L, 7, "a\"b", 1.50m, 0.1, new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc),
+            Guid.NewGuid(), TimeSpan.FromMinutes(90), true, null, DayOfWeek.Friday];
+
+        var back = SimpleTypeSerializer.Deserialize(SimpleTypeSerializer.Serialize(values));
+
+        Assert.Equal(values, back);
+        Assert.Equal(values.Select(v => v?.GetType()), back.Select(v => v?.GetType()));
+        Assert.Equal(DateTimeKind.Utc, ((DateTime)back[5]!).Kind);
+    }
+}
