@@ -1,0 +1,13 @@
+using Shop;
+
+// The example back end: the shop model on SQLite (shop.db beside the program), answering POST /graphql.
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+builder.Services.AddShop($"Data Source={Path.Combine(AppContext.BaseDirectory, "shop.db")}");
+builder.Services.AddDataLoadersConfiguration(builder.Configuration, "DataLoaders");
+builder.Services.AddControllers();
+
+var app = builder.Build();
+using (var scope = app.Services.CreateScope())
+    ShopServices.CreateDatabase(scope.ServiceProvider);
+app.MapControllers();
+app.Run();
