@@ -92,6 +92,14 @@ public class Note : INote
 
     public long? TargetId { get; set; }
 
+    /// <summary>
+    /// TargetId if the target is a customer, or an order: columns that the database computes, so that EF Core
+    /// joins the target (SQLite has no APPLY) when notes are sorted by it.
+    /// </summary>
+    public long? TargetCustomerId { get; private set; }
+
+    public long? TargetOrderId { get; private set; }
+
     [NotMapped]
     public IKeyedEntity? Target { get; set; }
 }
@@ -121,6 +129,10 @@ public class MainDbContext(DbContextOptions<MainDbContext> options) : DbContext(
         modelBuilder.Entity<Order>().ToTable("Orders");
         modelBuilder.Entity<OrderLine>().ToTable("OrderLines");
         modelBuilder.Entity<Note>().ToTable("Notes");
+        modelBuilder.Entity<Note>().Property(n => n.TargetCustomerId)
+            .HasComputedColumnSql($"CASE WHEN TargetType = '{nameof(Customer)}' THEN TargetId END");
+        modelBuilder.Entity<Note>().Property(n => n.TargetOrderId)
+            .HasComputedColumnSql($"CASE WHEN TargetType = '{nameof(Order)}' THEN TargetId END");
         modelBuilder.AddKeyRecord<KeyRecord<long, double>>();
     }
 }

@@ -8,7 +8,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Shop;
 
 // The filter classes _{Type}QueryFilter of the entities and the component: a property per filter field
-// (And, Or, the key, every readable property with an operation set, links and full-text groups).
+// (And, Or, the key, every readable property with an operation set, links and full-text groups); an extension's
+// property names its interface by [PropertyOwner].
 
 public class _CustomerQueryFilter : QueryFilter<ICustomer>, IQueryFilter<ICustomer>
 {
@@ -22,7 +23,7 @@ public class _CustomerQueryFilter : QueryFilter<ICustomer>, IQueryFilter<ICustom
     public CollectionOperationSet<_OrderQueryFilter>? Orders { get; set; }
     public XToOneOperationSet<_CustomerCardQueryFilter>? Card { get; set; }
     public CollectionOperationSet<_OrderQueryFilter>? BigOrders { get; set; }
-    public LongOperationSet? LoyaltyPoints { get; set; }
+    [PropertyOwner(typeof(ICustomerLoyalty))] public LongOperationSet? LoyaltyPoints { get; set; }
     public FTGroupOperationSet? Anything { get; set; }
 }
 
@@ -38,7 +39,7 @@ public class _VipCustomerQueryFilter : QueryFilter<IVipCustomer>, IQueryFilter<I
     public CollectionOperationSet<_OrderQueryFilter>? Orders { get; set; }
     public XToOneOperationSet<_CustomerCardQueryFilter>? Card { get; set; }
     public CollectionOperationSet<_OrderQueryFilter>? BigOrders { get; set; }
-    public LongOperationSet? LoyaltyPoints { get; set; }
+    [PropertyOwner(typeof(ICustomerLoyalty))] public LongOperationSet? LoyaltyPoints { get; set; }
     public DecimalOperationSet? Discount { get; set; }
     public FTGroupOperationSet? Anything { get; set; }
 }
@@ -112,7 +113,7 @@ public class _Note_TargetQueryFilter : QueryFilter<INote>
     {
         var main = services.GetRequiredService<IMain>();
         Expression<Func<INote, IQueryable<ICustomer>>> linked = n =>
-            main.Customers.Where(c => ((Note)n).TargetType == nameof(Customer) && c.Id == ((Note)n).TargetId);
+            main.Customers.Where(c => c.Id == ((Note)n).TargetCustomerId);
         return linked;
     }
 
@@ -120,7 +121,7 @@ public class _Note_TargetQueryFilter : QueryFilter<INote>
     {
         var main = services.GetRequiredService<IMain>();
         Expression<Func<INote, IQueryable<IOrder>>> linked = n =>
-            main.Orders.Where(o => ((Note)n).TargetType == nameof(Order) && o.Id == ((Note)n).TargetId);
+            main.Orders.Where(o => o.Id == ((Note)n).TargetOrderId);
         return linked;
     }
 }

@@ -57,10 +57,11 @@ public class _Query : BaseQuery
             .ToLookup(o => ((Order)o).CustomerId);
     }
 
-    public async Task<ILookup<long, IOrderLine>> GetLinesOfOrdersAsync(IEnumerable<long> orderIds, MiddlewareContextBase context)
+    public async Task<ILookup<long, IOrderLine>> GetLinesOfOrdersAsync(IEnumerable<long> orderIds, int minQuantity,
+        MiddlewareContextBase context)
     {
         var keys = orderIds.ToArray();
-        return (await ListAsync(_main.OrderLines.Where(l => keys.Contains(((OrderLine)l).OrderId)), context))
+        return (await ListAsync(_main.OrderLines.Where(l => keys.Contains(((OrderLine)l).OrderId) && l.Quantity >= minQuantity), context))
             .ToLookup(l => ((OrderLine)l).OrderId);
     }
 

@@ -9,6 +9,7 @@ using Briraria.Platform.GraphQL.Services.Resolvers;
 using Briraria.Platform.GraphQL.Services.Types.PagingTypes.DataObjects;
 using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
+using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Middleware;
 using GraphQL;
 using GraphQL.DataLoader;
@@ -21,8 +22,11 @@ namespace Shop;
 
 public static class _EntityListResolvers
 {
-    public static IDataLoaderResult<IEnumerable<ICustomer>> ResolveCustomers(ResolverArgs args) =>
-        Resolve.List<ICustomer, _CustomerOrderItem>(args, m => m.Customers);
+    public static IDataLoaderResult<IEnumerable<ICustomer>> ResolveCustomers(ResolverArgs args)
+    {
+        var tag = args.BaseContext.UserData.GetValueOrDefault<string, CustomerTags>(ShopServices.CustomersTag);
+        return Resolve.List<ICustomer, _CustomerOrderItem>(args, m => m.Customers.Where(c => (c.Tags & tag) == tag));
+    }
 
     public static IDataLoaderResult<PlatformConnection<ICustomer>> ResolveCustomersConnection(ResolverArgs args, ConnectionTypeEnum type) =>
         Resolve.Connection<ICustomer, _CustomerOrderItem, _CustomerQueryFilter>(args, type, m => m.Customers);
@@ -145,9 +149,16 @@ public class _OrderLinkedEntitiesResolvers : LinkedEntitiesResolvers
             (query, ids, context) => query.GetCustomersAsync(ids, context), c => c.Id, null,
             o => ((Order)o).CustomerId, null, o => o.Customer);
 
-    public static IDataLoaderResult<IEnumerable<IOrderLine>> ResolveLines(ResolverArgs args) =>
-        ResolveLinkedItems<_Query, IOrder, long, IOrderLine>(args, "Order.Lines",
-            (query, ids, context) => query.GetLinesOfOrdersAsync(ids, context), o => o.Id, null, null, o => o.Lines);
+    /// <summary>
+    /// The lines of the order, of at least the quantity of the custom argument minQuantity if given: a loader per
+    /// value of the field's arguments.
+    /// </summary>
+    public static IDataLoaderResult<IEnumerable<IOrderLine>> ResolveLines(ResolverArgs args)
+    {
+        var minQuantity = args.BaseContext.UserData.GetValueOrDefault<string, int>(ShopServices.LinesMinQuantity);
+        return ResolveLinkedItems<_Query, IOrder, long, IOrderLine>(args, args.ProcessDataLoaderKey("Order.Lines"),
+            (query, ids, context) => query.GetLinesOfOrdersAsync(ids, minQuantity, context), o => o.Id, null, null, null);
+    }
 
     public static IDataLoaderResult<PlatformConnection<IOrderLine>> ResolveLinesConnection(ResolverArgs args, ConnectionTypeEnum type) =>
         Resolve.LinkedConnection<IOrder, IOrderLine, _OrderLineOrderItem, _OrderLineQueryFilter>(args, type, "Order.Lines", o => o.Id,

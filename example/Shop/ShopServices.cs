@@ -1,3 +1,4 @@
+using Briraria.Platform.GraphQL.Services.CustomArgumentResolving;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Thinktecture;
@@ -14,10 +15,25 @@ public static class ShopServices
     {
         services.AddDbContext<MainDbContext>(options => options.UseSqlite(connectionString).AddRowNumberSupport());
         services.AddGraphQLServices(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Model"), "*.hbm.xml"),
-            typeof(_Query), [typeof(MainDbContext)]);
+            typeof(_Query), [typeof(MainDbContext)], customArguments: CustomArguments);
         services.AddDefaultGraphQLErrorInfoProvider();
         return services;
     }
+
+    /// <summary>
+    /// The custom arguments: tag of the root list customers and minQuantity of Order.lines; the resolvers read their
+    /// values from the user data.
+    /// </summary>
+    public static readonly CustomArgumentInfo[] CustomArguments =
+    [
+        new() { Name = "tag", ArgumentType = typeof(CustomerTags?), Fields = ["customers"], UserDataKey = CustomersTag,
+            Description = "Only the customers with this tag." },
+        new() { Name = "minQuantity", ArgumentType = typeof(int?), Fields = ["lines"], Owner = "IOrder", UserDataKey = LinesMinQuantity,
+            Description = "Only the lines of at least this quantity." },
+    ];
+
+    public const string CustomersTag = "Shop.Customers.Tag";
+    public const string LinesMinQuantity = "Shop.Order.Lines.MinQuantity";
 
     /// <summary>
     /// Creates the database if it does not exist yet, with a few customers, orders, a card and notes.

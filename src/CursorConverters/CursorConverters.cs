@@ -60,6 +60,6 @@ public class TransparentCursorConverter : CursorConverter
         if (int.TryParse(cursor, out var result))
             return result;
         
-        throw new ClientCodeException(Resources.TransparentCursorFormatError);
+        throw new ClientCodeException(Resources.TransparentCursorFormatError.F(cursor));
     }
 }

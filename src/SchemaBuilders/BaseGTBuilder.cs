@@ -121,8 +121,8 @@ public class BaseGTBuilder
             args.AddCustomArgumentsValues(customArgumentsInfo);
             resolveContext.SaveMiddlewareContextIfNeed(args.BaseContext);
 
-            // Invoke wraps exceptions thrown by the resolver in TargetInvocationException.
-            var result = resolverMethod.Invoke(null, new object[] { args });
+            // The resolver's own exceptions pass unwrapped, so that client errors reach the client.
+            var result = resolverMethod.Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { args }, null);
             return result;
         });
     }
@@ -140,7 +140,7 @@ public class BaseGTBuilder
             args.AddCustomArgumentsValues(customArgumentsInfo);
             resolveContext.SaveMiddlewareContextIfNeed(args.BaseContext);
 
-            var result = resolverMethod.Invoke(null, new object[] { args, connectionType });
+            var result = resolverMethod.Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { args, connectionType }, null);
             return result;
         });
     }
@@ -272,7 +272,7 @@ public class BaseGTBuilder
         var field = whereToAdd.AddField(new ListGraphType(new NonNullGraphType(GetFinalInterfaceGT(linkedEntity))), propInfo.Name);
         field.Description =
             owner.GetFieldDescription(GetResourceManager(linkedEntity), propInfo,
-                $@"{Resources.FullListPrefix.TrimEnd()} {GetFinalInterfaceGT(linkedEntity).Name}.");
+                $@"{Resources.FullListPrefix.F(GetFinalInterfaceGT(linkedEntity).Name)}.");
         return field;
     }
 

@@ -9,10 +9,12 @@ public static class ExpressionExtensions
 {
     /// <summary>
     /// Member access of the property on the expression (EF Core also translates a property of an entity interface
-    /// read on the entity class).
+    /// read on the entity class). A property of another interface (an extension's, which the entity's interface does
+    /// not inherit) is read on the expression converted to that interface.
     /// </summary>
     public static Expression Property(this Expression expression, PropertyInfo property) =>
-        Expression.Property(expression, property);
+        Expression.Property(property.DeclaringType!.IsAssignableFrom(expression.Type) || !property.DeclaringType.IsInterface
+            ? expression : Expression.Convert(expression, property.DeclaringType), property);
 
     /// <summary>
     /// The value as an expression of the type of <paramref name="expression"/> (to compare the two), converted to

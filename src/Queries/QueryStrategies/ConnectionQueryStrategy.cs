@@ -155,11 +155,11 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 				.AsNoTracking()
 				.ToListAsync(_context.ServiceProvider, new QueryContext<TEntity>(_context.BaseContext!));
 
-			// Every grouped key must be one of the requested keys. A key outside the input makes
-			// the indexer throw.
+			// Every requested parent gets its edges and page info; a parent without rows gets none
+			// of the lookup's rows.
 			var entitiesGroupedByPk = entities.ToLookup(getKey.Compile());
-			foreach (var group in entitiesGroupedByPk)
-				SetPlatformEdgesAndInfo(result[group.Key], group.ToList());
+			foreach (var (key, connection) in result)
+				SetPlatformEdgesAndInfo(connection, entitiesGroupedByPk[key].ToList());
 
 			return result;
 		}

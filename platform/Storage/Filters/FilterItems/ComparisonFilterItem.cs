@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.FullText;
 using Briraria.Platform.Storage.Middleware;
 using Microsoft.EntityFrameworkCore;
@@ -52,7 +53,7 @@ public class ComparisonFilterItem : FilterItem
         if (IsFullText)
             return SkipFilter ? null : GetFullTextPredicate(target);
 
-        var member = Expression.Property(target, EntityProperty!);
+        var member = target.Property(EntityProperty!);
         var type = member.Type;
         switch (_operation)
         {

@@ -15,7 +15,8 @@ namespace Briraria.Platform.Storage.Filters.FilterItems;
 /// <list type="bullet">
 /// <item><c>And</c> / <c>Or</c> (a list of filters of the same entity): AND / OR of the items;</item>
 /// <item>an operation set (<see cref="SimpleOperationSet"/>): its operations on the entity property of the same
-/// name; an <see cref="FTGroupOperationSet"/> is a full-text search of the field group of that name;</item>
+/// name (declared by the interface of the filter property's <see cref="PropertyOwnerAttribute"/>, if it has one);
+/// an <see cref="FTGroupOperationSet"/> is a full-text search of the field group of that name;</item>
 /// <item><see cref="XToOneOperationSet{TQueryFilter}"/>: Matches / IsNull of the link property of that name;</item>
 /// <item><see cref="CollectionOperationSet{TQueryFilter}"/>: Exists / All / NotExist / Count of the set property
 /// of that name; with <see cref="PolymorphicAttribute"/> on the filter property the set is the attribute's
@@ -91,7 +92,7 @@ public class QueryFilterItem : FilterItem
 
         if (value is SimpleOperationSet set)
         {
-            var member = GetMember(property.Name);
+            var member = GetMember(property);
             return set.GetType().GetProperties()
                 .Select(op => (op.Name, Value: op.GetValue(set)))
                 .Where(op => op.Value != null)
@@ -104,7 +105,7 @@ public class QueryFilterItem : FilterItem
         var definition = value.GetType().IsGenericType ? value.GetType().GetGenericTypeDefinition() : null;
         if (definition == typeof(XToOneOperationSet<>))
         {
-            var member = GetMember(property.Name);
+            var member = GetMember(property);
             return [new ToOneFilterItem(member, Nested(value, "Matches", member.PropertyType), (bool?)Get(value, "IsNull"))];
         }
 
@@ -120,7 +121,7 @@ public class QueryFilterItem : FilterItem
             }
             else
             {
-                var member = GetMember(property.Name);
+                var member = GetMember(property);
                 elementType = GetElementType(member.PropertyType)
                     ?? throw new NotSupportedException($"{EntityType.Name}.{member.Name} is not a set.");
                 getSet = (target, _) => Expression.Property(target, member);
@@ -133,7 +134,7 @@ public class QueryFilterItem : FilterItem
         {
             if (GetFilterEntityType(nested.GetType())?.IsAssignableFrom(EntityType) == true)
                 return [new QueryFilterItem(nested, EntityType, false)];
-            var member = GetMember(property.Name);
+            var member = GetMember(property);
             return [new MemberFilterItem(member, new QueryFilterItem(nested, member.PropertyType, false))];
         }
 
@@ -145,9 +146,13 @@ public class QueryFilterItem : FilterItem
         => entityLevel ? new ComparisonFilterItem(member, name, "FullText", text)
             : throw new NotSupportedException($"Full-text search on {name} is supported only on the filtered entity itself.");
 
-    private PropertyInfo GetMember(string name)
-        => FindProperty(EntityType, name)
-           ?? throw new InvalidOperationException($"{EntityType.Name} has no property {name} to filter by.");
+    /// <summary>
+    /// The entity property of a filter property's name; a <see cref="PropertyOwnerAttribute"/> on the filter
+    /// property names the interface that declares it (an extension's).
+    /// </summary>
+    private PropertyInfo GetMember(PropertyInfo property)
+        => FindProperty(property.GetCustomAttribute<PropertyOwnerAttribute>()?.OwnerType ?? EntityType, property.Name)
+           ?? throw new InvalidOperationException($"{EntityType.Name} has no property {property.Name} to filter by.");
 
     private static object? Get(object value, string name) => value.GetType().GetProperty(name)!.GetValue(value);
 

@@ -36,6 +36,11 @@ public static class ComparisonExpressionExtensions
         return null;
     }
 
+    // The comparison operators are not defined for enums: an enum operand is compared as its underlying number.
+    private static Expression EnumAsNumber(this Expression e) => (Nullable.GetUnderlyingType(e.Type) ?? e.Type) is { IsEnum: true } t
+        ? Expression.Convert(e, t == e.Type ? Enum.GetUnderlyingType(t) : typeof(Nullable<>).MakeGenericType(Enum.GetUnderlyingType(t)))
+        : e;
+
     public static Expression GreaterThanOptimized(this Expression left, Expression right)
     {
         var expression = CallEfComparisonIfApplicable(nameof(EFCompare.GreaterThan), left, right);
@@ -43,7 +48,7 @@ public static class ComparisonExpressionExtensions
         if (expression != null)
             return expression;
 
-        return Expression.GreaterThan(left, right);
+        return Expression.GreaterThan(left.EnumAsNumber(), right.EnumAsNumber());
     }
 
     public static Expression LessThanOptimized(this Expression left, Expression right)
@@ -53,6 +58,6 @@ public static class ComparisonExpressionExtensions
         if (expression != null)
             return expression;
 
-        return Expression.LessThan(left, right);
+        return Expression.LessThan(left.EnumAsNumber(), right.EnumAsNumber());
     }
 }
