@@ -1,8 +1,10 @@
+using Briraria.Platform.Storage.FullText;
 using Shop;
 
 // The example back end: the shop model on SQLite (shop.db beside the program), answering POST /graphql.
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
-builder.Services.AddShop($"Data Source={Path.Combine(AppContext.BaseDirectory, "shop.db")}");
+builder.Services.AddShop($"Data Source={Path.Combine(AppContext.BaseDirectory, "shop.db")}",
+    builder.Configuration.GetSection("FullText").Get<FullTextOption>());
 builder.Services.AddDataLoadersConfiguration(builder.Configuration, "DataLoaders");
 builder.Services.AddControllers();
 

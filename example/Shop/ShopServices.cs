@@ -1,3 +1,4 @@
+using Briraria.Platform.Storage.FullText;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Thinktecture;
@@ -8,13 +9,15 @@ public static class ShopServices
 {
     /// <summary>
     /// Registers the shop's GraphQL schema (built from Model/*.hbm.xml beside the assembly) and its data context
-    /// on the SQLite database of <paramref name="connectionString"/>.
+    /// on the SQLite database of <paramref name="connectionString"/>, with full-text search in batches of
+    /// <paramref name="fullText"/> (default sizes when null).
     /// </summary>
-    public static IServiceCollection AddShop(this IServiceCollection services, string connectionString)
+    public static IServiceCollection AddShop(this IServiceCollection services, string connectionString,
+        FullTextOption? fullText = null)
     {
         services.AddDbContext<MainDbContext>(options => options.UseSqlite(connectionString).AddRowNumberSupport());
         services.AddGraphQLServices(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Model"), "*.hbm.xml"),
-            typeof(_Query), [typeof(MainDbContext)]);
+            typeof(_Query), [typeof(MainDbContext)], fullText: fullText ?? new FullTextOption());
         services.AddDefaultGraphQLErrorInfoProvider();
         return services;
     }

@@ -37,7 +37,7 @@ internal sealed class FullTextSearchCore<TEntity>
 	private readonly OrderItem? _scoreOrderItem;
 	private readonly FullTextFilter _fullTextFilter;
 
-	private bool TotalCountRequested => _queryStrategy.TotalCountRequested;
+	private bool TotalCountRequested => _queryStrategy.TotalCountRequested || _queryStrategy.AnyRequested;
 	private bool ItemsRequested => _queryStrategy.ItemsRequested;
 	private bool HighlightsRequested => _queryStrategy.HighlightsRequested;
 	private QueryFilterItem FilterItem => _queryStrategy.FilterItem;

@@ -213,6 +213,7 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 			var (totalCount, relationLoadedCountToTotal, sourceWithFtHits) = await GetFtResultAsync(query);
 			result.RelationLoadedCountToTotal = relationLoadedCountToTotal;
 			result.TotalCount = totalCount;
+			result.Any = totalCount > 0;
 			result.Edges = new List<PlatformEdge<TEntity>>();
 			// The cursor index is the hit's position in the returned list, starting at 0.
 			var count = 0;

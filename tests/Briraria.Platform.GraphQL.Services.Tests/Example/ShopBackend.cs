@@ -1,4 +1,5 @@
 using Briraria.Platform.GraphQL.Services.TestsSupport;
+using Briraria.Platform.Storage.FullText;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Shop;
@@ -16,12 +17,12 @@ public sealed class ShopBackend : IDisposable
     private readonly ServiceProvider _services;
     private readonly IServiceScope _scope;
 
-    public ShopBackend()
+    public ShopBackend(FullTextOption? fullText = null)
     {
         var connectionString = $"Data Source=shop-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         _keepAlive = new SqliteConnection(connectionString);
         _keepAlive.Open();
-        _services = new ServiceCollection().AddShop(connectionString).BuildServiceProvider();
+        _services = new ServiceCollection().AddShop(connectionString, fullText).BuildServiceProvider();
         _scope = _services.CreateScope();
         ShopServices.CreateDatabase(_scope.ServiceProvider);
         Executor = new TestExecutor(_scope.ServiceProvider);

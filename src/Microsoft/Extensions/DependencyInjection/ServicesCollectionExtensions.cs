@@ -12,12 +12,14 @@ using Briraria.Platform.GraphQL.Services.Services;
 using Briraria.Platform.GraphQL.Services.Types.Providers;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.Logging;
+using Briraria.Platform.Storage.FullText;
 using GraphQL;
 using GraphQL.Execution;
 using GraphQL.Types;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
+using Stubs.FullText;
 
 // ReSharper disable once CheckNamespace
 namespace Microsoft.Extensions.DependencyInjection;
@@ -45,8 +47,11 @@ public static class ServicesCollectionExtensions
 	/// <param name="dbContextTypes">The model's data contexts; each data-context interface they implement is served by them.</param>
 	/// <param name="apiTypes">The [ApiClass] types whose [Api] methods become fields.</param>
 	/// <param name="customArguments">The custom arguments of fields.</param>
+	/// <param name="fullText">Asks for full-text search with these batch sizes: the search stand-in (stubs/FullText)
+	/// answers the full-text filters from the model's full-text fields.</param>
 	public static void AddGraphQLServices(this IServiceCollection services, string[] mappingFiles, Type resolversType,
-		Type[] dbContextTypes, Type[]? apiTypes = null, IEnumerable<CustomArgumentInfo>? customArguments = null)
+		Type[] dbContextTypes, Type[]? apiTypes = null, IEnumerable<CustomArgumentInfo>? customArguments = null,
+		FullTextOption? fullText = null)
 	{
 		var metadata = new MetadataAdapter(mappingFiles);
 		metadata.Build();
@@ -95,6 +100,12 @@ public static class ServicesCollectionExtensions
 		services.AddScoped<GraphQLStandardMutationEventsFactory>();
 		services.AddScoped<GraphQLCustomMutationEventsFactory>();
 		services.AddSingleton<IMutationInputToHandleSourceDeserializer, ClientHandleMutationInputToHandleSourceDeserializer>();
+
+		if (fullText != null)
+		{
+			services.AddSingleton(fullText);
+			services.AddScoped<IIndexedSearchService>(sp => new LuceneIndexedSearchService(metadata, sp));
+		}
 
 		services.AddLogging();
 		services.AddGraphQL(builder => builder.AddSystemTextJson());
