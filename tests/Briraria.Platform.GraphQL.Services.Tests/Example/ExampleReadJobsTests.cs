@@ -68,7 +68,7 @@ public sealed class ExampleReadJobsTests : IDisposable
     public async Task Sets_ServeTheSiblingParentsByOneQueryPerField()
     {
         var commands = new CommandCounter();
-        using var backend = new ShopBackend(services => services.AddSingleton<ILoggerProvider>(commands));
+        using var backend = new ShopBackend(configure: services => services.AddSingleton<ILoggerProvider>(commands));
         commands.Count = 0;
 
         await backend.AssertResultAsync(

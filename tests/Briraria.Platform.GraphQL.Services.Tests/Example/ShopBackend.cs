@@ -1,4 +1,5 @@
 using Briraria.Platform.GraphQL.Services.TestsSupport;
+using Briraria.Platform.Storage.FullText;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Shop;
@@ -17,12 +18,12 @@ public sealed class ShopBackend : IDisposable
     private readonly IServiceScope _scope;
 
     /// <param name="configure">Adds to the example's services (before the provider is built).</param>
-    public ShopBackend(Action<IServiceCollection>? configure = null)
+    public ShopBackend(FullTextOption? fullText = null, Action<IServiceCollection>? configure = null)
     {
         var connectionString = $"Data Source=shop-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         _keepAlive = new SqliteConnection(connectionString);
         _keepAlive.Open();
-        var services = new ServiceCollection().AddShop(connectionString);
+        var services = new ServiceCollection().AddShop(connectionString, fullText);
         configure?.Invoke(services);
         _services = services.BuildServiceProvider();
         _scope = _services.CreateScope();
