@@ -16,18 +16,26 @@ public sealed class ShopBackend : IDisposable
     private readonly ServiceProvider _services;
     private readonly IServiceScope _scope;
 
-    public ShopBackend()
+    /// <param name="configure">Registers more services after AddShop, as a host of the model would.</param>
+    public ShopBackend(Action<IServiceCollection>? configure = null)
     {
         var connectionString = $"Data Source=shop-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         _keepAlive = new SqliteConnection(connectionString);
         _keepAlive.Open();
-        _services = new ServiceCollection().AddShop(connectionString).BuildServiceProvider();
+        var services = new ServiceCollection().AddShop(connectionString);
+        configure?.Invoke(services);
+        _services = services.BuildServiceProvider();
         _scope = _services.CreateScope();
         ShopServices.CreateDatabase(_scope.ServiceProvider);
         Executor = new TestExecutor(_scope.ServiceProvider);
     }
 
     public TestExecutor Executor { get; }
+
+    /// <summary>
+    /// An executor of another request: its own scope, so its own data context.
+    /// </summary>
+    public TestExecutor NewExecutor() => new(_services.CreateScope().ServiceProvider);
 
     /// <summary>
     /// Runs the query and compares its result with the expected JSON.

@@ -97,7 +97,9 @@ public static class ServicesCollectionExtensions
 		services.AddSingleton<IMutationInputToHandleSourceDeserializer, ClientHandleMutationInputToHandleSourceDeserializer>();
 
 		services.AddLogging();
-		services.AddGraphQL(builder => builder.AddSystemTextJson());
+		services.AddGraphQL(builder => builder.AddSystemTextJson()
+			.AddExecutionStrategy<PlatformDataLoaderParallelExecutionStrategy>(GraphQLParser.AST.OperationType.Query)
+			.AddExecutionStrategy<PlatformDataLoaderSerialExecutionStrategy>(GraphQLParser.AST.OperationType.Mutation));
 	}
 
 	/// <summary>

@@ -1,0 +1,57 @@
+using System.Data.Common;
+using Briraria.Platform.GraphQL.Services.DataLoaders;
+using Briraria.Platform.GraphQL.Services.Tests.Example;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Shop;
+using Xunit;
+
+namespace Briraria.Platform.GraphQL.Services.Tests.Service;
+
+/// <summary>
+/// S3: the DataLoaders section of the configuration, with a global loader.
+/// </summary>
+public class DataLoadersTests
+{
+    [Fact]
+    public async Task GlobalLoader_IsSharedByConcurrentRequestsForItsWaitingTime()
+    {
+        var orderQueries = new OrderQueryCounter();
+        using var backend = new ShopBackend(services =>
+        {
+            services.AddDataLoadersConfiguration(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["DataLoaders:GlobalLoaders:0:Name"] = "Customer.Orders",
+                ["DataLoaders:GlobalLoaders:0:WaitingTimeMs"] = "400",
+            }).Build(), "DataLoaders");
+            services.ConfigureDbContext<MainDbContext>(options => options.AddInterceptors(orderQueries));
+        });
+
+        // The first request waits out the window of the loader it created; the second one joins it meanwhile.
+        var first = backend.Executor.ExecuteAsync("{ getCustomer(id: 1) { orders { number } } }");
+        await Task.Delay(100);
+        var second = backend.NewExecutor();
+        await second.ValidateResultAsync(await second.ExecuteAsync("{ getCustomer(id: 3) { orders { number } } }"),
+            """{"data":{"getCustomer":{"orders":[{"number":"C-2001"}]}}}""", Assert.Equal);
+        await backend.Executor.ValidateResultAsync(await first,
+            """{"data":{"getCustomer":{"orders":[{"number":"A-1001"},{"number":"A-1002"}]}}}""", Assert.Equal);
+
+        Assert.Equal(1, orderQueries.Count);
+        Assert.Empty(backend.Executor.ServiceProvider.GetRequiredService<GlobalDataLoadersRegistry>().GlobalLoaders);
+    }
+
+    private sealed class OrderQueryCounter : DbCommandInterceptor
+    {
+        public int Count;
+
+        public override ValueTask<InterceptionResult<DbDataReader>> ReaderExecutingAsync(DbCommand command, CommandEventData eventData,
+            InterceptionResult<DbDataReader> result, CancellationToken cancellationToken = default)
+        {
+            if (command.CommandText.Contains("FROM \"Orders\""))
+                Interlocked.Increment(ref Count);
+            return base.ReaderExecutingAsync(command, eventData, result, cancellationToken);
+        }
+    }
+}
