@@ -1259,7 +1259,7 @@ namespace Briraria.Platform.GraphQL.Services.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Executed and evaluated within {0:F2}ms.
+        ///   Looks up a localized string similar to The warning is written again for the same key only after {0} h (setting {1}).
         /// </summary>
         public static string TimeLoggerMessageInfo {
             get {
