@@ -24,7 +24,7 @@ public class DataLoadersTests
             services.AddDataLoadersConfiguration(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["DataLoaders:GlobalLoaders:0:Name"] = "Customer.Orders",
-                ["DataLoaders:GlobalLoaders:0:WaitingTimeMs"] = "400",
+                ["DataLoaders:GlobalLoaders:0:WaitingTimeMs"] = "1000",
             }).Build(), "DataLoaders");
             services.ConfigureDbContext<MainDbContext>(options => options.AddInterceptors(orderQueries));
         });

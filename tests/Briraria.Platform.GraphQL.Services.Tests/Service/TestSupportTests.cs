@@ -7,14 +7,21 @@ using Xunit.Sdk;
 namespace Briraria.Platform.GraphQL.Services.Tests.Service;
 
 /// <summary>
-/// S2: TestExecutor and AddTestMiddlewares as a test project of a model uses them (its appsettings.json beside it).
+/// S2: TestExecutor, AddTestMiddlewares and AddTestDataLoadersConfiguration as a test project of a model uses them (its
+/// appsettings.json beside it, here without a DataLoaders section).
 /// </summary>
 public class TestSupportTests
 {
     [Fact]
     public async Task TestProjectOfTheModel_RunsAQueryAndChecksItsResult()
     {
-        using var backend = new ShopBackend(services => services.AddTestMiddlewares([typeof(ICustomer).Namespace!], typeof(ICustomer).Assembly));
+        using var backend = new ShopBackend(services =>
+        {
+            services.AddTestMiddlewares([typeof(ICustomer).Namespace!], typeof(ICustomer).Assembly);
+#pragma warning disable CS0618
+            services.AddTestDataLoadersConfiguration();
+#pragma warning restore CS0618
+        });
 
         var result = await backend.Executor.ExecuteAsync("query($id: Long!) { getOrder(id: $id) { number customer { name } } }", args => args["id"] = 3L);
 

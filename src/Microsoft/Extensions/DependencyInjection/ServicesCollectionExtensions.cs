@@ -28,7 +28,7 @@ public static class ServicesCollectionExtensions
 	{
 		// The section is read once at registration. The singleton does not see later configuration
 		// changes.
-		var option = configuration.GetSection(sectionName).Get<DataLoadersOption>()!;
+		var option = configuration.GetSection(sectionName).Get<DataLoadersOption>() ?? new DataLoadersOption();
 
 		services.AddSingleton<DataLoadersSettings>(
 			svcProvider =>
