@@ -3,6 +3,7 @@ using Briraria.Platform.GraphQL.Services.Tests.Example;
 using Briraria.Platform.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Briraria.Platform.GraphQL.Services.Tests.Service;
@@ -41,7 +42,7 @@ public class TimeLoggerTests
     {
         public List<string> Messages { get; } = [];
 
-        public ILogger CreateLogger(string categoryName) => categoryName == typeof(TimeLoggerTests).FullName ? this : NullLoggerInstance;
+        public ILogger CreateLogger(string categoryName) => categoryName == typeof(TimeLoggerTests).FullName ? this : NullLogger.Instance;
 
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
 
@@ -53,7 +54,5 @@ public class TimeLoggerTests
         public void Dispose()
         {
         }
-
-        private static readonly ILogger NullLoggerInstance = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
     }
 }
