@@ -39,7 +39,7 @@ public sealed class FullTextSearchTests
     [Fact]
     public async Task Paging_ContinuesAfterEachBatchAndAfterTheCursor()
     {
-        using var backend = new ShopBackend(new FullTextOption { FullTextSearchSize = 1, FillHighlightsSeparately = true });
+        using var backend = new ShopBackend(fullText: new FullTextOption { FullTextSearchSize = 1, FillHighlightsSeparately = true });
         var page = $$"""
             customersCr(first: 2, after: AFTER, filter: { {{Search}} }) {
               totalCount relationLoadedCountToTotal edges { node { name } fullTextHit { highlights { field } } }

@@ -17,8 +17,8 @@ public sealed class ShopBackend : IDisposable
     private readonly ServiceProvider _services;
     private readonly IServiceScope _scope;
 
-    /// <param name="configure">Adds to the example's services (before the provider is built).</param>
-    public ShopBackend(FullTextOption? fullText = null, Action<IServiceCollection>? configure = null)
+    /// <param name="configure">Registers more services after AddShop, as a host of the model would.</param>
+    public ShopBackend(Action<IServiceCollection>? configure = null, FullTextOption? fullText = null)
     {
         var connectionString = $"Data Source=shop-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         _keepAlive = new SqliteConnection(connectionString);
@@ -32,6 +32,11 @@ public sealed class ShopBackend : IDisposable
     }
 
     public TestExecutor Executor { get; }
+
+    /// <summary>
+    /// An executor of another request: its own scope, so its own data context.
+    /// </summary>
+    public TestExecutor NewExecutor() => new(_services.CreateScope().ServiceProvider);
 
     /// <summary>
     /// Runs the query and compares its result with the expected JSON.

@@ -30,7 +30,7 @@ public static class ServicesCollectionExtensions
 	{
 		// The section is read once at registration. The singleton does not see later configuration
 		// changes.
-		var option = configuration.GetSection(sectionName).Get<DataLoadersOption>()!;
+		var option = configuration.GetSection(sectionName).Get<DataLoadersOption>() ?? new DataLoadersOption();
 
 		services.AddSingleton<DataLoadersSettings>(
 			svcProvider =>
@@ -108,7 +108,9 @@ public static class ServicesCollectionExtensions
 		}
 
 		services.AddLogging();
-		services.AddGraphQL(builder => builder.AddSystemTextJson());
+		services.AddGraphQL(builder => builder.AddSystemTextJson()
+			.AddExecutionStrategy<PlatformDataLoaderParallelExecutionStrategy>(GraphQLParser.AST.OperationType.Query)
+			.AddExecutionStrategy<PlatformDataLoaderSerialExecutionStrategy>(GraphQLParser.AST.OperationType.Mutation));
 	}
 
 	/// <summary>
