@@ -1,9 +1,11 @@
+using Briraria.Platform.GraphQL.Services.Configuration;
 using Shop;
 
 // The example back end: the shop model on SQLite (shop.db beside the program), answering POST /graphql.
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 builder.Services.AddShop($"Data Source={Path.Combine(AppContext.BaseDirectory, "shop.db")}");
 builder.Services.AddDataLoadersConfiguration(builder.Configuration, "DataLoaders");
+builder.Services.Configure<GraphQLOptions>(builder.Configuration.GetSection("GraphQL"));
 builder.Services.AddControllers();
 
 var app = builder.Build();

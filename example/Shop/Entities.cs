@@ -90,7 +90,17 @@ public class Note : INote
     /// </summary>
     public string? TargetType { get; set; }
 
-    public long? TargetId { get; set; }
+    /// <summary>
+    /// The key of the target: of <see cref="Target"/> once a mutation links one (so that a target created with the
+    /// note gives its key when the storage writes the note again after the first save), else the stored one.
+    /// </summary>
+    public long? TargetId
+    {
+        get => Target switch { Customer c => c.Id, Order o => o.Id, _ => _storedTargetId };
+        set => _storedTargetId = value;
+    }
+
+    private long? _storedTargetId;
 
     [NotMapped]
     public IKeyedEntity? Target { get; set; }
@@ -120,7 +130,7 @@ public class MainDbContext(DbContextOptions<MainDbContext> options) : DbContext(
         modelBuilder.Entity<CustomerCard>().ToTable("CustomerCards");
         modelBuilder.Entity<Order>().ToTable("Orders");
         modelBuilder.Entity<OrderLine>().ToTable("OrderLines");
-        modelBuilder.Entity<Note>().ToTable("Notes");
+        modelBuilder.Entity<Note>().ToTable("Notes").Property(n => n.TargetId).UsePropertyAccessMode(PropertyAccessMode.Property);
         modelBuilder.AddKeyRecord<KeyRecord<long, double>>();
     }
 }

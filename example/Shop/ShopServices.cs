@@ -14,7 +14,7 @@ public static class ShopServices
     {
         services.AddDbContext<MainDbContext>(options => options.UseSqlite(connectionString).AddRowNumberSupport());
         services.AddGraphQLServices(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Model"), "*.hbm.xml"),
-            typeof(_Query), [typeof(MainDbContext)]);
+            typeof(_Query), [typeof(MainDbContext)], [typeof(OrderMutations)]);
         services.AddDefaultGraphQLErrorInfoProvider();
         return services;
     }

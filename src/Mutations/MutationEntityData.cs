@@ -181,7 +181,7 @@ namespace Briraria.Platform.GraphQL.Services.Mutations
                 // GetName can throw InvalidOperationException when localization cannot resolve the
                 // name; that case falls back to the type name. A missing attribute ends in the
                 // same fallback.
-                var entityNameWithTranslation = displayAttribute.GetName();
+                var entityNameWithTranslation = displayAttribute?.GetName();
                 if (entityNameWithTranslation.HasValue())
                 {
                     return entityNameWithTranslation;

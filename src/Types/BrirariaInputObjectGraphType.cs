@@ -1,5 +1,7 @@
 using Briraria.Platform.GraphQL.Services.Extensions;
 
+using Briraria.Platform.GraphQL.Services.Types.Scalars;
+using GraphQL;
 using GraphQL.Execution;
 using GraphQL.Types;
 
@@ -9,8 +11,8 @@ public class BrirariaInputObjectGraphType : InputObjectGraphType
 {
     /// <summary>
     /// Array values whose first element is a flags enum are folded into one combined flag value
-    /// before the base parse. The type of the first element decides for the whole array, and empty
-    /// arrays are left as they are.
+    /// before the base parse. The type of the first element decides for the whole array; an empty
+    /// array of a flags enum field (the enum taken from the field's type) gives no flag.
     /// </summary>
     public override object? ParseDictionary(IDictionary<string, object?> value)
     {
@@ -26,6 +28,9 @@ public class BrirariaInputObjectGraphType : InputObjectGraphType
                     value[key] = flagCombo;
                 }
             }
+            else if (value[key] is object[] { Length: 0 } && GetField(key)?.ResolvedType?.GetNamedType().GetType() is { IsGenericType: true } gt
+                     && gt.GetGenericTypeDefinition() == typeof(BrirariaEnumerationGraphType<>) && gt.GetGenericArguments()[0].IsEnumFlag())
+                value[key] = Activator.CreateInstance(gt.GetGenericArguments()[0]);
         }
         return base.ParseDictionary(value);
     }

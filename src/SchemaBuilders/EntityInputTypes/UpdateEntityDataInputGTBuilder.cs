@@ -120,7 +120,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
             Get(type,
                      entity => Descriptions.EntityDataForMutation_Description(
                                 GetResourceManager(entity), 
-                                entity, MutationActionType.Create),
+                                entity, MutationActionType.Update),
                      component => component.GetGqlTypeLocalizedName(
                                 GetResourceManager(component), true));
         #endregion

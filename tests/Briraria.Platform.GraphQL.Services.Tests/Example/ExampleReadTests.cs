@@ -39,7 +39,7 @@ public sealed class ExampleReadTests : IDisposable
         Assert.Equal([.. entities.SelectMany(e => new[] { $"{Plural(e)}", $"{Plural(e)}Pg", $"{Plural(e)}Cr", $"get{e}" })
                 .Concat(["ordersAboveTotal", "ordersAboveTotalPg", "ordersAboveTotalCr"]).Order(StringComparer.Ordinal)],
             Names(schema.GetProperty("queryType").GetProperty("fields")));
-        Assert.Equal([.. entities.SelectMany(e => new[] { $"create{e}", $"update{e}", $"delete{e}" }).Order(StringComparer.Ordinal)],
+        Assert.Equal([.. entities.SelectMany(e => new[] { $"create{e}", $"update{e}", $"delete{e}" }).Append("cancelOrder").Order(StringComparer.Ordinal)],
             Names(schema.GetProperty("mutationType").GetProperty("fields")));
     }
 

@@ -16,12 +16,15 @@ public sealed class ShopBackend : IDisposable
     private readonly ServiceProvider _services;
     private readonly IServiceScope _scope;
 
-    public ShopBackend()
+    /// <param name="configure">Changes the services after AddShop (e.g. options, event handlers).</param>
+    public ShopBackend(Action<IServiceCollection>? configure = null)
     {
         var connectionString = $"Data Source=shop-{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         _keepAlive = new SqliteConnection(connectionString);
         _keepAlive.Open();
-        _services = new ServiceCollection().AddShop(connectionString).BuildServiceProvider();
+        var services = new ServiceCollection().AddShop(connectionString);
+        configure?.Invoke(services);
+        _services = services.BuildServiceProvider();
         _scope = _services.CreateScope();
         ShopServices.CreateDatabase(_scope.ServiceProvider);
         Executor = new TestExecutor(_scope.ServiceProvider);

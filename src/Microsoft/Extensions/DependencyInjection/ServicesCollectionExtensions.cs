@@ -91,7 +91,8 @@ public static class ServicesCollectionExtensions
 		services.AddSingleton<IDocumentExecutionListener, PlatformDataLoaderDocumentListener>();
 
 		services.AddOptions<GraphQLOptions>();
-		services.AddSingleton<IGraphQlMutationErrorHandlingService, DefaultGraphQlExceptionHandlingService>();
+		services.AddSingleton<IGraphQlMutationErrorHandlingService>(sp => sp.GetRequiredService<IOptions<GraphQLOptions>>().Value.IsOldMutationErrorHandling
+			? new OldGraphQlExceptionHandlingService() : new DefaultGraphQlExceptionHandlingService());
 		services.AddScoped<GraphQLStandardMutationEventsFactory>();
 		services.AddScoped<GraphQLCustomMutationEventsFactory>();
 		services.AddSingleton<IMutationInputToHandleSourceDeserializer, ClientHandleMutationInputToHandleSourceDeserializer>();
