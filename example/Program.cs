@@ -1,4 +1,5 @@
 using Briraria.Platform.GraphQL.Services.Configuration;
+using Briraria.Platform.GraphQL.Services.Services;
 using Shop;
 
 // The example back end: the shop model on SQLite (shop.db beside the program), answering POST /graphql.
@@ -6,6 +7,8 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = ar
 builder.Services.AddShop($"Data Source={Path.Combine(AppContext.BaseDirectory, "shop.db")}");
 builder.Services.AddDataLoadersConfiguration(builder.Configuration, "DataLoaders");
 builder.Services.Configure<GraphQLOptions>(builder.Configuration.GetSection("GraphQL"));
+builder.Services.AddSingleton<IGraphQLStandardMutationEvents, MutationEventsLog>();
+builder.Services.AddSingleton<IGraphQLCustomMutationEvents, MutationEventsLog>();
 builder.Services.AddControllers();
 
 var app = builder.Build();

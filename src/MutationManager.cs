@@ -188,6 +188,8 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
     {
         _mutationErrorHandlingService.Process(ex, payload);
         _logger?.LogError(ex, $"{GetType().Name}.{caller}");
+        // What the failed mutation staged is not saved by later work of the request either (e.g. a custom mutation).
+        ClearChangeTrackerIfNeed();
     }
 
     /// <summary>

@@ -1,13 +1,16 @@
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Text.Json;
 using Briraria.Platform.GraphQL.CustomResolving;
 using Briraria.Platform.GraphQL.Mutations;
 using Briraria.Platform.GraphQL.Services.Mutations;
+using Briraria.Platform.GraphQL.Services.Services;
 using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.Exceptions;
 using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Middleware;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace Shop;
 
@@ -15,7 +18,8 @@ namespace Shop;
 // update) and _Delete{Entity}Argument, looked up by name; the data classes of the data and key inputs (a data class
 // takes the create and the update fields); the containers of the links (one per linked entity: its
 // create/attach/update/delete{Entity} fields) and of the many-to-any link Note.Target. Each setter of a data class
-// adds the node that the mutation visitor applies to the record. And the custom mutations of OrderMutations.
+// adds the node that the mutation visitor applies to the record. And the custom mutations of OrderMutations, and a log
+// of the mutation events.
 
 public class _MutateCustomerArgument : MutateArgument<CustomerData, ICustomer>;
 public class _DeleteCustomerArgument : DeleteArgument<CustomerData>;
@@ -346,5 +350,26 @@ public class OrderMutations(MainDbContext db)
         order.Status = OrderStatus.Cancelled;
         await db.SaveChangesAsync(cancellationToken);
         return order;
+    }
+}
+
+/// <summary>
+/// Logs the events of the standard and the custom mutations (registered by the program).
+/// </summary>
+public class MutationEventsLog(ILogger<MutationEventsLog> logger) : IGraphQLStandardMutationEvents, IGraphQLCustomMutationEvents
+{
+    public Task StartOperationAsync(IMiddlewareContext context, GraphQLStandardMutationEventsArgs args) =>
+        Log("{Operation} started: {Entity} {Keys}", args.OperationName, args.EntityInterface.Name, JsonSerializer.Serialize(args.KeyValues));
+
+    public Task StartOperationAsync(IMiddlewareContext context, GraphQLCustomMutationEventsArgs args) => Log("{Method} started", args.Method.Name);
+
+    public Task EndSuccessfulOperationAsync(IMiddlewareContext context) => Log("The mutation succeeded");
+
+    public Task EndFailedOperationAsync(IMiddlewareContext context, Exception exception) => Log("The mutation failed: {Error}", exception.Message);
+
+    private Task Log(string message, params object?[] args)
+    {
+        logger.LogInformation(message, args);
+        return Task.CompletedTask;
     }
 }

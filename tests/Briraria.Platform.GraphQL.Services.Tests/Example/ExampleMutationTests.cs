@@ -152,13 +152,17 @@ public sealed class ExampleMutationTests
     [Theory]
     [InlineData(true, "true")]
     [InlineData(false, "false")]
-    public async Task ChangeTrackerOption_KeepsOrDropsWhatAFailedMutationLeftTracked(bool clear, string nextSucceeds)
+    public async Task ChangeTrackerOption_KeepsOrDropsWhatAFailedMutationLeftTracked(bool clear, string nextSucceed)
     {
-        // The card has no customer, so its save fails and leaves it tracked as added.
+        // The card has no customer, so its save fails; the custom mutation saves what is tracked.
         using var backend = new ShopBackend(s => s.Configure<GraphQLOptions>(o => o.IsClearChangeTracker = clear));
         await backend.AssertResultAsync("""
-            mutation { a: createCustomerCard(input: {data: {cardNumber: "X"}}) { success } b: updateCustomer(input: {data: {id: 2, name: "Bo"}}) { success } }
-            """, """{"data":{"a":{"success":false},"b":{"success":""" + nextSucceeds + "}}}");
+            mutation {
+              a: createCustomerCard(input: {data: {cardNumber: "X"}}) { success }
+              b: cancelOrder(input: {clientMutationId: "b", orderId: 2}) { success }
+              c: updateCustomer(input: {data: {id: 2, name: "Bo"}}) { success }
+            }
+            """, """{"data":{"a":{"success":false},"b":{"success":""" + nextSucceed + """},"c":{"success":""" + nextSucceed + "}}}");
     }
 
     [Theory]
