@@ -1,3 +1,5 @@
+using Briraria.Platform.GraphQL.Services.Configuration;
+using Briraria.Platform.GraphQL.Services.Services;
 using Briraria.Platform.Storage.FullText;
 using Shop;
 
@@ -6,6 +8,9 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = ar
 builder.Services.AddShop($"Data Source={Path.Combine(AppContext.BaseDirectory, "shop.db")}",
     builder.Configuration.GetSection("FullText").Get<FullTextOption>());
 builder.Services.AddDataLoadersConfiguration(builder.Configuration, "DataLoaders");
+builder.Services.Configure<GraphQLOptions>(builder.Configuration.GetSection("GraphQL"));
+builder.Services.AddSingleton<IGraphQLStandardMutationEvents, MutationEventsLog>();
+builder.Services.AddSingleton<IGraphQLCustomMutationEvents, MutationEventsLog>();
 builder.Services.AddControllers();
 
 var app = builder.Build();
