@@ -110,7 +110,8 @@ public abstract class CustomerData<TEntity, TClass> : EntityData<TEntity, TClass
     public CustomerTags? Tags { get; set { field = value; Save(P<ICustomer>(nameof(ICustomer.Tags)), value, (c, v) => c.Tags = v!.Value); } }
 
     /// <summary>
-    /// The handle of the photo's source (the blob handle path is applied by the mutation visitor).
+    /// The handle of the photo's source (the blob handle path is applied by the mutation visitor): an uploaded file's
+    /// id, "handle#" + the descriptor of another record's photo, or null to remove the photo.
     /// </summary>
     public string? Photo
     {

@@ -62,19 +62,23 @@ public static class _EntityListResolvers
         Resolve.Connection<INote, _NoteOrderItem, _NoteQueryFilter>(args, type, m => m.Notes);
 
     /// <summary>
-    /// The saved query OrdersAboveTotal: the orders whose total is at least minTotal.
+    /// The saved query OrdersAboveTotal: the orders whose total is at least minTotal. The argument is read when the
+    /// resolver runs: the request's user data holds the value of the field resolved last.
     /// </summary>
-    public static IDataLoaderResult<IEnumerable<IOrder>> ResolveOrdersAboveTotal(ResolverArgs args) =>
-        Resolve.List<IOrder, _OrderOrderItem>(args, m => OrdersAboveTotal(m, args));
-
-    public static IDataLoaderResult<PlatformConnection<IOrder>> ResolveOrdersAboveTotalConnection(ResolverArgs args, ConnectionTypeEnum type) =>
-        Resolve.Connection<IOrder, _OrderOrderItem, _OrderQueryFilter>(args, type, m => OrdersAboveTotal(m, args));
-
-    private static IQueryable<IOrder> OrdersAboveTotal(IMain main, ResolverArgs args)
+    public static IDataLoaderResult<IEnumerable<IOrder>> ResolveOrdersAboveTotal(ResolverArgs args)
     {
-        var minTotal = args.BaseContext.GetHqlQueryArgument<decimal>("OrdersAboveTotal.minTotal");
-        return main.Orders.Where(o => o.Total >= minTotal);
+        var minTotal = OrdersAboveTotalMinTotal(args);
+        return Resolve.List<IOrder, _OrderOrderItem>(args, m => m.Orders.Where(o => o.Total >= minTotal));
     }
+
+    public static IDataLoaderResult<PlatformConnection<IOrder>> ResolveOrdersAboveTotalConnection(ResolverArgs args, ConnectionTypeEnum type)
+    {
+        var minTotal = OrdersAboveTotalMinTotal(args);
+        return Resolve.Connection<IOrder, _OrderOrderItem, _OrderQueryFilter>(args, type, m => m.Orders.Where(o => o.Total >= minTotal));
+    }
+
+    private static decimal OrdersAboveTotalMinTotal(ResolverArgs args) =>
+        args.BaseContext.GetHqlQueryArgument<decimal>("OrdersAboveTotal.minTotal");
 }
 
 public static class _EntityByPKResolvers

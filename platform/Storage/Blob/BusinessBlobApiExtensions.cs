@@ -27,7 +27,8 @@ public static class BusinessBlobApiExtensions
 
     /// <summary>
     /// Writes the changes of the handles that got a source in this context (see <see cref="Handle.SetSource"/>)
-    /// to their stores. Call it after the entities were saved, so that new entities have their keys.
+    /// to their stores. Call it after the entities were saved, so that new entities have their keys. The handles of
+    /// entities that the context's data context no longer tracks are dropped: a failed mutation's records left it.
     /// </summary>
     public static async Task SaveHandlesAsync(this IEnumerable<IBusinessBlobApi> apis, IMiddlewareContext context)
     {
@@ -36,7 +37,7 @@ public static class BusinessBlobApiExtensions
 
         var handles = pending.ToList();
         pending.Clear();
-        foreach (var handle in handles)
+        foreach (var handle in handles.Where(h => context.Db?.Entry(h.Entity).State != EntityState.Detached))
         {
             await Serving(apis, handle.Root).SaveAsync(handle, context.CancellationToken);
             handle.SetEntityState(EntityState.Unchanged);

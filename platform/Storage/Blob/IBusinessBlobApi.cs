@@ -16,7 +16,8 @@ public interface IBusinessBlobApi
 
     /// <summary>
     /// Writes the handle's change: for Added or Modified, the content of its source becomes the file under
-    /// (Root, Path, KeyValues); for Deleted, that file is removed; Unchanged does nothing.
+    /// (Root, Path, KeyValues), and a source without content (none, or a file id null: the client set the field to
+    /// null) removes that file; for Deleted, that file is removed; Unchanged does nothing.
     /// </summary>
     Task SaveAsync(Handle handle, CancellationToken cancellationToken);
 }

@@ -1,4 +1,6 @@
+using Briraria.Platform.Storage.Blob;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Briraria.Platform.Storage.Middleware;
 
@@ -14,12 +16,20 @@ public static class DbContextMiddlewareExtensions
     /// records are written again after the first save, with the values they then give (a linked record computes
     /// its link values from the owner it refers to, read by EF Core through the properties), and the map is emptied.
     /// </para>
+    /// <para>
+    /// When the mutation gave handles new content (see <see cref="Handle.SetSource"/>), the registered blob stores
+    /// write it after the save, when new records have their keys, in the same transaction, so that a file the
+    /// stores refuse leaves the records unsaved too.
+    /// </para>
     /// </summary>
     public static async Task<int> SaveChangesAsync(this IDbContext db, IServiceProvider serviceProvider, MutationContext mutationContext)
     {
         var cancellationToken = mutationContext.CancellationToken;
-        if (!mutationContext.UserData.TryGetValue(MiddlewareContextBase.PolymorphicParentChildMapKey, out var value)
-            || value is not List<KeyValuePair<object, object>> { Count: > 0 } map)
+        var map = mutationContext.UserData.TryGetValue(MiddlewareContextBase.PolymorphicParentChildMapKey, out var value)
+            ? value as List<KeyValuePair<object, object>> : null;
+        var hasHandles = mutationContext.UserData.TryGetValue(Handle.PendingHandlesKey, out var handles)
+                         && handles is List<Handle> { Count: > 0 };
+        if (map is not { Count: > 0 } && !hasHandles)
             return await db.SaveChangesAsync(cancellationToken);
 
         try
@@ -28,9 +38,13 @@ public static class DbContextMiddlewareExtensions
                 ? await db.Database.BeginTransactionAsync(cancellationToken)
                 : null;
             var count = await db.SaveChangesAsync(cancellationToken);
-            foreach (var entry in map.Select(pair => db.Entry(pair.Value)).Where(entry => entry.State == EntityState.Unchanged))
-                entry.State = EntityState.Modified;
-            count += await db.SaveChangesAsync(cancellationToken);
+            if (map is { Count: > 0 })
+            {
+                foreach (var entry in map.Select(pair => db.Entry(pair.Value)).Where(entry => entry.State == EntityState.Unchanged))
+                    entry.State = EntityState.Modified;
+                count += await db.SaveChangesAsync(cancellationToken);
+            }
+            await serviceProvider.GetServices<IBusinessBlobApi>().SaveHandlesAsync(mutationContext);
             if (transaction != null)
                 await transaction.CommitAsync(cancellationToken);
 
@@ -38,7 +52,7 @@ public static class DbContextMiddlewareExtensions
         }
         finally
         {
-            map.Clear();
+            map?.Clear();
         }
     }
 }
