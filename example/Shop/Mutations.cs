@@ -1,13 +1,10 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
-using Briraria.Platform.GraphQL.CustomResolving;
 using Briraria.Platform.GraphQL.Mutations;
 using Briraria.Platform.GraphQL.Services.Mutations;
 using Briraria.Platform.GraphQL.Services.Services;
 using Briraria.Platform.Storage;
-using Briraria.Platform.Storage.Exceptions;
-using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Middleware;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -18,21 +15,20 @@ namespace Shop;
 // update) and _Delete{Entity}Argument, looked up by name; the data classes of the data and key inputs (a data class
 // takes the create and the update fields); the containers of the links (one per linked entity: its
 // create/attach/update/delete{Entity} fields) and of the many-to-any link Note.Target. Each setter of a data class
-// adds the node that the mutation visitor applies to the record. And the custom mutations of OrderMutations, and a log
-// of the mutation events.
+// adds the node that the mutation visitor applies to the record. And a log of the mutation events.
 
 public class _MutateCustomerArgument : MutateArgument<CustomerData, ICustomer>;
-public class _DeleteCustomerArgument : DeleteArgument<CustomerData>;
+public class _DeleteCustomerArgument : DeleteArgument<CustomerData, ICustomer>;
 public class _MutateVipCustomerArgument : MutateArgument<VipCustomerData, IVipCustomer>;
-public class _DeleteVipCustomerArgument : DeleteArgument<VipCustomerData>;
+public class _DeleteVipCustomerArgument : DeleteArgument<VipCustomerData, IVipCustomer>;
 public class _MutateCustomerCardArgument : MutateArgument<CustomerCardData, ICustomerCard>;
-public class _DeleteCustomerCardArgument : DeleteArgument<CustomerCardData>;
+public class _DeleteCustomerCardArgument : DeleteArgument<CustomerCardData, ICustomerCard>;
 public class _MutateOrderArgument : MutateArgument<OrderData, IOrder>;
-public class _DeleteOrderArgument : DeleteArgument<OrderData>;
+public class _DeleteOrderArgument : DeleteArgument<OrderData, IOrder>;
 public class _MutateOrderLineArgument : MutateArgument<OrderLineData, IOrderLine>;
-public class _DeleteOrderLineArgument : DeleteArgument<OrderLineData>;
+public class _DeleteOrderLineArgument : DeleteArgument<OrderLineData, IOrderLine>;
 public class _MutateNoteArgument : MutateArgument<NoteData, INote>;
-public class _DeleteNoteArgument : DeleteArgument<NoteData>;
+public class _DeleteNoteArgument : DeleteArgument<NoteData, INote>;
 
 public class MutateArgument<TData, TEntity> : MutationEntityArgument where TData : IMutationEntityData
 {
@@ -43,7 +39,7 @@ public class MutateArgument<TData, TEntity> : MutationEntityArgument where TData
     public override MutationPayload CreatePayload() => new MutationPayload<TEntity>();
 }
 
-public class DeleteArgument<TData> : MutationEntityArgument where TData : IMutationEntityData
+public class DeleteArgument<TData, TEntity> : MutationEntityArgument where TData : IMutationEntityData
 {
     public TData? Pk { get; set; }
 
@@ -52,6 +48,8 @@ public class DeleteArgument<TData> : MutationEntityArgument where TData : IMutat
     public override IMutationEntityData MutationData => Pk!;
 
     public override IEnumerable<IMutationEntityData> MutationDataList => Pks?.Cast<IMutationEntityData>()!;
+
+    public override MutationPayload CreatePayload() => new MutationPayload<TEntity>();
 }
 
 /// <summary>
@@ -320,37 +318,6 @@ public class NoteTargetContainer : MutationPolymorphicDataContainer<INote>
     public CustomerContainer? Customer { get; set { field = value; AddPolymorphicDataContainer(value!, n => ((Note)n).TargetType = nameof(Shop.Customer)); } }
     public CustomerContainer? VipCustomer { get; set { field = value; AddPolymorphicDataContainer(value!, n => ((Note)n).TargetType = nameof(Shop.Customer)); } }
     public OrderContainer? Order { get; set { field = value; AddPolymorphicDataContainer(value!, n => ((Note)n).TargetType = nameof(Shop.Order)); } }
-}
-
-public class CancelOrderArgument : MutationArgument
-{
-    public long OrderId { get; set; }
-}
-
-/// <summary>
-/// The shop's custom mutations.
-/// </summary>
-[ApiClass(DataContextType = typeof(IMain))]
-public class OrderMutations(MainDbContext db)
-{
-    /// <summary>
-    /// Cancels an order that has not been shipped; a shipped one gives the business error OrderShipped.
-    /// </summary>
-    [Api(RequestType = RequestType.Mutation)]
-    public async Task<IOrder> CancelOrder(CancelOrderArgument input, CancellationToken cancellationToken)
-    {
-        var order = await db.Set<Order>().SingleAsync(o => o.Id == input.OrderId, cancellationToken);
-        if (order.Status == OrderStatus.Shipped)
-        {
-            var error = new BusinessLogicException($"The order {order.Number} has been shipped.");
-            error.SetCode("OrderShipped");
-            throw error;
-        }
-
-        order.Status = OrderStatus.Cancelled;
-        await db.SaveChangesAsync(cancellationToken);
-        return order;
-    }
 }
 
 /// <summary>

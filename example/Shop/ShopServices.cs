@@ -18,7 +18,7 @@ public static class ShopServices
     {
         services.AddDbContext<MainDbContext>(options => options.UseSqlite(connectionString).AddRowNumberSupport());
         services.AddGraphQLServices(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Model"), "*.hbm.xml"),
-            typeof(_Query), [typeof(MainDbContext)], [typeof(OrderMutations)], CustomArguments, fullText: fullText ?? new FullTextOption());
+            typeof(_Query), [typeof(MainDbContext)], [typeof(ShopApi)], CustomArguments, fullText: fullText ?? new FullTextOption());
         services.AddDefaultGraphQLErrorInfoProvider();
         return services;
     }

@@ -359,10 +359,10 @@ public class CustomMutationResolvers : BaseCustomResolvers
             IEnumerable<TEntity> result;
             // Unlike the list resolver, this one takes a plain enumerable and materialises it in
             // memory with ToList, without a query context.
-            if (typeof(Task<IEnumerable<TEntity>>).IsAssignableFrom(method.ReturnType))
+            if (typeof(Task).IsAssignableFrom(method.ReturnType))
             {
-                result = await (Task<IEnumerable<TEntity>>)InvokeWrapped(method, methodOwner,
-                    arguments.GetMethodArgsValuesArray());
+                result = (IEnumerable<TEntity>)await ((Task)InvokeWrapped(method, methodOwner,
+                    arguments.GetMethodArgsValuesArray())!).AsObjectTask();
             }
             else
             {

@@ -266,12 +266,12 @@ public class CustomQueryResolvers : BaseCustomResolvers
         var (loaderKey, configName) = GetLoaderKeyAndConfigName(apiInfo, methodArgs, resolverArgs);
 
         IDataLoader<IEnumerable<TEntity>?> loader;
-        if (typeof(Task<IEnumerable<TEntity>>).IsAssignableFrom(apiMethod.ReturnType))
+        if (typeof(Task).IsAssignableFrom(apiMethod.ReturnType))
         {
             loader = resolverArgs.DLContext.GetOrAddLoader(loaderKey,
                 () => Task.Run(async () =>
                 {
-                    var data = await (Task<IEnumerable<TEntity>?>?)InvokeWrapped(apiMethod, methodOwner, methodArgsValues)!;
+                    var data = (IEnumerable<TEntity>?)await ((Task)InvokeWrapped(apiMethod, methodOwner, methodArgsValues)!).AsObjectTask();
                     SaveMiddlewareContextIfNeed(resolveContext, methodArgsValues);
                     return data;
                 }), configName);
@@ -357,16 +357,16 @@ public class CustomQueryResolvers : BaseCustomResolvers
         var methodOwner = batchingArgs.MethodOwner;
 
         return resolverArgs.DLContext.GetOrAddBatchLoader<TKey, TEntity>(loaderKey,
-            (pks, cancellationToken) =>
+            async (pks, cancellationToken) =>
             {
                 // The batch of keys is fed in through the owner argument, so the method must
                 // declare a parameter named as ownerArgumentName.
                 var args = GetMethodArguments(apiInfo, resolverArgs, ownerArgumentName, pks);
 
                 var argValues = args.Select(a => a.Value).ToArray();
-                var dataTask = (Task<IDictionary<TKey, TEntity>>)InvokeWrapped(apiInfo.Method, methodOwner, argValues);
+                var dataTask = ((Task)InvokeWrapped(apiInfo.Method, methodOwner, argValues)!).AsObjectTask();
                 SaveMiddlewareContextIfNeed(resolverArgs.ResolveContext, argValues);
-                return dataTask;
+                return (IDictionary<TKey, TEntity>)await dataTask;
             }).LoadAsync(entityPK);
     }
 

@@ -111,7 +111,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
 			// create payload object graph type
 			ObjectGraphType payloadOGT = new ObjectGraphType();
 			payloadOGT.Name = apiInfo.FieldName.ToFLUC() + "Payload";
-			payloadOGT.Description = Resources.Payload;
+			payloadOGT.Description = Resources.Payload.F(apiInfo.FieldName);
 			// Every runtime object counts as this payload type, so resolving through the
 			// IMutationPayload interface always picks it.
 			payloadOGT.IsTypeOf = x => true;

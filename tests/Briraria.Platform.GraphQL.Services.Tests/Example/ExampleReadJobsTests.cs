@@ -231,7 +231,7 @@ public sealed class ExampleReadJobsTests : IDisposable
     /// <summary>
     /// Counts the SQL commands that EF Core executes.
     /// </summary>
-    private sealed class CommandCounter : ILoggerProvider, ILogger
+    internal sealed class CommandCounter : ILoggerProvider, ILogger
     {
         public int Count;
 

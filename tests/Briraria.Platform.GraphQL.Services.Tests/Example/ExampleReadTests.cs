@@ -37,9 +37,11 @@ public sealed class ExampleReadTests : IDisposable
             Names(data.GetProperty("vip").GetProperty("interfaces")));
         string[] entities = ["Customer", "VipCustomer", "CustomerCard", "Order", "OrderLine", "Note"];
         Assert.Equal([.. entities.SelectMany(e => new[] { $"{Plural(e)}", $"{Plural(e)}Pg", $"{Plural(e)}Cr", $"get{e}" })
-                .Concat(["ordersAboveTotal", "ordersAboveTotalPg", "ordersAboveTotalCr"]).Order(StringComparer.Ordinal)],
+                .Concat(["ordersAboveTotal", "ordersAboveTotalPg", "ordersAboveTotalCr"])
+                .Concat(["ordersSince", "ordersSincePg", "ordersSinceCr", "customersInCity", "sales"]).Order(StringComparer.Ordinal)],
             Names(schema.GetProperty("queryType").GetProperty("fields")));
-        Assert.Equal([.. entities.SelectMany(e => new[] { $"create{e}", $"update{e}", $"delete{e}" }).Append("cancelOrder").Order(StringComparer.Ordinal)],
+        Assert.Equal([.. entities.SelectMany(e => new[] { $"create{e}", $"update{e}", $"delete{e}" })
+                .Concat(["cancelOrder", "moveCustomer", "discountOrder", "shipOrders"]).Order(StringComparer.Ordinal)],
             Names(schema.GetProperty("mutationType").GetProperty("fields")));
     }
 
