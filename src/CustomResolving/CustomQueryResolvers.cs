@@ -58,8 +58,8 @@ public class CustomQueryResolvers : BaseCustomResolvers
     {
         string loaderBaseKey = apiInfo.FieldName;
         var configName = apiInfo.LoaderConfigName;
-        // A null value counts as 0 in the hash.
-        var argHash = arguments.GetHash(arg => arg.Value?.GetHashCode() ?? 0);
+        // The hash of each value in parameter order; a null value counts as "null".
+        var argHash = string.Join(",", arguments.Select(arg => arg.Value?.GetHashCode().ToString() ?? "null"));
 
         return ($"{loaderBaseKey}||argTypes:{apiInfo.ArgumentTypesHash}|argHash:{argHash}", configName);
     }
@@ -269,12 +269,12 @@ public class CustomQueryResolvers : BaseCustomResolvers
         if (typeof(Task).IsAssignableFrom(apiMethod.ReturnType))
         {
             loader = resolverArgs.DLContext.GetOrAddLoader(loaderKey,
-                () => Task.Run(async () =>
+                async () =>
                 {
                     var data = (IEnumerable<TEntity>?)await ((Task)InvokeWrapped(apiMethod, methodOwner, methodArgsValues)!).AsObjectTask();
                     SaveMiddlewareContextIfNeed(resolveContext, methodArgsValues);
                     return data;
-                }), configName);
+                }, configName);
         }
         else
         {

@@ -33,10 +33,10 @@ public sealed class CustomApiTests : IDisposable
 
     [Fact]
     public Task ListAndObjectMethods_GiveTheirValues() => _backend.AssertResultAsync(
-        """{ customersInCity(city: "Bergen") { __typename name } sales { orders total } paid: sales(status: Paid) { orders total } }""",
+        """{ customersInCity(city: "Bergen") { __typename name } new: sales(status: New) { orders total } all: sales { orders total } }""",
         """
         {"data":{"customersInCity":[{"__typename":"VipCustomer","name":"Cleo Park"}],
-          "sales":{"orders":3,"total":360.5},"paid":{"orders":1,"total":42.5}}}
+          "new":{"orders":1,"total":8},"all":{"orders":3,"total":360.5}}}
         """);
 
     [Fact]
