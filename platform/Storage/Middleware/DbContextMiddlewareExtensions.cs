@@ -7,8 +7,8 @@ namespace Briraria.Platform.Storage.Middleware;
 public static class DbContextMiddlewareExtensions
 {
     /// <summary>
-    /// Saves the changes of a mutation with the context's cancellation token and returns the number of state
-    /// entries written.
+    /// Saves the changes of a mutation, after the registered <see cref="IMutationMiddleware"/> steps, with the
+    /// context's cancellation token and returns the number of state entries written.
     /// <para>
     /// When the mutation linked records through polymorphic links (the context's polymorphic parent-child map has
     /// (owner, linked record) pairs), an owner created by the mutation may get its key from the database only in
@@ -24,6 +24,8 @@ public static class DbContextMiddlewareExtensions
     /// </summary>
     public static async Task<int> SaveChangesAsync(this IDbContext db, IServiceProvider serviceProvider, MutationContext mutationContext)
     {
+        foreach (var middleware in serviceProvider.GetServices<IMutationMiddleware>())
+            await middleware.InvokeAsync(db, mutationContext);
         var cancellationToken = mutationContext.CancellationToken;
         var map = mutationContext.UserData.TryGetValue(MiddlewareContextBase.PolymorphicParentChildMapKey, out var value)
             ? value as List<KeyValuePair<object, object>> : null;

@@ -1,34 +1,36 @@
 using System.Linq.Expressions;
 using Briraria.Platform.Storage.Comparision;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Briraria.Platform.Storage.Middleware;
 
 /// <summary>
-/// The query operators that run storage queries. Each runs the query (after <c>modify</c>, if given) with the
-/// calls of <see cref="EFCompare"/> rewritten for EF Core, asynchronously with the query context's cancellation token.
+/// The query operators that run storage queries. Each runs the query, through the registered
+/// <see cref="IQueryMiddleware{TEntity}"/> steps and then <c>modify</c>, if given, with the calls of
+/// <see cref="EFCompare"/> rewritten for EF Core, asynchronously with the query context's cancellation token.
 /// </summary>
 public static partial class QueryableExtension
 {
     public static Task<List<TEntity>> ToListAsync<TEntity>(this IQueryable<TEntity> source,
         IServiceProvider serviceProvider, QueryContext<TEntity> queryContext) =>
-        Prepare(source).ToListAsync(queryContext.CancellationToken);
+        Prepare(source, serviceProvider, queryContext).ToListAsync(queryContext.CancellationToken);
 
     public static Task<List<TResult>> ToListAsync<TEntity, TResult>(this IQueryable<TEntity> source,
         Func<IQueryable<TEntity>, IQueryable<TResult>> modify, IServiceProvider serviceProvider, QueryContext<TEntity> queryContext) =>
-        Prepare(modify(source)).ToListAsync(queryContext.CancellationToken);
+        Prepare(modify(Apply(source, serviceProvider, queryContext))).ToListAsync(queryContext.CancellationToken);
 
     public static Task<bool> AnyAsync<TEntity>(this IQueryable<TEntity> source,
         IServiceProvider serviceProvider, QueryContext<TEntity> queryContext) =>
-        Prepare(source).AnyAsync(queryContext.CancellationToken);
+        Prepare(source, serviceProvider, queryContext).AnyAsync(queryContext.CancellationToken);
 
     public static Task<int> CountAsync<TEntity>(this IQueryable<TEntity> source,
         IServiceProvider serviceProvider, QueryContext<TEntity> queryContext) =>
-        Prepare(source).CountAsync(queryContext.CancellationToken);
+        Prepare(source, serviceProvider, queryContext).CountAsync(queryContext.CancellationToken);
 
     public static Task<TEntity?> FirstOrDefaultAsync<TEntity>(this IQueryable<TEntity> source,
         IServiceProvider serviceProvider, QueryContext<TEntity> queryContext) =>
-        Prepare(source).FirstOrDefaultAsync(queryContext.CancellationToken);
+        Prepare(source, serviceProvider, queryContext).FirstOrDefaultAsync(queryContext.CancellationToken);
 
     /// <summary>
     /// Runs a grouping query made by <paramref name="modify"/>, e.g. the count of records per key.
@@ -67,6 +69,12 @@ public static partial class QueryableExtension
 
         return source.Provider.CreateQuery<TEntity>(new NodeReplacer(selectMany, newSelectMany).Visit(source.Expression)!);
     }
+
+    private static IQueryable<T> Prepare<T>(IQueryable<T> query, IServiceProvider serviceProvider, QueryContext<T> queryContext) =>
+        Prepare(Apply(query, serviceProvider, queryContext));
+
+    private static IQueryable<T> Apply<T>(IQueryable<T> query, IServiceProvider serviceProvider, QueryContext<T> queryContext) =>
+        serviceProvider.GetServices<IQueryMiddleware<T>>().Aggregate(query, (result, middleware) => middleware.Invoke(result, queryContext));
 
     private static IQueryable<T> Prepare<T>(IQueryable<T> query)
     {

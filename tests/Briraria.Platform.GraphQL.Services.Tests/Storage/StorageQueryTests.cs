@@ -4,12 +4,15 @@ using Briraria.Platform.Storage.Middleware;
 using Briraria.Platform.Storage.Utilities;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Briraria.Platform.GraphQL.Services.Tests.Storage;
 
 public class StorageQueryTests : IDisposable
 {
+    private static readonly IServiceProvider Services = new ServiceCollection().BuildServiceProvider();
+
     public interface IItem : IKeyedEntity
     {
         long Id { get; }
@@ -62,7 +65,7 @@ public class StorageQueryTests : IDisposable
         var page = await items
             .ModifyQueryInsidePaging(q => q.Where(i => !i.Name.EndsWith("a")))
             .ModifyQueryInsidePaging(q => q.OrderByDescending(i => i.Name).Take(2))
-            .ToListAsync(null!, new QueryContext<IItem>());
+            .ToListAsync(Services, new QueryContext<IItem>());
 
         Assert.Equal(["1c", "1d", "3c", "3d"], page.Select(i => i.Name).Order());
     }
@@ -73,10 +76,10 @@ public class StorageQueryTests : IDisposable
         var key = new Guid(2, 0, 0, new byte[8]);
         var context = new QueryContext<Owner>();
 
-        Assert.Equal(1, await _db.Owners.Where(o => EFCompare.GreaterThan(o.Key, key)).CountAsync(null!, context));
-        Assert.Equal(1, await _db.Owners.Where(o => EFCompare.LessThan(o.Key, key)).CountAsync(null!, context));
+        Assert.Equal(1, await _db.Owners.Where(o => EFCompare.GreaterThan(o.Key, key)).CountAsync(Services, context));
+        Assert.Equal(1, await _db.Owners.Where(o => EFCompare.LessThan(o.Key, key)).CountAsync(Services, context));
         Assert.Equal(["3c", "3d"], (await _db.Owners.SelectMany(o => o.Items)
-            .Where(i => EFCompare.GreaterThan(i.Name, "3b")).ToListAsync(null!, new QueryContext<Item>())).Select(i => i.Name).Order());
+            .Where(i => EFCompare.GreaterThan(i.Name, "3b")).ToListAsync(Services, new QueryContext<Item>())).Select(i => i.Name).Order());
     }
 
     [Fact]
