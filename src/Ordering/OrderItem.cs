@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -74,19 +75,27 @@ public abstract class OrderItem
         }
     }
 
-    public object? GetRecordDeepValue(object record)
+    public object? GetRecordDeepValue(object record, IServiceProvider? serviceProvider = null)
     {
         object? currentObj = record;
-        // Only the PropertyInfo parts are read; OrderLinkedInfo entries in the path are skipped. A
-        // null on the way yields null, not an error.
-        foreach (var propertyInfo in BuiltPathParts.OfType<PropertyInfo>())
+        // An OrderLinkedInfo part reads the first record of the link's query, as the paged
+        // ordering does. A null on the way yields null, not an error.
+        foreach (var part in BuiltPathParts)
         {
             if (currentObj == null)
             {
                 return null;
             }
 
-            currentObj = propertyInfo.GetValue(currentObj);
+            if (part is OrderLinkedInfo linked)
+            {
+                currentObj = ((IEnumerable)linked.GetLambdaExpressionForLinkedQueryable(serviceProvider!)!.Compile()
+                    .DynamicInvoke(currentObj)!).Cast<object>().FirstOrDefault();
+            }
+            else if (part is PropertyInfo propertyInfo)
+            {
+                currentObj = propertyInfo.GetValue(currentObj);
+            }
         }
 
         return currentObj;

@@ -8,6 +8,7 @@ using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
 using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Filters;
 using Briraria.Platform.Storage.Ordering;
+using Briraria.Platform.Storage.Predicates;
 using Microsoft.EntityFrameworkCore;
 
 namespace Briraria.Platform.GraphQL.Services.Ordering;
@@ -82,7 +83,7 @@ public class OrderItemsContainer
             //this is logic for one item (one row) comparison
             Expression? greaterThan;
             var value = values[itemCounter];
-            var prop = pe.GetMember(orderItem.BuiltPathParts.OfType<PropertyInfo>());
+            var prop = GetMember(pe, orderItem);
             // Ascending with after, or descending with before, needs "greater than"; the other two
             // cases need "less than".
             if ((orderItem.Direction is SortDirection.Asc) == after)
@@ -109,7 +110,7 @@ public class OrderItemsContainer
                     }
 
                     value = values[counter2];
-                    prop = pe.GetMember(orderItem.BuiltPathParts.OfType<PropertyInfo>());
+                    prop = GetMember(pe, orderItem);
 
                     var singleEquality = Expression.Equal(prop, prop.ConvertedConstant(value));
 
@@ -133,6 +134,33 @@ public class OrderItemsContainer
 
         var result = seriesOrEquality.Or();
         return query.Where(pe, result);
+    }
+
+    /// <summary>
+    /// The sorted member of a term. An OrderLinkedInfo part reads the first record of the link's
+    /// query, as the paged ordering does, so the member is nullable for a record without a link.
+    /// </summary>
+    private Expression GetMember(ParameterExpression pe, OrderItem orderItem)
+    {
+        Expression member = pe;
+        foreach (var part in orderItem.BuiltPathParts)
+        {
+            if (part is PropertyInfo propertyInfo)
+            {
+                member = member.Property(propertyInfo);
+            }
+            else if (part is OrderLinkedInfo linked)
+            {
+                var lambda = linked.GetLambdaExpressionForLinkedQueryable(_serviceProvider)!;
+                var linkedQuery = ParameterReplacer.ReplaceParameterRaw(lambda.Body, lambda.Parameters[0], member);
+                member = Expression.Call(typeof(Queryable), nameof(Queryable.FirstOrDefault), [linked.RelationType],
+                    linkedQuery);
+            }
+        }
+
+        return orderItem.OrderLinkedInfo != null && member.Type.IsValueType && Nullable.GetUnderlyingType(member.Type) == null
+            ? Expression.Convert(member, typeof(Nullable<>).MakeGenericType(member.Type))
+            : member;
     }
 
     private IQueryable<TEntity> OrderBy<TEntity>(
@@ -229,7 +257,7 @@ public class OrderItemsContainer
     /// </summary>
     public object[] GetValues(object record)
     {
-        return HighLevelItems.Select(item => item.GetRecordDeepValue(record)).ToArray();
+        return HighLevelItems.Select(item => item.GetRecordDeepValue(record, _serviceProvider)).ToArray();
     }
 
     public IQueryable<TEntity> IncludeUsedEntities<TEntity>(IQueryable<TEntity> query) where TEntity : class
@@ -239,8 +267,8 @@ public class OrderItemsContainer
         {
             var orderPartsCount = orderItem.BuiltPathPartsStrings.Count;
             // Only nested paths need an include; the last part is the sorted field, so it is left
-            // out.
-            if (orderPartsCount > 1)
+            // out. A path through a link reads its value with the link's query instead.
+            if (orderPartsCount > 1 && orderItem.OrderLinkedInfo == null)
             {
                 var includeString = string.Join(".", orderItem.BuiltPathPartsStrings.Take(orderPartsCount - 1));
                 query = query.Include(includeString);

@@ -342,6 +342,12 @@ internal sealed class FullTextSearchCore<TEntity>
 
 		MoveBatchToProvedHitsAndFillResults(_fullTextFilter.FullTextData!, pkValuesAndEntities, ftResultDictionary,
 				finalResults, !InvertSorting);
+
+		// The database orders this page, so a cursor holds the values of the whole ordering, the
+		// hit's score in the place of the score.
+		foreach (var (entity, hit) in finalResults)
+			hit.SortValues = OrderBy.HighLevelItems.Select(item => item.IsFtScore
+					? hit.Score : item.GetRecordDeepValue(entity, _queryStrategy.ServiceProvider)).ToArray();
 	}
 
 	/// <summary>
@@ -481,8 +487,10 @@ internal sealed class FullTextSearchCore<TEntity>
 		isOrderByFt &= firstOrderItem.IsFtScore ||
 				sourceOrderItemsContainer.OrderPKItems.Any(x => x.BuiltPath == firstOrderItem.BuiltPath);
 
+		// Led by a field that the index does not sort by, the page is ordered and its cursor
+		// applied by the database, so the index gives all its hits and takes no cursor values.
 		if (!isOrderByFt) {
-			(_fullTextOrderItemsContainer, SortValues) = GetOrderWithFtScoreAndPkOrder(sourceOrderItemsContainer);
+			_fullTextOrderItemsContainer = GetOrderWithFtScoreAndPkOrder(sourceOrderItemsContainer);
 			return;
 		}
 
@@ -506,7 +514,7 @@ internal sealed class FullTextSearchCore<TEntity>
 				ftSortValues?.Add(_queryStrategy.SortValues![i]);
 			}
 			else if (orderItem.IsFtScore) {
-				(_fullTextOrderItemsContainer, SortValues) = GetOrderWithFtScoreAndPkOrder(sourceOrderItemsContainer);
+				_fullTextOrderItemsContainer = GetOrderWithFtScoreAndPkOrder(sourceOrderItemsContainer);
 				return;
 			}
 		}
@@ -522,26 +530,20 @@ internal sealed class FullTextSearchCore<TEntity>
 		SortValues = ftSortValues?.ToArray();
 	}
 
-	private (OrderItemsContainer OrderItemsContainer, object[]? SortValues) GetOrderWithFtScoreAndPkOrder(
-			OrderItemsContainer sourceOrderItemsContainer) {
+	private OrderItemsContainer GetOrderWithFtScoreAndPkOrder(OrderItemsContainer sourceOrderItemsContainer) {
 		var fullTextOrderItems = new List<OrderItem>();
-		List<object>? ftSortValues = _queryStrategy.SortValues is null ? null : [];
 
 		for (var i = 0; i < sourceOrderItemsContainer.HighLevelItems.Count; i++) {
 			var item = sourceOrderItemsContainer.HighLevelItems[i];
 			if (item.IsFtScore || sourceOrderItemsContainer.OrderPKItems.Any(pk => pk.BuiltPath == item.BuiltPath)) {
 				fullTextOrderItems.Add(item);
-				ftSortValues?.Add(_queryStrategy.SortValues![i]);
 			}
 		}
 
-		return (
-				new OrderItemsContainer(
-						sourceOrderItemsContainer.OrderItemType, _queryStrategy.ServiceProvider,
-						fullTextOrderItems,
-						sourceOrderItemsContainer.OrderPKItems),
-				ftSortValues?.ToArray()
-		);
+		return new OrderItemsContainer(
+				sourceOrderItemsContainer.OrderItemType, _queryStrategy.ServiceProvider,
+				fullTextOrderItems,
+				sourceOrderItemsContainer.OrderPKItems);
 	}
 
 	private async Task InitFilterAsync() {

@@ -35,11 +35,11 @@ public class CursoredConnectionStrategy<TEntity> : ConnectionQueryStrategy<TEnti
 
     public override IQueryable<T> ApplySorting<T>(IQueryable<T> query)
     {
+        // Filtering on nested sort paths and the cursors of the page's rows need the related
+        // entities loaded, so the includes are added before the where clause.
+        query = OrderBy.IncludeUsedEntities(query);
         if (ShouldSearchAfter.HasValue)
         {
-            // Filtering on nested sort paths needs the related entities loaded, so the includes
-            // are added before the where clause.
-            query = OrderBy.IncludeUsedEntities(query);
             // Providers differ in where null sorts, and the after/before comparison has to match
             // the order the database really returns.
             var isNullConsideredLowestValue = _context.BaseContext.Db.GetDbProviderType().IsNullConsideredLowestValue();

@@ -178,6 +178,24 @@ public sealed class ExampleReadJobsTests : IDisposable
         Assert.Equal(values, string.Join(",", items.EnumerateArray().Select(i => i.GetProperty(field).GetString())));
     }
 
+    [Theory]
+    [InlineData("ordersCr", "orderby: [{customer: {name: Asc}}]", "number", "A-1001,A-1002,C-2001")]
+    [InlineData("customersCr", "orderby: [{loyaltyPoints: Desc}], filter: {anything: {fullText: \"example.com stone\"}}",
+        "name", "Cleo Park,Ann Lee,Bob Stone")]
+    [InlineData("notesCr", "orderby: [{target: {order: {total: Desc}}}]", "text", "Gift wrap,Prefers e-mail")]
+    public async Task CursoredPages_WalkTheRecordsOfOneLargePage(string connection, string arguments, string field, string values)
+    {
+        async Task<JsonElement> Page(string paging) => Json(await _backend.Executor.ExecuteAsync(
+            $"{{ {connection}({paging}, {arguments}) {{ items {{ {field} }} pageInfo {{ endCursor }} }} }}")).GetProperty("data").GetProperty(connection);
+        string Items(JsonElement page) => string.Join(",", page.GetProperty("items").EnumerateArray().Select(i => i.GetProperty(field).GetString()));
+
+        var walked = new List<string>();
+        for (var page = await Page("first: 1"); Items(page) != ""; page = await Page($"first: 1, after: \"{page.GetProperty("pageInfo").GetProperty("endCursor")}\""))
+            walked.Add(Items(page));
+        Assert.Equal(values, Items(await Page("first: 10")));
+        Assert.Equal(values, string.Join(",", walked));
+    }
+
     [Fact]
     public Task CustomArguments_ReachTheRootAndTheNestedResolvers() => _backend.AssertResultAsync(
         "{ customers(tag: Newsletter) { name } getOrder(id: 1) { few: lines(minQuantity: 2) { product } all: lines { product } } }",
