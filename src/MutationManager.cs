@@ -85,6 +85,7 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
         }
         catch (Exception ex)
         {
+            payload.SetMutationContext(new MutationContext(baseContextData));
             OnError(ex, payload);
 
             await _apiEventsFactory.EndFailedOperationAsync(baseContextData, ex);
@@ -123,6 +124,7 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
         }
         catch (Exception ex)
         {
+            payload.SetMutationContext(new MutationContext(baseContextData));
             OnError(ex, payload);
 
             await _apiEventsFactory.EndFailedOperationAsync(baseContextData, ex);
@@ -176,6 +178,7 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
         }
         catch (Exception ex)
         {
+            payload.SetMutationContext(new MutationContext(baseContextData));
             OnError(ex, payload);
 
             await _apiEventsFactory.EndFailedOperationAsync(baseContextData, ex);

@@ -27,7 +27,7 @@ public interface IMutationPayload
     string? SystemMessage { get; set; }
 
     /// <summary>
-    /// The context of the saved mutation; throws before it is set.
+    /// The context of the mutation, saved or failed; throws before it is set.
     /// </summary>
     MutationContext GetMutationContext();
 }
@@ -63,7 +63,7 @@ public class MutationPayload : IMutationPayload
     public void SetMutationContext(MutationContext context) => _mutationContext = context;
 
     public MutationContext GetMutationContext() =>
-        _mutationContext ?? throw new InvalidOperationException("The mutation context is set only after the mutation has been saved.");
+        _mutationContext ?? throw new InvalidOperationException("The mutation context is set only after the mutation has run.");
 }
 
 public class MutationPayload<T> : MutationPayload, IMutationPayload<T>

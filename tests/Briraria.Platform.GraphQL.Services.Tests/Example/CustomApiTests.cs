@@ -97,6 +97,11 @@ public sealed class CustomApiTests : IDisposable
           "update":{"customData":{"orderChanges":{"statusSet":false}}},"delete":{"customData":{"orderChanges":{"statusSet":false}}}}}
         """);
 
+    [Fact]
+    public Task PayloadMethod_RunsOnAFailedMutationWithItsContext() => _backend.AssertResultAsync(
+        "mutation { updateOrder(input: {data: {id: 999, status: Paid}}) { success message customData { orderChanges { statusSet notFound } } } }",
+        """{"data":{"updateOrder":{"success":false,"message":"Object not found!","customData":{"orderChanges":{"statusSet":false,"notFound":[]}}}}}""");
+
     [Theory]
     [InlineData(typeof(VoidQuery), "BuildSchemaException: Custom query output cannot be void!")]
     [InlineData(typeof(BatchingMutation), "BuildSchemaException: Not supported yet")]
