@@ -144,7 +144,7 @@ public class PlatformDataLoaderContext
 				var needToSchedule = false;
 
 				// Only the first request to reach a shared loader dispatches it. Requests that
-				// joined it skip it here.
+				// joined it wait out its window below, since awaiting a result dispatches the loader.
 				if (loaderInfo.GotResponsibleOwner != true)
 				{
 					lock (loaderInfo.ResponsibleChangeLock)
@@ -197,6 +197,10 @@ public class PlatformDataLoaderContext
 					// No cancellation token is passed because other requests share this loader's
 					// results.
 					await loaderInfo.Loader.DispatchAsync().ConfigureAwait(false);
+				}
+				else if (!loaderInfo.CanLoaderBeStartedBeforeStartTime && loaderInfo.LeftTime!.Value is { Ticks: > 0 } left)
+				{
+					await Task.Delay(left);
 				}
 			}
 			else

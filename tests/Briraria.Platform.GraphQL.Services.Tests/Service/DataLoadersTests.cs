@@ -24,16 +24,21 @@ public class DataLoadersTests
             services.AddDataLoadersConfiguration(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["DataLoaders:GlobalLoaders:0:Name"] = "Customer.Orders",
-                ["DataLoaders:GlobalLoaders:0:WaitingTimeMs"] = "1000",
+                ["DataLoaders:GlobalLoaders:0:WaitingTimeMs"] = "2000",
             }).Build(), "DataLoaders");
             services.ConfigureDbContext<MainDbContext>(options => options.AddInterceptors(orderQueries));
         });
 
-        // The first request waits out the window of the loader it created; the second one joins it meanwhile.
+        // The first request waits out the window of the loader it created; the others join it meanwhile and wait too.
         var first = backend.Executor.ExecuteAsync("{ getCustomer(id: 1) { orders { number } } }");
         await Task.Delay(100);
         var second = backend.NewExecutor();
-        await second.ValidateResultAsync(await second.ExecuteAsync("{ getCustomer(id: 3) { orders { number } } }"),
+        var secondResult = second.ExecuteAsync("{ getCustomer(id: 3) { orders { number } } }");
+        await Task.Delay(200);
+        var third = backend.NewExecutor();
+        await third.ValidateResultAsync(await third.ExecuteAsync("{ getCustomer(id: 2) { orders { number } } }"),
+            """{"data":{"getCustomer":{"orders":[]}}}""", Assert.Equal);
+        await second.ValidateResultAsync(await secondResult,
             """{"data":{"getCustomer":{"orders":[{"number":"C-2001"}]}}}""", Assert.Equal);
         await backend.Executor.ValidateResultAsync(await first,
             """{"data":{"getCustomer":{"orders":[{"number":"A-1001"},{"number":"A-1002"}]}}}""", Assert.Equal);
