@@ -1,6 +1,6 @@
-using Briraria.Platform.GraphQL.Services.Services;
 using Briraria.Platform.GraphQL.Services.Tests.Example;
 using Briraria.Platform.Logging;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -9,7 +9,7 @@ using Xunit;
 namespace Briraria.Platform.GraphQL.Services.Tests.Service;
 
 /// <summary>
-/// S6: the ITimeLogger that AddGraphQLServices registers.
+/// S6: the ITimeLogger that AddGraphQLServices registers, with its setting from the host's configuration.
 /// </summary>
 public class TimeLoggerTests
 {
@@ -19,14 +19,13 @@ public class TimeLoggerTests
     public void RepeatedWarning_IsWrittenOnceWithinItsTimeout(double? hoursTimeout, int written, string hours)
     {
         var logs = new LogCollector();
-#pragma warning disable CS0618
         using var backend = new ShopBackend(services =>
         {
             services.AddLogging(logging => logging.AddProvider(logs));
             if (hoursTimeout != null)
-                services.Configure<TimeLoggerOptions>(options => options.HoursTimeout = hoursTimeout.Value);
+                services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(
+                    new Dictionary<string, string?> { ["Briraria:TimeLoggerOptions:HoursTimeout"] = $"{hoursTimeout}" }).Build());
         });
-#pragma warning restore CS0618
         var logger = backend.Executor.ServiceProvider.GetRequiredService<ITimeLogger<TimeLoggerTests>>();
 
         logger.LogWarning("a", "Field {Field} is obsolete", "x");

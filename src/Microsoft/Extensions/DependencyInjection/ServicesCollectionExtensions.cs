@@ -86,7 +86,8 @@ public static class ServicesCollectionExtensions
 		foreach (var graphType in typeof(BrirariaSchema).Assembly.GetTypes()
 			         .Where(type => type is { IsClass: true, IsAbstract: false } && type.IsAssignableTo(typeof(IGraphType))))
 			services.TryAddTransient(graphType);
-		services.AddOptions<TimeLoggerOptions>();
+		services.AddOptions<TimeLoggerOptions>().Configure<IServiceProvider>((options, sp) =>
+			sp.GetService<IConfiguration>()?.GetSection("Briraria:TimeLoggerOptions").Bind(options));
 #pragma warning disable CS0618
 		services.AddSingleton(typeof(ITimeLogger<>), typeof(TimeLogger<>));
 #pragma warning restore CS0618
