@@ -327,7 +327,7 @@ public class NoteTargetContainer : MutationPolymorphicDataContainer<INote>
 public class MutationEventsLog(ILogger<MutationEventsLog> logger) : IGraphQLStandardMutationEvents, IGraphQLCustomMutationEvents
 {
     public Task StartOperationAsync(IMiddlewareContext context, GraphQLStandardMutationEventsArgs args) =>
-        Log("{Operation} started: {Entity} {Keys}", args.OperationName, args.EntityInterface.Name, JsonSerializer.Serialize(args.KeyValues));
+        Log("{Operation} started: {Entity} {Keys}", args.OperationName, args.EntityInterface?.Name, JsonSerializer.Serialize(args.KeyValues));
 
     public Task StartOperationAsync(IMiddlewareContext context, GraphQLCustomMutationEventsArgs args) => Log("{Method} started", args.Method.Name);
 
