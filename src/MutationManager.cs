@@ -6,11 +6,9 @@ using Briraria.Platform.GraphQL.Services.Mutations.MutationNodes;
 using Briraria.Platform.GraphQL.Services.Mutations.MutationVisitors;
 using Briraria.Platform.GraphQL.Services.Services;
 using Briraria.Platform.Storage;
-using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.Middleware;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using System.Text.Json;
 
 // ReSharper disable ContextualLoggerProblem
 
@@ -64,7 +62,6 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
         payload.ClientMutationId = argument.ClientMutationId;
 
         var item = argument.MutationData;
-        var notExistedBefore = baseContextData.GetNotExistedEntities().Count;
         try
         {
             var addNode = item.GetCreateMutationNode();
@@ -79,7 +76,6 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
             payload.Success = true;
             // The saved entity value is set only after a successful save.
             payload.SetData(addNode.EntityData.EntityValue);
-            ReportNotExistedEntities(payload, baseContextData, notExistedBefore);
 
             await _apiEventsFactory.EndSuccessfulOperationAsync(mutationContext);
         }
@@ -105,7 +101,6 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
         payload.ClientMutationId = argument.ClientMutationId;
 
         var item = argument.MutationData;
-        var notExistedBefore = baseContextData.GetNotExistedEntities().Count;
         try
         {
             var updateNode = item.GetUpdateMutationNode();
@@ -117,7 +112,6 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
            
             payload.Success = true;
             payload.SetData(updateNode.EntityData.EntityValue);
-            ReportNotExistedEntities(payload, baseContextData, notExistedBefore);
 
             await _apiEventsFactory.EndSuccessfulOperationAsync(mutationContext);
         }
@@ -145,7 +139,6 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
         // ReSharper disable once ConditionIsAlwaysTrueOrFalse
         var item = argument.MutationData; // ReSharper disable once ConditionIsAlwaysTrueOrFalse
         var items = argument.MutationDataList;
-        var notExistedBefore = baseContextData.GetNotExistedEntities().Count;
         try
         {
             IMutationNode deleteNode;
@@ -170,7 +163,6 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
             await _dbContext.SaveChangesAsync(_serviceProvider, mutationContext);
             // Delete payloads carry no data, only the success flag.
             payload.Success = true;
-            ReportNotExistedEntities(payload, baseContextData, notExistedBefore);
 
             await _apiEventsFactory.EndSuccessfulOperationAsync(mutationContext);
         }
@@ -190,23 +182,6 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
         _logger?.LogError(ex, $"{GetType().Name}.{caller}");
         // What the failed mutation staged is not saved by later work of the request either (e.g. a custom mutation).
         ClearChangeTrackerIfNeed();
-    }
-
-    /// <summary>
-    /// Reports the records that this mutation did not find and skipped (IsThrowNotFoundEntityError = false; they are
-    /// gathered in the request's context after those of earlier mutations): the message and code of the not-found
-    /// error, and the entity and key values of each record as the message data.
-    /// </summary>
-    private static void ReportNotExistedEntities(MutationPayload payload, IMiddlewareContext context, int notExistedBefore)
-    {
-        var errors = context.GetNotExistedEntities().Skip(notExistedBefore)
-            .Select(node => (Error: node.EntityData.ObjectNotFoundException(), node.EntityData.KeyValues)).ToList();
-        if (errors.Count == 0)
-            return;
-
-        payload.Message = errors[0].Error.Message;
-        payload.MessageCode = errors[0].Error.GetCode();
-        payload.MessageData = JsonSerializer.Serialize(errors.Select(e => new { Entity = e.Error.Data["EntityNameForUI"], e.KeyValues }));
     }
 
     private void ClearChangeTrackerIfNeed()

@@ -130,12 +130,10 @@ public sealed class ExampleMutationTests
           "messageData":"{\"EntityNameForUI\":\"Order\",\"Code\":\"ObjectNotFound\"}","data":null},"check":{"data":{"total":42.5}}}}
         """)]
     [InlineData(false, """
-        {"data":{"a":{"success":true,"message":"Object not found!","messageCode":"ObjectNotFound",
-          "messageData":"[{\"Entity\":\"OrderLine\",\"KeyValues\":[4]}]","data":{"total":5}},
-          "b":{"success":true,"message":"Object not found!","messageCode":"ObjectNotFound",
-          "messageData":"[{\"Entity\":\"Order\",\"KeyValues\":[77]}]","data":null},"check":{"data":{"total":5}}}}
+        {"data":{"a":{"success":true,"message":null,"messageCode":null,"messageData":null,"data":{"total":5}},
+          "b":{"success":true,"message":null,"messageCode":null,"messageData":null,"data":null},"check":{"data":{"total":5}}}}
         """)]
-    public async Task NotFoundRecord_FailsTheMutationOrIsSkippedAndReported(bool throwNotFound, string expected)
+    public async Task NotFoundRecord_FailsTheMutationOrIsSkipped(bool throwNotFound, string expected)
     {
         // Line 4 is not a line of order 1: updated items are looked up among the record's own items.
         using var backend = new ShopBackend(s => s.Configure<GraphQLOptions>(o => o.IsThrowNotFoundEntityError = throwNotFound));
