@@ -16,9 +16,6 @@ public sealed class FolderBusinessBlobApi(string folder) : IBusinessBlobApi
 
     private readonly string _folder = Path.GetFullPath(folder);
 
-    /// <summary>The stand-in keeps the files of every root.</summary>
-    public bool Serves(string root) => true;
-
     public bool Exists(string root, string path, object[] keyValues) => File.Exists(FileOf(root, path, keyValues));
 
     public Task<BlobInfo> GetBlobInfoAsync(BlobLoadClientHandle clientHandle, CancellationToken cancellationToken)

@@ -4,16 +4,17 @@ using Microsoft.EntityFrameworkCore;
 namespace Briraria.Platform.Storage.Blob;
 
 /// <summary>
-/// Picks, among the registered blob stores, the one that serves a handle's root.
+/// Calls the registered blob store.
 /// </summary>
 public static class BusinessBlobApiExtensions
 {
     /// <summary>
-    /// True when no store keeps a file for the handle at <paramref name="path"/> of <paramref name="entity"/>.
+    /// True when no store is registered or it keeps no file for the handle at <paramref name="path"/> of
+    /// <paramref name="entity"/>.
     /// </summary>
     public static bool IsNullHandle(this IEnumerable<IBusinessBlobApi> apis, object entity, string root, string path)
     {
-        var api = apis.FirstOrDefault(a => a.Serves(root));
+        var api = apis.FirstOrDefault();
         if (api == null)
             return true;
 
@@ -23,11 +24,11 @@ public static class BusinessBlobApiExtensions
 
     public static Task<BlobInfo> GetBlobInfoAsync(this IEnumerable<IBusinessBlobApi> apis, BlobLoadClientHandle clientHandle,
         IMiddlewareContext context) =>
-        Serving(apis, clientHandle.InterfaceName).GetBlobInfoAsync(clientHandle, context.CancellationToken);
+        Registered(apis).GetBlobInfoAsync(clientHandle, context.CancellationToken);
 
     /// <summary>
     /// Writes the changes of the handles that got a source in this context (see <see cref="Handle.SetSource"/>)
-    /// to their stores. Call it after the entities were saved, so that new entities have their keys. The handles of
+    /// to the store. Call it after the entities were saved, so that new entities have their keys. The handles of
     /// entities that the context's data context no longer tracks are dropped: a failed mutation's records left it.
     /// </summary>
     public static async Task SaveHandlesAsync(this IEnumerable<IBusinessBlobApi> apis, IMiddlewareContext context)
@@ -39,12 +40,11 @@ public static class BusinessBlobApiExtensions
         pending.Clear();
         foreach (var handle in handles.Where(h => context.Db?.Entry(h.Entity).State != EntityState.Detached))
         {
-            await Serving(apis, handle.Root).SaveAsync(handle, context.CancellationToken);
+            await Registered(apis).SaveAsync(handle, context.CancellationToken);
             handle.SetEntityState(EntityState.Unchanged);
         }
     }
 
-    private static IBusinessBlobApi Serving(IEnumerable<IBusinessBlobApi> apis, string root) =>
-        apis.FirstOrDefault(a => a.Serves(root))
-        ?? throw new InvalidOperationException($"No {nameof(IBusinessBlobApi)} serves the files of {root}.");
+    private static IBusinessBlobApi Registered(IEnumerable<IBusinessBlobApi> apis) =>
+        apis.FirstOrDefault() ?? throw new InvalidOperationException($"No {nameof(IBusinessBlobApi)} is registered.");
 }

@@ -5,9 +5,6 @@ namespace Briraria.Platform.Storage.Blob;
 /// </summary>
 public interface IBusinessBlobApi
 {
-    /// <summary>Whether this store keeps the files of handles with this root (entity interface name).</summary>
-    bool Serves(string root);
-
     /// <summary>Whether a file is kept under (root, path, key values).</summary>
     bool Exists(string root, string path, object[] keyValues);
 
