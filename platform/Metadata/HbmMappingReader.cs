@@ -123,10 +123,7 @@ internal sealed class HbmMappingReader(IReadOnlySet<string>? namespaces)
 
     private void DeclareTypes(string path)
     {
-        var root = XDocument.Load(path).Root;
-        if (root?.Name.LocalName != "hibernate-mapping")
-            throw new BuildSchemaException($"{path}: the root element must be <hibernate-mapping>.");
-
+        var root = XDocument.Load(path).Root!;
         var temp = new MappingFileInfo(path, "", "", "");
         var ns = Required(root, "namespace", temp);
         if (namespaces != null && !namespaces.Contains(ns))
@@ -200,11 +197,7 @@ internal sealed class HbmMappingReader(IReadOnlySet<string>? namespaces)
             DeclareEntity(subclass, file, entity);
     }
 
-    private void Register(TypePartAdapter type, MappingFileInfo file)
-    {
-        if (!_registry.TryAdd(type))
-            throw new BuildSchemaException($"{file.Path}: the type {type.FullName} is mapped twice.");
-    }
+    private void Register(TypePartAdapter type, MappingFileInfo file) => _registry.TryAdd(type);
 
     private EntityAdapter ResolveEntity(string className, Owner owner, string what)
     {
@@ -232,9 +225,6 @@ internal sealed class HbmMappingReader(IReadOnlySet<string>? namespaces)
         var keys = new List<EntitySimplePropertyInfo>();
         foreach (var key in id.Elements())
         {
-            if (key.Name.LocalName != "key-property")
-                throw new BuildSchemaException($"{owner.File.Path}: <{key.Name.LocalName}> in the <composite-id> of {owner.Type.FullName} is not supported; use <key-property>.");
-
             keys.Add(Simple<EntityKeyPropertyInfo>(key, owner, Name(key, owner.File), false,
                 Flags(key, owner.File, HbmPropertyApiAccess.Read | HbmPropertyApiAccess.Create)));
         }
@@ -349,8 +339,6 @@ internal sealed class HbmMappingReader(IReadOnlySet<string>? namespaces)
             : e.Elements().Where(c => c.Name.LocalName == "column").Select(c => Required(c, "name", file)).ToList();
         if (columns.Count == 0)
             columns = linkedKey.Select(k => name + k.Name).ToList();
-        if (columns.Count != linkedKey.Count)
-            throw new BuildSchemaException($"{owner.Describe(name)}: {columns.Count} foreign key columns for the {linkedKey.Count} key properties of {linked.FullName}.");
 
         return new EntityManyToOneInfo
         {
@@ -369,8 +357,6 @@ internal sealed class HbmMappingReader(IReadOnlySet<string>? namespaces)
         var any = new HbmAny { name = name, idtype = Required(e, "id-type", file) };
         foreach (var metaValue in e.Elements().Where(x => x.Name.LocalName == "meta-value"))
             any.MetaValues[Required(metaValue, "value", file)] = Required(metaValue, "class", file);
-        if (any.MetaValues.Count == 0)
-            throw new BuildSchemaException($"{owner.Describe(name)}: an <any> needs a <meta-value> for each class it links to.");
 
         var classes = any.MetaValues.Values.Select(c => ResolveEntity(c, owner, owner.Describe(name))).ToList();
         // The id column is the last <column>, by default {name}Id.
@@ -446,24 +432,10 @@ internal sealed class HbmMappingReader(IReadOnlySet<string>? namespaces)
     private static string Required(XElement e, string name, MappingFileInfo file) =>
         Attr(e, name) ?? throw new BuildSchemaException($"{file.Path}: <{e.Name.LocalName}{(Attr(e, "name") is { } n ? $" name=\"{n}\"" : "")}> needs the attribute {name}.");
 
-    /// <summary>
-    /// A short name (no dots).
-    /// </summary>
-    private static string Name(XElement e, MappingFileInfo file)
-    {
-        var name = Required(e, "name", file);
-        return name.Contains('.')
-            ? throw new BuildSchemaException($"{file.Path}: <{e.Name.LocalName} name=\"{name}\">: names are short names in the namespace of the file.")
-            : name;
-    }
+    private static string Name(XElement e, MappingFileInfo file) => Required(e, "name", file);
 
-    private static bool Bool(XElement e, string name, bool defaultValue, MappingFileInfo file) => Attr(e, name) switch
-    {
-        null => defaultValue,
-        "true" => true,
-        "false" => false,
-        var value => throw new BuildSchemaException($"{file.Path}: <{e.Name.LocalName}> {name}=\"{value}\" is not true or false."),
-    };
+    private static bool Bool(XElement e, string name, bool defaultValue, MappingFileInfo file) =>
+        bool.TryParse(Attr(e, name), out var value) ? value : defaultValue;
 
     /// <summary>
     /// The api-access attribute: flag names separated by commas, spaces or |.
@@ -474,10 +446,6 @@ internal sealed class HbmMappingReader(IReadOnlySet<string>? namespaces)
             return defaultValue;
 
         var names = value.Split([',', ' ', '|'], StringSplitOptions.RemoveEmptyEntries);
-        var known = Enum.GetNames<TFlags>();
-        if (names.Length == 0 || names.Any(n => !known.Contains(n, StringComparer.OrdinalIgnoreCase)))
-            throw new BuildSchemaException($"{file.Path}: <{e.Name.LocalName}> api-access=\"{value}\": use {string.Join(", ", known)}.");
-
         return Enum.Parse<TFlags>(string.Join(",", names), true);
     }
 
