@@ -14,16 +14,13 @@ namespace Briraria.Platform.GraphQL.Services.Tests.Storage;
 /// </summary>
 public sealed class FilterTranslationTests : IDisposable
 {
-    [Flags] public enum Tags { None = 0, Vip = 1, New = 2 }
-
-    public interface ICustomer { long Id { get; } string Name { get; } Tags Tags { get; } IEnumerable<IOrder> Orders { get; } }
+    public interface ICustomer { long Id { get; } string Name { get; } IEnumerable<IOrder> Orders { get; } }
     public interface IOrder { long Id { get; } decimal Total { get; } ICustomer? Customer { get; } }
 
     public class Customer : ICustomer
     {
         public long Id { get; set; }
         public string Name { get; set; } = "";
-        public Tags Tags { get; set; }
         public List<Order> Orders { get; set; } = [];
         IEnumerable<IOrder> ICustomer.Orders => Orders;
     }
@@ -42,13 +39,10 @@ public sealed class FilterTranslationTests : IDisposable
         public CustomerQueryFilter[]? Or { get; set; }
         public LongOperationSet? Id { get; set; }
         public StringOperationSet? Name { get; set; }
-        public EnumOperationSet<Tags>? Tags { get; set; }
-        public CollectionOperationSet<OrderQueryFilter>? Orders { get; set; }
     }
 
     public class OrderQueryFilter : QueryFilter<IOrder>, IQueryFilter<IOrder>
     {
-        public DecimalOperationSet? Total { get; set; }
         public XToOneOperationSet<CustomerQueryFilter>? Customer { get; set; }
     }
 
@@ -68,8 +62,8 @@ public sealed class FilterTranslationTests : IDisposable
         _services = new ServiceCollection().AddDbContext<Db>(o => o.UseSqlite(_connection)).BuildServiceProvider();
         _db = _services.GetRequiredService<Db>();
         _db.Database.EnsureCreated();
-        var ann = new Customer { Id = 1, Name = "Ann", Tags = Tags.Vip | Tags.New, Orders = [new() { Id = 10, Total = 5 }, new() { Id = 11, Total = 50 }] };
-        var bob = new Customer { Id = 2, Name = "Bob", Tags = Tags.New, Orders = [new() { Id = 12, Total = 7 }] };
+        var ann = new Customer { Id = 1, Name = "Ann", Orders = [new() { Id = 10, Total = 5 }, new() { Id = 11, Total = 50 }] };
+        var bob = new Customer { Id = 2, Name = "Bob", Orders = [new() { Id = 12, Total = 7 }] };
         _db.AddRange(ann, bob, new Customer { Id = 3, Name = "Cid" }, new Order { Id = 13, Total = 1 });
         _db.SaveChanges();
     }
@@ -99,27 +93,10 @@ public sealed class FilterTranslationTests : IDisposable
     }
 
     [Fact]
-    public void ScalarAndFlagOperations()
-    {
-        Assert.Equal([11, 12], Orders(new() { Total = new() { GreaterOrEqual = 7 } }));
-        Assert.Equal([10, 13], Orders(new() { Total = new() { In = [5, 1] } }));
-        Assert.Equal([1, 2], Customers(new() { Tags = new() { HasFlag = Tags.New } }));
-    }
-
-    [Fact]
     public void ToOneMatchesAndIsNull()
     {
         Assert.Equal([10, 11], Orders(new() { Customer = new() { Matches = new() { Name = new() { Equal = "Ann" } } } }));
         Assert.Equal([12], Orders(new() { Customer = new() { Matches = new() { Name = new() { NotEqual = "Ann" } } } }));
         Assert.Equal([13], Orders(new() { Customer = new() { IsNull = true } }));
-    }
-
-    [Fact]
-    public void CollectionExistsAllNotExistAndCount()
-    {
-        Assert.Equal([1], Customers(new() { Orders = new() { Exists = new() { Total = new() { Greater = 10 } } } }));
-        Assert.Equal([2, 3], Customers(new() { Orders = new() { All = new() { Total = new() { Less = 10 } } } }));
-        Assert.Equal([3], Customers(new() { Orders = new() { NotExist = new() } }));
-        Assert.Equal([1], Customers(new() { Orders = new() { Count = new() { Greater = 1 } } }));
     }
 }

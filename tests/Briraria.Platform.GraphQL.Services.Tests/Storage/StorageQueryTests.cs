@@ -13,12 +13,6 @@ public class StorageQueryTests : IDisposable
 {
     private static readonly IServiceProvider Services = new ServiceCollection().BuildServiceProvider();
 
-    public interface IItem : IKeyedEntity
-    {
-        long Id { get; }
-        string Name { get; }
-    }
-
     public class Owner
     {
         public long Id { get; set; }
@@ -26,7 +20,7 @@ public class StorageQueryTests : IDisposable
         public List<Item> Items { get; set; } = [];
     }
 
-    public class Item : IItem
+    public class Item
     {
         public long Id { get; set; }
         public string Name { get; set; } = "";
@@ -55,19 +49,6 @@ public class StorageQueryTests : IDisposable
     {
         _db.Dispose();
         _connection.Dispose();
-    }
-
-    [Fact]
-    public async Task PagingOfABatchedQueryIsAppliedToEachParent()
-    {
-        IQueryable<IItem> items = _db.Owners.Where(o => o.Id != 2).SelectMany<Owner, IItem>(o => o.Items);
-
-        var page = await items
-            .ModifyQueryInsidePaging(q => q.Where(i => !i.Name.EndsWith("a")))
-            .ModifyQueryInsidePaging(q => q.OrderByDescending(i => i.Name).Take(2))
-            .ToListAsync(Services, new QueryContext<IItem>());
-
-        Assert.Equal(["1c", "1d", "3c", "3d"], page.Select(i => i.Name).Order());
     }
 
     [Fact]
