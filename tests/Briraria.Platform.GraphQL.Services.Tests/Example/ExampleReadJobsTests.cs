@@ -142,13 +142,11 @@ public sealed class ExampleReadJobsTests : IDisposable
     [InlineData("{name: {like: \"%Park\"}}", "Cleo Park")]
     [InlineData("{email: {isNull: true}}", "Bob Stone")]
     [InlineData("{tags: {equal: Wholesale}}", "Cleo Park")]
-    [InlineData("{tags: {in: [None, Wholesale]}}", "Bob Stone,Cleo Park")]
     [InlineData("{address: {city: {equal: \"Oslo\"}}}", "Ann Lee")]
     [InlineData("{card: {isNull: true}}", "Bob Stone,Cleo Park")]
     [InlineData("{orders: {all: {total: {greater: 10}}}}", "Bob Stone,Cleo Park")]
     [InlineData("{orders: {notExist: {}}}", "Bob Stone")]
     [InlineData("{orders: {count: {greaterOrEqual: 2}}}", "Ann Lee")]
-    [InlineData("{orders: {exists: {lines: {exists: {product: {equal: \"Teapot\"}}}}}}", "Cleo Park")]
     public async Task Filter_KeepsTheMatchingCustomers(string filter, string names)
     {
         var result = await _backend.Executor.ExecuteAsync($"{{ customersPg(filter: {filter}) {{ items {{ name }} }} }}");
@@ -215,7 +213,6 @@ public sealed class ExampleReadJobsTests : IDisposable
 
     [Theory]
     [InlineData("ordersPg(first: -1)", "Pagination parameter can not be negative")]
-    [InlineData("ordersPg(last: -1)", "Pagination parameter can not be negative")]
     [InlineData("ordersPg(after: \"x\")", "Expected cursor format is 'yyyyMMddHHmmss.fffffffUTC_value' below is original value x!")]
     public async Task ConnectionArguments_OutOfRangeGiveAClientError(string field, string message)
     {

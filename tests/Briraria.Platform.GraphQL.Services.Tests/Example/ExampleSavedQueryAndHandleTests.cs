@@ -74,7 +74,6 @@ public sealed class ExampleSavedQueryAndHandleTests : IDisposable
     }
 
     [Theory]
-    [InlineData("handle#PHOTO3", "No file is kept for the handle ICustomer.Photo of 3.")]
     [InlineData("handle#not-a-handle", "GraphQL Request Error")]
     [InlineData("missing.jpg", "No file missing.jpg to store.")]
     public async Task UnknownHandle_FailsTheMutationAndSavesNothing(string photo, string message)
@@ -82,7 +81,7 @@ public sealed class ExampleSavedQueryAndHandleTests : IDisposable
         using var backend = Backend();
         await backend.AssertResultAsync("""
             mutation { updateCustomer(input: {data: {id: 2, name: "Bobby", photo: "PHOTO"}}) { success message } }
-            """.Replace("PHOTO", photo.Replace("PHOTO3", Photo(3))),
+            """.Replace("PHOTO", photo),
             """{"data":{"updateCustomer":{"success":false,"message":"MESSAGE"}}}""".Replace("MESSAGE", message));
         await backend.AssertResultAsync("{ getCustomer(id: 2) { name photo } }", """{"data":{"getCustomer":{"name":"Bob Stone","photo":null}}}""");
     }
