@@ -138,11 +138,25 @@ public class OrderItemsContainer
 
     /// <summary>
     /// The sorted member of a term. An OrderLinkedInfo part reads the first record of the link's
-    /// query, as the paged ordering does, so the member is nullable for a record without a link.
+    /// query, as the paged ordering does, so the member is nullable for a record without a link. A
+    /// full-text score term reads the score of the record's key record, joined as OrderBy joins it.
     /// </summary>
-    private Expression GetMember(ParameterExpression pe, OrderItem orderItem)
+    internal Expression GetMember(ParameterExpression pe, OrderItem orderItem)
     {
         Expression member = pe;
+        if (orderItem.IsFtScore)
+        {
+            var info = orderItem.FtScoreInfo;
+            var join = info.LambdaExpressionByPrimaryKeys(_serviceProvider, KeyRecords);
+            var record = Expression.Parameter(info.KeyRecordType, "r");
+            var scores = Expression.Call(typeof(Queryable), nameof(Queryable.Select),
+                [info.KeyRecordType, info.ScorePropertyInfo.PropertyType],
+                ParameterReplacer.ReplaceParameterRaw(join.Body, join.Parameters[0], pe),
+                Expression.Lambda(Expression.Property(record, info.ScorePropertyInfo), record));
+            return Expression.Call(typeof(Queryable), nameof(Queryable.FirstOrDefault),
+                [info.ScorePropertyInfo.PropertyType], scores);
+        }
+
         foreach (var part in orderItem.BuiltPathParts)
         {
             if (part is PropertyInfo propertyInfo)

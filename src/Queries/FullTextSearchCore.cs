@@ -117,8 +117,9 @@ internal sealed class FullTextSearchCore<TEntity>
 		await InitFilterAsync();
 
 		// A cursored query ordered only by indexed fields pages straight from the index in
-		// batches, with no separate total count.
-		if (_queryStrategy is CursoredConnectionStrategy<TEntity> && _onlyFullTextOrdering) {
+		// batches, with no separate total count; the page of a record needs its row number instead.
+		if (_queryStrategy is CursoredConnectionStrategy<TEntity> and not RowNumberCursoredConnectionStrategy<TEntity>
+				&& _onlyFullTextOrdering) {
 			return await GetOnlyFtSortResultsAsync(query, _fullTextOption.FullTextSearchSize, callIdText, keyRecordFactory);
 		}
 
@@ -302,6 +303,9 @@ internal sealed class FullTextSearchCore<TEntity>
 				FilterItem.EntityInterfacePrimaryKeyProperties, true, keyRecordFactory: keyRecordFactory);
 
 		_fullTextOrderItemsContainer.KeyRecords = ftResultDictionary.Keys;
+		// The row number of a record orders by the hits' scores, which give the index's order.
+		OrderBy.KeyRecords = allHits.GetDictionaryKeyRecordAndFullTextResultHitGeneric(
+				FilterItem.EntityInterfacePrimaryKeyProperties, false, keyRecordFactory: keyRecordFactory).Keys;
 
 		query = _queryStrategy.ApplyFilter(query);
 		query = _fullTextOrderItemsContainer.AddOrderByAsRowNumberFullText(query, _scoreOrderItem!);
@@ -330,12 +334,12 @@ internal sealed class FullTextSearchCore<TEntity>
 
 		OrderBy.KeyRecords = ftResultDictionary.Keys;
 
-		// Here the offset is calculated on the raw query, before filter and sorting are applied,
-		// unlike the order in the full-text-only path.
-		await _queryStrategy.CalculateOffsetAsync(query);
-
 		query = _queryStrategy.ApplyFilter(query);
 		query = _queryStrategy.ApplySorting(query);
+
+		// The offset is calculated on the sorted query, whose join with the hits keeps the rows found.
+		await _queryStrategy.CalculateOffsetAsync(query);
+
 		query = _queryStrategy.ApplyPaging(query);
 
 		var pkValuesAndEntities = await LoadFromDbAsync<TFtRecord>(query, callIdText);

@@ -444,7 +444,6 @@ public static class LinqExtensions
 
         foreach (var orderItem in orderItemsContainer.HighLevelItems)
         {
-            var builtPathParts = orderItem.BuiltPathParts;
             var direction = orderItem.Direction;
 
             // Inverting here must match the inversion applied to the main query, so that row
@@ -452,37 +451,9 @@ public static class LinqExtensions
             if (invertSorting)
                 direction = direction.Invert();
 
-            // A linked path part becomes a FirstOrDefault over the linked query, with its
-            // parameter rebound to the outer entity, so the sort value is a correlated scalar
-            // subquery.
-            var getLambdaExpression = (OrderLinkedInfo orderLinkedInfo) =>
-            {
-                var expression =
-                    orderLinkedInfo.GetLambdaExpressionForLinkedQueryable.Invoke(serviceProvider);
-
-                var body = ParameterReplacer.ReplaceParameterRaw(expression.Body, expression.Parameters[0], paramExpr);
-                return Expression.Call(
-                    typeof(Queryable).GetMethods().Where(x => x.Name == nameof(Queryable.FirstOrDefault))
-                        .Single(x => x.GetParameters().Count() == 1).MakeGenericMethod(orderLinkedInfo.RelationType),
-                    body);
-            };
-
-            Expression memberExpression = paramExpr;
-            foreach (var pathPart in builtPathParts)
-            {
-                if (pathPart is PropertyInfo propertyInfo)
-                {
-                    memberExpression = memberExpression.Property(propertyInfo);
-                }
-                else if (pathPart is OrderLinkedInfo orderLinkedInfo)
-                {
-                    memberExpression = getLambdaExpression.Invoke(orderLinkedInfo);
-                }
-                else
-                {
-                    throw new ArgumentException();
-                }
-            }
+            // Each term is read as the container reads it for the paged ordering and the cursor: a
+            // linked path part through the link's query, the full-text score through its key records.
+            var memberExpression = orderItemsContainer.GetMember(paramExpr, orderItem);
 
             if (result == null)
             {

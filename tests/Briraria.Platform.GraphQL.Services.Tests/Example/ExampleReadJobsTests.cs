@@ -64,6 +64,19 @@ public sealed class ExampleReadJobsTests : IDisposable
           "ordersCr":{"items":[{"number":"C-2001"},{"number":"A-1001"}]}}}
         """);
 
+    [Theory]
+    [InlineData("notesPg", "pk: {id: 1}, orderby: [{target: {order: {total: Desc}}}]", "text", "Prefers e-mail")]
+    [InlineData("notesCr", "pk: {id: 2}, orderby: [{target: {customer: {name: Desc}}}]", "text", "Gift wrap")]
+    [InlineData("customersPg", "pk: {id: 3}, filter: {name: {fullText: \"park\"}}", "name", "Cleo Park")]
+    [InlineData("customersCr", "pk: {id: 3}, filter: {anything: {fullText: \"example.com\"}}", "name", "Cleo Park")]
+    [InlineData("customersCr", "pk: {id: 3}, orderby: [{name: Asc}], filter: {anything: {fullText: \"example.com\"}}", "name", "Cleo Park")]
+    public async Task PageOfARecord_HoldsItUnderLinkedOrderingsAndFullTextSearches(string connection, string arguments, string field, string value)
+    {
+        var result = await _backend.Executor.ExecuteAsync($"{{ {connection}(first: 1, {arguments}) {{ items {{ {field} }} }} }}");
+        var items = Json(result).GetProperty("data").GetProperty(connection).GetProperty("items");
+        Assert.Equal(value, string.Join(",", items.EnumerateArray().Select(i => i.GetProperty(field).GetString())));
+    }
+
     [Fact]
     public async Task Sets_ServeTheSiblingParentsByOneQueryPerField()
     {
