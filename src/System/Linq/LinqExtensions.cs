@@ -303,7 +303,7 @@ public static class LinqExtensions
         BaseResolveConnectionContext connectionContext, bool invertSorting) where TKeyRecord : class, IKeyRecord
     {
         var (selectCounterExpression, whereCounterExpression) =
-            GetExpressions<TEntity, TKeyRecord>(orderItemContainer, connectionContext.Pk, invertSorting, serviceProvider);
+            GetExpressions<TEntity, TKeyRecord>(orderItemContainer, connectionContext.Pk, invertSorting);
 
         var items = await queryableItems
             .ToListAsync(
@@ -330,7 +330,7 @@ public static class LinqExtensions
         (Expression<Func<TEntity, TKeyRecordType>> selectCounterExpression, Expression<Func<TKeyRecordType, bool>
             >
             whereCounterExpression) GetExpressions<TEntity, TKeyRecordType>(OrderItemsContainer orderItemsContainer,
-                Dictionary<string, object?> PKValuePairs, bool invertSorting, IServiceProvider serviceProvider)
+                Dictionary<string, object?> PKValuePairs, bool invertSorting)
     {
         var entityParameter = Expression.Parameter(typeof(TEntity), "x");
         var keyRecordParameter = Expression.Parameter(typeof(TKeyRecordType), "x");
@@ -387,7 +387,7 @@ public static class LinqExtensions
             typeof(Thinktecture.RelationalDbFunctionsExtensions).GetMethod(nameof(Thinktecture.RelationalDbFunctionsExtensions.RowNumber),
                 new[] { typeof(DbFunctions), typeof(WindowFunctionOrderByClause) })!,
             Expression.Constant(EF.Functions),
-            GetOrderExpression(entityParameter, orderItemsContainer, invertSorting, serviceProvider)), typeof(int));
+            GetOrderExpression(entityParameter, orderItemsContainer, invertSorting)), typeof(int));
 
         bindings.Add(Expression.Bind(newKeyRecord.Type.GetProperty($"Item{counter}")!, callRowNumber));
 
@@ -433,7 +433,7 @@ public static class LinqExtensions
     /// ThenByDescending. It returns null when there are no items.
     /// </summary>
     private static MethodCallExpression? GetOrderExpression(ParameterExpression paramExpr,
-        OrderItemsContainer orderItemsContainer, bool invertSorting, IServiceProvider serviceProvider)
+        OrderItemsContainer orderItemsContainer, bool invertSorting)
     {
         if (orderItemsContainer.HighLevelItems.Count == 0)
             return null;

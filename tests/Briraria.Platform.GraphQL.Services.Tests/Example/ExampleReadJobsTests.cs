@@ -71,10 +71,16 @@ public sealed class ExampleReadJobsTests : IDisposable
     [InlineData("customersCr", "pk: {id: 3}, filter: {anything: {fullText: \"example.com\"}}", "name", "Cleo Park")]
     [InlineData("customersCr", "pk: {id: 3}, orderby: [{name: Asc}], filter: {anything: {fullText: \"example.com\"}}", "name", "Cleo Park")]
     public async Task PageOfARecord_HoldsItUnderLinkedOrderingsAndFullTextSearches(string connection, string arguments, string field, string value)
+        => Assert.Equal(value, await ItemsAsync(connection, $"first: 1, {arguments}", field));
+
+    /// <summary>
+    /// The given field of a connection's items, joined by commas.
+    /// </summary>
+    private async Task<string> ItemsAsync(string connection, string arguments, string field)
     {
-        var result = await _backend.Executor.ExecuteAsync($"{{ {connection}(first: 1, {arguments}) {{ items {{ {field} }} }} }}");
+        var result = await _backend.Executor.ExecuteAsync($"{{ {connection}({arguments}) {{ items {{ {field} }} }} }}");
         var items = Json(result).GetProperty("data").GetProperty(connection).GetProperty("items");
-        Assert.Equal(value, string.Join(",", items.EnumerateArray().Select(i => i.GetProperty(field).GetString())));
+        return string.Join(",", items.EnumerateArray().Select(i => i.GetProperty(field).GetString()));
     }
 
     [Fact]
@@ -183,11 +189,7 @@ public sealed class ExampleReadJobsTests : IDisposable
     [InlineData("customers", "[{card: {cardNumber: Desc}}]", "name", "Ann Lee,Bob Stone,Cleo Park")]
     [InlineData("notes", "[{target: {customer: {name: Asc}}}]", "text", "Gift wrap,Prefers e-mail")]
     public async Task Ordering_SortsByThePathThenByTheKey(string entities, string orderby, string field, string values)
-    {
-        var result = await _backend.Executor.ExecuteAsync($"{{ {entities}Pg(orderby: {orderby}) {{ items {{ {field} }} }} }}");
-        var items = Json(result).GetProperty("data").GetProperty($"{entities}Pg").GetProperty("items");
-        Assert.Equal(values, string.Join(",", items.EnumerateArray().Select(i => i.GetProperty(field).GetString())));
-    }
+        => Assert.Equal(values, await ItemsAsync($"{entities}Pg", $"orderby: {orderby}", field));
 
     [Theory]
     [InlineData("ordersCr", "orderby: [{customer: {name: Asc}}]", "number", "A-1001,A-1002,C-2001")]
