@@ -44,7 +44,7 @@ public class PlatformErrorInfoProvider : ErrorInfoProvider
             else
                 info.Message = Resources.GraphQlRequestError;
 
-            var extensions = GetOrAddExtensions(info);
+            var extensions = GetOrAddExtensions(ref info);
             // All nested messages and the stack trace go to the client in extensions, in addition
             // to the masked message.
             extensions[AllMessagesKey] = unhandledError.InnerException.GetAllMessages(true, false);
@@ -59,7 +59,7 @@ public class PlatformErrorInfoProvider : ErrorInfoProvider
         // Unknown-field errors carry the source type and field name so the client can tell which
         // field was rejected.
         if (executionError is BrirariaFieldsOnCorrectTypeError fieldsOnCorrectTypeError)
-            GetOrAddExtensions(info)[FieldNotFoundKey] = new FieldInfo
+            GetOrAddExtensions(ref info)[FieldNotFoundKey] = new FieldInfo
             {
                 SourceType = fieldsOnCorrectTypeError.SourceType,
                 FieldName = fieldsOnCorrectTypeError.FieldName
@@ -68,7 +68,7 @@ public class PlatformErrorInfoProvider : ErrorInfoProvider
         return info;
     }
 
-    private IDictionary<string, object?> GetOrAddExtensions(ErrorInfo info)
+    private IDictionary<string, object?> GetOrAddExtensions(ref ErrorInfo info)
     {
         // Creates the extensions dictionary on first use and stores it on the info, so later
         // writes reach the same map.

@@ -38,7 +38,7 @@ public class DefaultErrorInfoProvider : ErrorInfoProvider
         if (executionError is UnhandledError { InnerException: not null } unhandled)
         {
             result.Message = unhandled.InnerException.GetClientErrorMessage();
-            var extensions = GetOrAddExtensions(result);
+            var extensions = GetOrAddExtensions(ref result);
             // Full message chain and stack trace are added only when exception details are exposed
             // in the options.
             if (_options.ExposeExceptionDetails)
@@ -54,7 +54,7 @@ public class DefaultErrorInfoProvider : ErrorInfoProvider
 
         if (executionError is BrirariaFieldsOnCorrectTypeError fieldOnCorrectTypeError)
         {
-            GetOrAddExtensions(result)[FieldNotFoundKey] = new FieldInfo() { SourceType = fieldOnCorrectTypeError.SourceType, FieldName = fieldOnCorrectTypeError.FieldName};
+            GetOrAddExtensions(ref result)[FieldNotFoundKey] = new FieldInfo() { SourceType = fieldOnCorrectTypeError.SourceType, FieldName = fieldOnCorrectTypeError.FieldName};
         }
 
         return result;
@@ -64,6 +64,6 @@ public class DefaultErrorInfoProvider : ErrorInfoProvider
     /// Creates the extensions dictionary only when needed and stores it on the info, so later
     /// writes land in the same dictionary.
     /// </summary>
-    private static IDictionary<string, object> GetOrAddExtensions(ErrorInfo info) =>
+    private static IDictionary<string, object> GetOrAddExtensions(ref ErrorInfo info) =>
       info.Extensions ?? (info.Extensions = new Dictionary<string, object>());
 }

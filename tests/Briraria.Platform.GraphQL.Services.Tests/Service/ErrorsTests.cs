@@ -20,27 +20,31 @@ public class ErrorsTests
         """{"errors":[{"message":"Cannot query field 'nam' on type '_ICustomer'. Did you mean 'name'?","locations":[{"line":1,"column":15}],"extensions":{"code":"FIELDS_ON_CORRECT_TYPE","codes":["FIELDS_ON_CORRECT_TYPE"],"number":"5.3.1","FieldNotFound":{"FieldName":"nam","SourceType":"_ICustomer"}}}]}""")]
     [InlineData("{ notes { target { name } } }",
         """{"errors":[{"message":"Cannot query field 'name' on type 'INoteTargetPolymorphic'. Did you mean to use an inline fragment on 'IVipCustomer', '_IVipCustomer', 'ICustomer', '_ICustomer', or 'Customer'?","locations":[{"line":1,"column":20}],"extensions":{"code":"FIELDS_ON_CORRECT_TYPE","codes":["FIELDS_ON_CORRECT_TYPE"],"number":"5.3.1","FieldNotFound":{"FieldName":"name","SourceType":"INoteTargetPolymorphic"}}}]}""")]
-    public async Task UnknownField_AnswersItsErrorWithSuggestions(string query, string expected)
+    [InlineData("{ customers { nam } }",
+        """{"errors":[{"message":"Cannot query field 'nam' on type '_ICustomer'. Did you mean 'name'?","locations":[{"line":1,"column":15}],"extensions":{"FieldNotFound":{"FieldName":"nam","SourceType":"_ICustomer"}}}]}""", false)]
+    public async Task UnknownField_AnswersItsErrorWithSuggestions(string query, string expected, bool baseCodes = true)
     {
-        using var backend = new ShopBackend();
+        using var backend = new ShopBackend(services => services.Configure<ErrorInfoProviderOptions>(o => o.ExposeCode = o.ExposeCodes = baseCodes));
         await backend.AssertResultAsync(query, expected);
     }
 
     /// <summary>
-    /// A client error (a negative page size) and an unexpected one (a table missing in the database).
+    /// A client error (a negative page size) and an unexpected one (a table missing in the database), also with the
+    /// base provider's codes off.
     /// </summary>
     [Theory]
     [InlineData(false, "{ customersPg(first: -1) { items { id } } }", "Pagination parameter can not be negative", "CLIENT_CODE")]
     [InlineData(false, "{ orderLines { id } }", "GraphQL Request Error", "SQLITE")]
     [InlineData(true, "{ customersPg(first: -1) { items { id } } }", "GraphQL Request Error", "CLIENT_CODE")]
     [InlineData(true, "{ orderLines { id } }", "GraphQL Request Error", "SQLITE")]
-    public async Task Error_GivesTheMessageAndCodeOfItsProvider(bool platformProvider, string query, string message, string code)
+    [InlineData(true, "{ orderLines { id } }", "GraphQL Request Error", null, false)]
+    public async Task Error_GivesTheMessageAndCodeOfItsProvider(bool platformProvider, string query, string message, string? code, bool baseCodes = true)
     {
 #pragma warning disable CS0618
         using var backend = new ShopBackend(services =>
         {
             if (platformProvider)
-                services.AddSingleton<IErrorInfoProvider>(new PlatformErrorInfoProvider());
+                services.AddSingleton<IErrorInfoProvider>(new PlatformErrorInfoProvider(o => o.ExposeCode = o.ExposeCodes = baseCodes));
         });
 #pragma warning restore CS0618
         var provider = backend.Executor.ServiceProvider;
@@ -52,7 +56,7 @@ public class ErrorsTests
             .RootElement.GetProperty("errors")[0];
         var extensions = error.GetProperty("extensions");
         Assert.Equal(message, error.GetProperty("message").GetString());
-        Assert.Equal(code, extensions.GetProperty("code").GetString());
+        Assert.Equal(code, extensions.TryGetProperty("code", out var codeElement) ? codeElement.GetString() : null);
         Assert.Equal(platformProvider, extensions.TryGetProperty("AllMessages", out _) && extensions.TryGetProperty("StackTrace", out _));
     }
 }
