@@ -206,8 +206,9 @@ internal class MutationManager<TDbContext> : IMutationManager<TDbContext>
             EntityInterface = argument.MutationData?.EntityType ?? argument.MutationDataList?.FirstOrDefault()?.EntityType,
         };
 
-        // Extract primary key values for logging and tracking specific entities
-        if (argument.MutationData is not null)
+        // Extract primary key values for logging and tracking specific entities; as in DeleteAsync,
+        // a non-empty list is taken over a single item
+        if (argument.MutationData is not null && argument.MutationDataList?.Any() != true)
         {
             // A single item still yields a one-element list so consumers handle both cases the
             // same way.
