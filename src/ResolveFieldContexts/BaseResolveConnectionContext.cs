@@ -166,6 +166,11 @@ namespace Briraria.Platform.GraphQL.Services.ResolveFieldContexts
         #endregion Constructor
 
         public abstract string GetUniqueLoaderKey();
+
+        /// <summary>
+        /// The primary key argument as name:value pairs for the loader key; empty without it.
+        /// </summary>
+        protected string GetPkKey() => Pk is null ? "" : string.Join(",", Pk.Select(x => $"{x.Key}:{x.Value}"));
         
         public abstract ConnectionQueryStrategy<TEntity> CreateQueryStrategy<TEntity>() where TEntity : class, IKeyedEntity;
 

@@ -47,8 +47,9 @@ namespace Briraria.Platform.GraphQL.Services.ResolveFieldContexts
             else
             {
                 // Pipes inside cursors are doubled so a cursor value cannot produce the same key
-                // as a different after/before pair.
-                return $"{After?.Replace("|", "||")}|Before|:{Before?.Replace("|", "||")}|Sz:{PageSize}|Sort:{OrderBy.GetUniqueKey()}";
+                // as a different after/before pair. The direction keeps first N apart from last N,
+                // and the key of a page of a record keeps it apart from other pages.
+                return $"{After?.Replace("|", "||")}|Before|:{Before?.Replace("|", "||")}|Fwd:{IsForwardDirection}|Sz:{PageSize}|Sort:{OrderBy.GetUniqueKey()}|Pk:{GetPkKey()}";
             }
         }
 

@@ -103,8 +103,9 @@ namespace Briraria.Platform.GraphQL.Services.ResolveFieldContexts
             }
             else
             {
-                // A null offset means tail paging, so last goes in the key instead.
-                return $"{(Offset != null ? $"Off:{Offset}" : $"Last:{Last}")}|Sz:{PageSize}|Sort:{OrderBy.GetUniqueKey()}";
+                // A null offset means tail paging, so last goes in the key instead; the key of a
+                // page of a record keeps it apart from other pages.
+                return $"{(Offset != null ? $"Off:{Offset}" : $"Last:{Last}")}|Sz:{PageSize}|Sort:{OrderBy.GetUniqueKey()}|Pk:{GetPkKey()}";
             }
         }
 

@@ -23,12 +23,14 @@ public sealed class CustomApiTests : IDisposable
         """
         { ordersSince(date: "2024-02-01") { number }
           ordersSincePg(date: "2024-01-01", first: 1, after: "0", orderby: [{total: Desc}]) { totalCount items { number } }
-          ordersSinceCr(date: "2024-01-01", last: 1, filter: {total: {greater: 10}}) { totalCount items { number } pageInfo { hasPreviousPage } } }
+          ordersSinceCr(date: "2024-01-01", last: 1, filter: {total: {greater: 10}}) { totalCount items { number } pageInfo { hasPreviousPage } }
+          head: ordersSinceCr(date: "2024-01-01", first: 1) { items { number } } tail: ordersSinceCr(date: "2024-01-01", last: 1) { items { number } } }
         """,
         """
         {"data":{"ordersSince":[{"number":"A-1002"},{"number":"C-2001"}],
           "ordersSincePg":{"totalCount":3,"items":[{"number":"A-1001"}]},
-          "ordersSinceCr":{"totalCount":2,"items":[{"number":"C-2001"}],"pageInfo":{"hasPreviousPage":true}}}}
+          "ordersSinceCr":{"totalCount":2,"items":[{"number":"C-2001"}],"pageInfo":{"hasPreviousPage":true}},
+          "head":{"items":[{"number":"A-1001"}]},"tail":{"items":[{"number":"C-2001"}]}}}
         """);
 
     [Fact]

@@ -57,11 +57,15 @@ public sealed class ExampleReadJobsTests : IDisposable
     public Task PageOfARecord_GivesThePageOrWindowThatHoldsIt() => _backend.AssertResultAsync(
         """
         { ordersPg(first: 2, pk: {id: 3}) { edges { cursor node { number } } }
-          ordersCr(first: 2, pk: {id: 1}, orderby: [{total: Desc}]) { items { number } } }
+          ordersCr(first: 2, pk: {id: 1}, orderby: [{total: Desc}]) { items { number } }
+          getCustomer(id: 1) { ordersPg(first: 1, pk: {id: 2}) { items { number } } first: ordersPg(first: 1) { items { number } }
+            ordersCr(first: 1, pk: {id: 2}) { items { number } } firstCr: ordersCr(first: 1) { items { number } } } }
         """,
         """
         {"data":{"ordersPg":{"edges":[{"cursor":"2","node":{"number":"C-2001"}}]},
-          "ordersCr":{"items":[{"number":"C-2001"},{"number":"A-1001"}]}}}
+          "ordersCr":{"items":[{"number":"C-2001"},{"number":"A-1001"}]},
+          "getCustomer":{"ordersPg":{"items":[{"number":"A-1002"}]},"first":{"items":[{"number":"A-1001"}]},
+            "ordersCr":{"items":[{"number":"A-1002"}]},"firstCr":{"items":[{"number":"A-1001"}]}}}}
         """);
 
     [Theory]
