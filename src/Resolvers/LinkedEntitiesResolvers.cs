@@ -63,9 +63,9 @@ public abstract class LinkedEntitiesResolvers
             if (linkedPropertyExpression is not null)
             {
                 var backFooJobs = entityEntry.Collection(linkedPropertyExpression);
-                // An empty loaded collection is treated as not loaded and falls through, so a
-                // truly empty relation still costs a loader call.
-                if (backFooJobs.CurrentValue.Any())
+                // An empty or null (not initialised) collection is treated as not loaded and falls
+                // through, so a truly empty relation still costs a loader call.
+                if (backFooJobs.CurrentValue?.Any() ?? false)
                 {
                     return new DataLoaderResult<IEnumerable<TLinked>>(backFooJobs.CurrentValue);
                 }
