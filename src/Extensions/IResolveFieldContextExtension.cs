@@ -149,7 +149,8 @@ public static class IResolveFieldContextExtension
         var source = resolveContext.Document.Source;
 
         // Hashes the argument's source text from the request document, so arguments written the
-        // same way give the same hash whatever their position.
-        return string.GetHashCode(source.Span.Slice(graphQlArgument.Location.Start, graphQlArgument.Location.End - graphQlArgument.Location.Start), StringComparison.InvariantCulture);
+        // same way give the same hash whatever their position. The comparison is ordinal: values
+        // that differ only in characters the culture ignores stay apart.
+        return string.GetHashCode(source.Span.Slice(graphQlArgument.Location.Start, graphQlArgument.Location.End - graphQlArgument.Location.Start), StringComparison.Ordinal);
     }
 }
