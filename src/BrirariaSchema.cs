@@ -56,20 +56,22 @@ public class BrirariaSchema : Schema
         {
             var innerType = clrType.IsArray ? clrType.GetElementType() : clrType.GenericTypeArguments[0];
             var innerInputType = GetMappingInputType(innerType!);
-            return typeof(ListGraphType<>).MakeGenericType(innerInputType!);
+            // A collection whose element type cannot be mapped yields null rather than a list of
+            // an unknown type.
+            return innerInputType == null ? null : typeof(ListGraphType<>).MakeGenericType(innerInputType);
         }
+
+        // All lookups use the underlying type, so a Nullable<T> finds the mapping of T, as in
+        // GetMappingType.
+        var underlyingClrType = Nullable.GetUnderlyingType(clrType) ?? clrType;
 
         // The last matching entry wins, so a later RegisterTypeMapping overrides an earlier one
         // for the same CLR type.
-        var tuple = TypeMappings.LastOrDefault(t => t.clrType == clrType);
+        var tuple = TypeMappings.LastOrDefault(t => t.clrType == underlyingClrType);
         // A default tuple has both members null; either being set means a mapping was actually
         // found.
         if (tuple.clrType != null || tuple.graphType != null)
             return tuple.graphType;
-
-        // Only the provider, built-in scalar and enum lookups use the underlying type; explicit
-        // mappings are matched on the type as given.
-        var underlyingClrType = Nullable.GetUnderlyingType(clrType) ?? clrType;
 
         return GetGraphTypeFromClrType(underlyingClrType, true);
     }
