@@ -20,7 +20,7 @@ public class BrirariaInputObjectGraphType : InputObjectGraphType
         {
             if (value[key]?.GetType().IsArray == true && value[key] is IEnumerable<object> source && source.Any()) 
             {
-                var first = source.FirstOrDefault().GetType();
+                var first = source.FirstOrDefault()?.GetType();
                 if (first is not null && first.IsEnumFlag())
                 {
                     var arr = source.ToArray();
