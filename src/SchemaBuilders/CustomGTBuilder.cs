@@ -225,22 +225,22 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                 return;
             }
 
-            // For Task<T>, an entity sequence is checked before a queryable, which is the reverse
-            // of the order used for unwrapped return types. Anything else is handled as a general
-            // method with T as the type.
+            // For Task<T>, a queryable is checked before an entity sequence, in the same order as
+            // for unwrapped return types. Anything else is handled as a general method with T as
+            // the type.
             if (returnTaskType != null)
             {
                 var returnTaskWQueryableType = returnTaskType.ImplementedInterfaces.FirstOrDefault(im => im == typeof(IQueryable));
                 var returnTaskEnumerableEntityType = EnumerableEntityType(returnTaskType);
-                if (returnTaskEnumerableEntityType != null)
-                {
-                    AddIEnumerableMethod(apiInfo, returnTaskEnumerableEntityType);
-                    return;
-                }
-
                 if (returnTaskWQueryableType != null)
                 {
                     AddQueryableMethod(apiInfo, returnTaskType.GenericTypeArguments.FirstOrDefault());
+                    return;
+                }
+
+                if (returnTaskEnumerableEntityType != null)
+                {
+                    AddIEnumerableMethod(apiInfo, returnTaskEnumerableEntityType);
                     return;
                 }
 

@@ -1,5 +1,7 @@
 using Briraria.Platform.GraphQL.CustomResolving;
 using Briraria.Platform.GraphQL.Services.Services;
+using Briraria.Platform.GraphQL.Services.Tests.Service;
+using Briraria.Platform.Storage.Middleware;
 using GraphQL.Types;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -80,6 +82,11 @@ public sealed class CustomApiTests : IDisposable
             """);
         await _backend.AssertResultAsync("""{ getCustomer(id: 2) { address { city zip } } __type(name: "ShipOrdersPayload") { description } }""",
             """{"data":{"getCustomer":{"address":{"city":"Lima","zip":"15001"}},"__type":{"description":"Mutation payload holding shipOrders"}}}""");
+
+        // The task of a query of shipOrders is read as a query: through the query middlewares, here one hiding shipped orders.
+        using var hiding = new ShopBackend(services => services.AddScoped<IQueryMiddleware<IOrder>, HideShippedOrders>());
+        await hiding.AssertResultAsync("""mutation { shipOrders(input: {clientMutationId: "s", orderIds: [1, 2]}) { data { number } } }""",
+            """{"data":{"shipOrders":{"data":[{"number":"A-1002"}]}}}""");
     }
 
     [Fact]
