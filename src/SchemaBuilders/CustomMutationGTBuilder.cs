@@ -248,9 +248,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
 			fieldType.ResolvedType = CreatePayloadGT(apiInfo, returnGT);
 			fieldType.Resolver = CustomMutationResolvers.CreateResolverToReturnSimpleList<TEntity>(apiInfo);
 
-			// Unlike the other methods, this one adds the field directly rather than through
-			// AddFieldIfNotExists, so a duplicate name is not filtered here.
-			MutationGT.AddField(fieldType);
+			AddFieldIfNotExists(fieldType, apiInfo);
 		}
 
 		/// <summary>

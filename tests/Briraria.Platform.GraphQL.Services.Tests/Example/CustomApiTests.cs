@@ -115,6 +115,7 @@ public sealed class CustomApiTests : IDisposable
     [InlineData(typeof(TwoEntities), "CustomCodeException: Custom methods allow only one entity in response!")]
     [InlineData(typeof(TwoInputs), "CustomCodeException: Custom mutation arguments (Move) must contain one logical input (it is missing IMutationArgument)!")]
     [InlineData(typeof(PlainInput), "CustomCodeException: Custom mutation arguments type Move does not implement IMutationArgument!")]
+    [InlineData(typeof(SameName), "InvalidOperationException: Briraria.Platform.GraphQL.Services.Tests.Example.CustomApiTests+SameName - custom method was already registered!")]
     public void UnsupportedSignature_StopsTheSchemaBuildWithItsText(Type api, string error)
     {
         var services = new ServiceCollection();
@@ -165,5 +166,15 @@ public sealed class CustomApiTests : IDisposable
         public void Move(string city)
         {
         }
+    }
+
+    [ApiClass]
+    public class SameName
+    {
+        [Api(RequestType = RequestType.Mutation)]
+        public List<IOrder> Ship(CancelOrderArgument input) => [];
+
+        [Api(RequestType = RequestType.Mutation)]
+        public List<IOrder> Ship(ShipOrdersArgument input) => [];
     }
 }
