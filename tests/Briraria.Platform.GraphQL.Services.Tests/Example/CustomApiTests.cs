@@ -1,5 +1,7 @@
 using Briraria.Platform.GraphQL.CustomResolving;
 using Briraria.Platform.GraphQL.Services.Services;
+using Briraria.Platform.GraphQL.Services.Tests.Service;
+using Briraria.Platform.Storage.Middleware;
 using GraphQL.Types;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -82,6 +84,11 @@ public sealed class CustomApiTests : IDisposable
             """);
         await _backend.AssertResultAsync("""{ getCustomer(id: 2) { address { city zip } } __type(name: "ShipOrdersPayload") { description } }""",
             """{"data":{"getCustomer":{"address":{"city":"Lima","zip":"15001"}},"__type":{"description":"Mutation payload holding shipOrders"}}}""");
+
+        // The task of a query of shipOrders is read as a query: through the query middlewares, here one hiding shipped orders.
+        using var hiding = new ShopBackend(services => services.AddScoped<IQueryMiddleware<IOrder>, HideShippedOrders>());
+        await hiding.AssertResultAsync("""mutation { shipOrders(input: {clientMutationId: "s", orderIds: [1, 2]}) { data { number } } }""",
+            """{"data":{"shipOrders":{"data":[{"number":"A-1002"}]}}}""");
     }
 
     [Fact]
@@ -110,6 +117,7 @@ public sealed class CustomApiTests : IDisposable
     [InlineData(typeof(TwoEntities), "CustomCodeException: Custom methods allow only one entity in response!")]
     [InlineData(typeof(TwoInputs), "CustomCodeException: Custom mutation arguments (Move) must contain one logical input (it is missing IMutationArgument)!")]
     [InlineData(typeof(PlainInput), "CustomCodeException: Custom mutation arguments type Move does not implement IMutationArgument!")]
+    [InlineData(typeof(SameName), "InvalidOperationException: Briraria.Platform.GraphQL.Services.Tests.Example.CustomApiTests+SameName - custom method was already registered!")]
     public void UnsupportedSignature_StopsTheSchemaBuildWithItsText(Type api, string error)
     {
         var services = new ServiceCollection();
@@ -160,5 +168,15 @@ public sealed class CustomApiTests : IDisposable
         public void Move(string city)
         {
         }
+    }
+
+    [ApiClass]
+    public class SameName
+    {
+        [Api(RequestType = RequestType.Mutation)]
+        public List<IOrder> Ship(CancelOrderArgument input) => [];
+
+        [Api(RequestType = RequestType.Mutation)]
+        public List<IOrder> Ship(ShipOrdersArgument input) => [];
     }
 }
