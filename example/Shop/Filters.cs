@@ -73,6 +73,7 @@ public class _OrderQueryFilter : QueryFilter<IOrder>, IQueryFilter<IOrder>
     public DecimalOperationSet? Total { get; set; }
     public XToOneOperationSet<_CustomerQueryFilter>? Customer { get; set; }
     public CollectionOperationSet<_OrderLineQueryFilter>? Lines { get; set; }
+    public XToOneOperationSet<_OrderLineQueryFilter>? FirstLine { get; set; }
 }
 
 public class _OrderLineQueryFilter : QueryFilter<IOrderLine>, IQueryFilter<IOrderLine>

@@ -75,6 +75,7 @@ public class _OrderOrderItem : OrderItem, IOrderItem<IOrder>
     [PropertyOwner(typeof(IOrder))] public SortDirection? Status { get; set; }
     [PropertyOwner(typeof(IOrder))] public SortDirection? Total { get; set; }
     [PropertyOwner(typeof(IOrder))] public _CustomerOrderItem? Customer { get; set; }
+    [PropertyOwner(typeof(IOrder))] public _OrderLineOrderItem? FirstLine { get; set; }
     [FtScore(typeof(IMain), typeof(KeyRecord<long, double>), "Item2", typeof(FullTextScores<IOrder>), nameof(FullTextScores<IOrder>.Join))]
     public SortDirection? _FtScore { get; set; }
 }

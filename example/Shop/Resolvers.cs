@@ -164,6 +164,17 @@ public class _OrderLinkedEntitiesResolvers : LinkedEntitiesResolvers
             (query, ids, context) => query.GetLinesOfOrdersAsync(ids, minQuantity, context), o => o.Id, null, null, null);
     }
 
+    /// <summary>
+    /// The query property Order.FirstLine: the order's first line of at least minQuantity pieces.
+    /// </summary>
+    public static IDataLoaderResult<IOrderLine?> ResolveFirstLine(ResolverArgs args)
+    {
+        var minQuantity = args.BaseContext.GetHqlQueryArgument<int>("FirstLine.minQuantity");
+        return ResolveLinkedItems<_Query, IOrder, long, IOrderLine>(args, args.ProcessDataLoaderKey("Order.FirstLine"),
+            (query, ids, context) => query.GetLinesOfOrdersAsync(ids, minQuantity, context), o => o.Id, null, null, null)
+            .Then(lines => lines.MinBy(l => l.Id));
+    }
+
     public static IDataLoaderResult<PlatformConnection<IOrderLine>> ResolveLinesConnection(ResolverArgs args, ConnectionTypeEnum type) =>
         Resolve.LinkedConnection<IOrder, IOrderLine, _OrderLineOrderItem, _OrderLineQueryFilter>(args, type, "Order.Lines", o => o.Id,
             (m, ids) => m.Orders.Where(o => ids.Contains(o.Id)).SelectMany(o => o.Lines),

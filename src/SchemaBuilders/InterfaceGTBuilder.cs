@@ -268,9 +268,9 @@ public class InterfaceGTBuilder : BaseGTBuilder
                     return;
                 }
 
-                var singleGT = GetEntityWithEnsuredInterface(hqlQuery.LinkedClass, owner.Namespace);
+                var singleGT = GetEntityWithEnsuredInterface(hqlQuery.LinkedClass, hqlQuery.Namespace);
                 var fieldSingle = interfaceGT.AddField(GetFinalInterfaceGT(singleGT), propInfo);
-                AddCustomArgs(fieldSingle, ownersInterfaceNames);
+                AddCustomArgs(fieldSingle, ownersInterfaceNames, hqlQuery);
                 fieldSingle.AddDescription(GetResourceManager(owner), owner, hqlQuery);
                 return;
         }

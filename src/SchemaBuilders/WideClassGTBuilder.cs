@@ -136,6 +136,10 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                 field,
                 type.CurrentAndBaseTypesAndExtensions);
 
+      // A single-row query property also receives its own declared query arguments.
+      if (propInfo is GqlHqlQueryPropertyAdapter hqlProp)
+        this.AddCustomQueryArgs(customArgumentInfos, hqlProp.Name, hqlProp.Arguments);
+
       this.AddCustomArgumentsToField(customArgumentInfos, field);
 
       var resolverMethodName = CSMethodNames.ResolveLinkedEntity(propInfo.BasePropertyInfo);
@@ -332,7 +336,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
               // single-row query is exposed like a one-to-one reference.
               if (!hqlProp.SingleRow)
               {
-                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, customType.Namespace);
+                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, hqlProp.Namespace);
                 field = this.AddListField(customType, wideClassGT, gqlLinkedClass, prop);
                 field.AddDescription(this.GetResourceManager(customType), customType, hqlProp);
 
@@ -345,7 +349,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
               }
               else
               {
-                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, customType.Namespace);
+                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, hqlProp.Namespace);
                 field = wideClassGT.AddField(
                     this.GetFinalInterfaceGT(gqlLinkedClass),
                     prop);

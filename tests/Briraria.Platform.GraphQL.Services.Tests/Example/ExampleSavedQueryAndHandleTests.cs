@@ -42,10 +42,12 @@ public sealed class ExampleSavedQueryAndHandleTests : IDisposable
         await backend.AssertResultAsync("""
             { a: ordersAboveTotal(minTotal: 40) { number } b: ordersAboveTotalPg(minTotal: 300) { totalCount items { number } }
               c: ordersAboveTotalCr(minTotal: 5) { totalCount }
-              getCustomer(id: 1) { bigOrders(minTotal: 40) { number } bigOrdersPg(minTotal: 1) { totalCount } bigOrdersCr(minTotal: 50) { totalCount } } }
+              getCustomer(id: 1) { bigOrders(minTotal: 40) { number } bigOrdersPg(minTotal: 1) { totalCount } bigOrdersCr(minTotal: 50) { totalCount } }
+              getOrder(id: 1) { d: firstLine(minQuantity: 2) { product } e: firstLine(minQuantity: 3) { product } } }
             """, """
             {"data":{"a":[{"number":"A-1001"},{"number":"C-2001"}],"b":{"totalCount":1,"items":[{"number":"C-2001"}]},"c":{"totalCount":3},
-              "getCustomer":{"bigOrders":[{"number":"A-1001"}],"bigOrdersPg":{"totalCount":2},"bigOrdersCr":{"totalCount":0}}}}
+              "getCustomer":{"bigOrders":[{"number":"A-1001"}],"bigOrdersPg":{"totalCount":2},"bigOrdersCr":{"totalCount":0}},
+              "getOrder":{"d":{"product":"Tea"},"e":null}}}
             """);
     }
 
