@@ -89,8 +89,9 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
           Path = handle.Path
         };
         var jsonWebToken = serviceProvider.GetService<BlobApiJsonWebToken>();
+        // The token must outlive the way from this answer to the client's download of the file: an hour.
         if (jsonWebToken is not null)
-          handleClient.JsonWebToken = jsonWebToken.GenerateToken(secondsPeriod: 1);
+          handleClient.JsonWebToken = jsonWebToken.GenerateToken(secondsPeriod: 60 * 60);
         handleClient.PKValues = handle.KeyValues;
 
         return handleClient.Serialize();
