@@ -65,7 +65,7 @@ namespace Briraria.Platform.GraphQL.Services.Filters
         case OperationType.NotEqual: return Resources.OperationNotEqual;
         case OperationType.Less: return Resources.OperationLess;
         case OperationType.LessOrEqual: return Resources.OperationLessOrEqual;
-        case OperationType.Greater: return Resources.OperationLess;
+        case OperationType.Greater: return Resources.OperationGreater;
         case OperationType.GreaterOrEqual: return Resources.OperationGreaterOrEqual;
         // Operations other than comparisons get no default description.
         default: return null;

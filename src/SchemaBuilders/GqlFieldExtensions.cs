@@ -79,7 +79,9 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                 }
 
                 // The resource text may lack a final period; this guarantees the description
-                // always ends with one.
+                // always ends with one. Without link properties the text ends in ". ", which is
+                // trimmed to the period.
+                description = description.TrimEnd();
                 if (!description.EndsWith("."))
                     description += ".";
 
@@ -151,8 +153,9 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                     }
                 }
 
-                // Without link properties the text still ends in ". ", so this check passes and
-                // the trailing space is kept.
+                // Without link properties the text still ends in ". ", which is trimmed to the
+                // period, so no second period is added.
+                description = description.TrimEnd();
                 if (!description.EndsWith("."))
                     description += ".";
 
