@@ -89,8 +89,9 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
           Path = handle.Path
         };
         var jsonWebToken = serviceProvider.GetService<BlobApiJsonWebToken>();
+        // The token must outlive the way from this answer to the client's download of the file: an hour.
         if (jsonWebToken is not null)
-          handleClient.JsonWebToken = jsonWebToken.GenerateToken(secondsPeriod: 1);
+          handleClient.JsonWebToken = jsonWebToken.GenerateToken(secondsPeriod: 60 * 60);
         handleClient.PKValues = handle.KeyValues;
 
         return handleClient.Serialize();
@@ -135,6 +136,10 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
       var customArgumentInfos = this.GetCustomArgumentForField(
                 field,
                 type.CurrentAndBaseTypesAndExtensions);
+
+      // A single-row query property also receives its own declared query arguments.
+      if (propInfo is GqlHqlQueryPropertyAdapter hqlProp)
+        this.AddCustomQueryArgs(customArgumentInfos, hqlProp.Name, hqlProp.Arguments);
 
       this.AddCustomArgumentsToField(customArgumentInfos, field);
 
@@ -332,7 +337,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
               // single-row query is exposed like a one-to-one reference.
               if (!hqlProp.SingleRow)
               {
-                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, customType.Namespace);
+                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, hqlProp.Namespace);
                 field = this.AddListField(customType, wideClassGT, gqlLinkedClass, prop);
                 field.AddDescription(this.GetResourceManager(customType), customType, hqlProp);
 
@@ -345,7 +350,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
               }
               else
               {
-                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, customType.Namespace);
+                var gqlLinkedClass = this.GetRequiredEntity(hqlProp.LinkedClass, hqlProp.Namespace);
                 field = wideClassGT.AddField(
                     this.GetFinalInterfaceGT(gqlLinkedClass),
                     prop);
