@@ -106,6 +106,7 @@ public class OrderItemsContainer
                     orderItem = HighLevelItems[counter2];
                     if (orderItem.IsFtScore)
                     {
+                        counter2++;
                         continue;
                     }
 

@@ -210,6 +210,16 @@ public sealed class ExampleReadJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task CursoredFullTextPage_ComparesTheTermsAfterTheScore()
+    {
+        // Two customers named Ann Lee: under name, score and e-mail, no row follows the one with the e-mail.
+        await _backend.Executor.ExecuteAsync("""mutation { updateCustomer(input: {data: {id: 2, name: "Ann Lee"}}) { success } }""");
+        var after = Cursor("""[["string","Ann Lee"],["double","0.6"],["string","ann@example.com"],["long","1"]]""");
+        Assert.Equal("", await ItemsAsync("customersCr",
+            $$$"""after: "{{{after}}}", orderby: [{name: Asc}, {_ftScore: Desc}, {email: Asc}], filter: {name: {fullText: "ann"}}""", "name"));
+    }
+
+    [Fact]
     public Task CustomArguments_ReachTheRootAndTheNestedResolvers() => _backend.AssertResultAsync(
         "{ customers(tag: Newsletter) { name } getOrder(id: 1) { few: lines(minQuantity: 2) { product } all: lines { product } } }",
         """
