@@ -263,6 +263,14 @@ public static class LinqExtensions
             }
         }
 
+        // Without order items nothing is inverted, so the last page starts where the count leaves
+        // pageSize rows, and the rows keep their order.
+        if (invert && ReferenceEquals(items, source))
+        {
+            invert = false;
+            offset = Math.Max(await source.CountAsync(serviceProvider, queryContext ?? new QueryContext<TEntity>()) - pageSize, 0);
+        }
+
         // offset is null when no Skip should be applied, either because none was asked for or
         // because a before window was clipped at row 0.
         if (offset != null)

@@ -64,6 +64,13 @@ public class StorageQueryTests : IDisposable
     }
 
     [Fact]
+    public async Task PagingByLastWithoutOrderItemsGivesTheLastRows()
+    {
+        var page = await _db.Owners.ToListWithOrderByAndPagedPaginationAsync(null, null, null, null, 2, Services);
+        Assert.Equal([2L, 3L], page.Select(o => o.Id));
+    }
+
+    [Fact]
     public void CursorValuesKeepTheirTypesThroughTheSerializer()
     {
         object?[] values = [42L, 7, "a\"b", 1.50m, 0.1, new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc),
