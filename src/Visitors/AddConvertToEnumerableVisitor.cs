@@ -13,8 +13,8 @@ internal class AddConvertToEnumerableVisitor : ExpressionVisitor
 {
     protected override Expression VisitMethodCall(MethodCallExpression node)
     {
-        // GetGenericTypeDefinition throws for a method whose return type is not generic.
-        if (node.Method.ReturnType.GetGenericTypeDefinition() == typeof(IQueryable<>))
+        // A method whose return type is not generic is no IQueryable call and is visited on.
+        if (node.Method.ReturnType.IsGenericType && node.Method.ReturnType.GetGenericTypeDefinition() == typeof(IQueryable<>))
         {
             var enumerableClassType = typeof(IEnumerable<>).MakeGenericType(node.Method.ReturnType.GenericTypeArguments[0]);
             return Expression.Convert(node, enumerableClassType);

@@ -48,8 +48,8 @@ internal class OrderByVisitor<TEntity> : BaseOrderByExpressionVisitor
 
         switch (node.Method.Name)
         {
-            case "Skip":
-            case "Take":
+            case "Skip" when node.Method.DeclaringType == typeof(Queryable):
+            case "Take" when node.Method.DeclaringType == typeof(Queryable):
                 {
                     var source = Visit(node.Arguments[0]);
                     var arguments = node.Arguments.ToArray();
@@ -91,7 +91,7 @@ internal class OrderByVisitor<TEntity> : BaseOrderByExpressionVisitor
 
     private Expression VisitByArguments(MethodCallExpression node)
     {
-        var arguments = new List<Expression> { Visit(node.Arguments[0]) };
+        var arguments = node.Arguments.Take(1).Select(Visit).ToList();
 
         // Arguments after the source are lambda bodies, not the main query chain, so they are
         // visited as non-root.

@@ -1,6 +1,8 @@
+using System.Linq.Expressions;
 using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.Comparision;
 using Briraria.Platform.Storage.Middleware;
+using Briraria.Platform.Storage.Ordering;
 using Briraria.Platform.Storage.Utilities;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -61,6 +63,21 @@ public class StorageQueryTests : IDisposable
         Assert.Equal(1, await _db.Owners.Where(o => EFCompare.LessThan(o.Key, key)).CountAsync(Services, context));
         Assert.Equal(["3c", "3d"], (await _db.Owners.SelectMany(o => o.Items)
             .Where(i => EFCompare.GreaterThan(i.Name, "3b")).ToListAsync(Services, new QueryContext<Item>())).Select(i => i.Name).Order());
+    }
+
+    [Fact]
+    public async Task OrderingAndJoiningKeepTheCallsInTheQuerysLambdas()
+    {
+        // A filter with a Take of a loaded collection and a call without arguments; a join selector with calls that
+        // return no IQueryable.
+        var id = typeof(Owner).GetProperty(nameof(Owner.Id))!;
+        var notTwo = _db.Owners.Where(o => o.Items.Take(1).Any(i => i.Name.ToUpper() != "2A")).OrderBy([id], SortDirection.Descending);
+        Assert.Equal([3L, 1L], (await notTwo.ToListAsync(Services, new QueryContext<Owner>())).Select(o => o.Id));
+
+        Expression<Func<Owner, IEnumerable<Item>>> dItems = o => o.Items.Where(i => i.Name.ToUpper().EndsWith("D"));
+        Expression<Func<Item, string>> itemName = i => i.Name;
+        var owners = _db.Owners.JoinAndOrderBy(dItems, itemName, SortDirection.Descending);
+        Assert.Equal([3L, 2L, 1L], (await owners.ToListAsync(Services, new QueryContext<Owner>())).Select(o => o.Id));
     }
 
     [Fact]
