@@ -594,9 +594,11 @@ internal sealed class FullTextSearchCore<TEntity>
 		}
 
 		// Score is always added as the last sort field when absent, giving the index a tie-breaker
-		// for search-after cursors. The default here is descending and is not inverted.
+		// for search-after cursors. The default here is descending, inverted with the other fields.
 		if (!hasFtScore)
-			sortFields.Add(new Tuple<string, SortDirection>("_FtScore", Briraria.Platform.Storage.Ordering.SortDirection.Descending));
+			sortFields.Add(new Tuple<string, SortDirection>("_FtScore", invertDirection
+					? Briraria.Platform.Storage.Ordering.SortDirection.Descending.Invert()
+					: Briraria.Platform.Storage.Ordering.SortDirection.Descending));
 
 		return sortFields;
 	}
