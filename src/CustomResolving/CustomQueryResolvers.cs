@@ -33,9 +33,9 @@ public class CustomQueryResolvers : BaseCustomResolvers
     }
 
     /// <summary>
-    /// Key for batch loaders: it holds only the field name and argument types, not argument values,
-    /// so every source item of the same field shares one loader and its keys are collected into one
-    /// batch.
+    /// Key for batch loaders: it holds the field name, argument types and, with custom arguments, the
+    /// arguments' hash, not the source item, so every source item of the same field shares one loader
+    /// and its keys are collected into one batch.
     /// </summary>
     private static (string, string) GetLoaderKeyAndConfigName(MethodApiInfo apiInfo, ResolverArgs resolverArgs)
     {

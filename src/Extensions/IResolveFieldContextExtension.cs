@@ -139,13 +139,17 @@ public static class IResolveFieldContextExtension
     }
 
     /// <summary>
-    /// The hashes of the field's arguments as written in the request document.
+    /// The hashes of the field's arguments as written in the request document; of a variable, its value.
     /// </summary>
     public static string GetArgumentsHash(this IResolveFieldContext resolveContext) =>
         string.Join(",", resolveContext.FieldAst.Arguments?.Items.Select(resolveContext.GetArgumentHash) ?? []);
 
     private static int GetArgumentHash(this IResolveFieldContext resolveContext, GraphQLParser.AST.GraphQLArgument graphQlArgument)
     {
+        // A variable's text is the same in every request of one document, so it hashes by its value.
+        if (graphQlArgument.Value is GraphQLParser.AST.GraphQLVariable)
+            return resolveContext.GetArgument<object>(graphQlArgument.Name.StringValue)?.GetHashCode() ?? 0;
+
         var source = resolveContext.Document.Source;
 
         // Hashes the argument's source text from the request document, so arguments written the

@@ -25,6 +25,8 @@ public class DataLoadersTests
             {
                 ["DataLoaders:GlobalLoaders:0:Name"] = "Customer.Orders",
                 ["DataLoaders:GlobalLoaders:0:WaitingTimeMs"] = "2000",
+                ["DataLoaders:GlobalLoaders:1:Name"] = "Customer.BigOrders",
+                ["DataLoaders:GlobalLoaders:1:WaitingTimeMs"] = "2000",
             }).Build(), "DataLoaders");
             services.ConfigureDbContext<MainDbContext>(options => options.AddInterceptors(orderQueries));
         });
@@ -45,6 +47,14 @@ public class DataLoadersTests
 
         Assert.Equal(1, orderQueries.Count);
         Assert.Empty(backend.Executor.ServiceProvider.GetRequiredService<GlobalDataLoadersRegistry>().GlobalLoaders);
+
+        // An argument given by a variable keys the loader by its value: the same document with another value joins no loader.
+        const string bigOrders = "query($m: Decimal!) { getCustomer(id: 1) { bigOrdersPg(minTotal: $m) { totalCount } } }";
+        var all = backend.Executor.ExecuteAsync(bigOrders, new Dictionary<string, object> { ["m"] = 1m });
+        await Task.Delay(100);
+        await second.ValidateResultAsync(await second.ExecuteAsync(bigOrders, new Dictionary<string, object> { ["m"] = 40m }),
+            """{"data":{"getCustomer":{"bigOrdersPg":{"totalCount":1}}}}""", Assert.Equal);
+        await backend.Executor.ValidateResultAsync(await all, """{"data":{"getCustomer":{"bigOrdersPg":{"totalCount":2}}}}""", Assert.Equal);
     }
 
     private sealed class OrderQueryCounter : DbCommandInterceptor
