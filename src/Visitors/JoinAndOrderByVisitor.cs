@@ -127,9 +127,10 @@ internal class JoinAndOrderByVisitor<TOwner>: BaseOrderByExpressionVisitor
                 }
             case "SelectMany" when node.Type.GenericTypeArguments[0].IsJoinResult():
             case "Where":
-                // Joins are attached above the first Where or join SelectMany. Everything beneath
-                // it is left untouched, because the flag makes later visits fall through to the
-                // base visitor.
+            case "Include":
+                // Joins are attached above the first Where, Include or join SelectMany. Everything
+                // beneath it is left untouched, because the flag makes later visits fall through to
+                // the base visitor.
                 _findSelectManyOrWhere = true;
                 return AddSelectMany(node, node.Type.GenericTypeArguments[0]);
         }
