@@ -379,7 +379,8 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 			var firstFt = true;
 			// The score item is inserted once, just before the first high-level item whose path
 			// parts are the same reference as a primary-key order item. Score then ranks ahead of
-			// the key tiebreaker. If no item matches, the score item is never added.
+			// the key tiebreaker. If no item matches (the client sorts by the key itself), the score
+			// item is added last, where it leaves the order as given.
 			foreach (var item in OrderBy.HighLevelItems)
 			{
 				if (firstFt && OrderBy.OrderPKItems.Any(x => ReferenceEquals(x.BuiltPathParts, item.BuiltPathParts)))
@@ -389,6 +390,8 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 				}
 				newProps.Add(item);
 			}
+			if (firstFt)
+				newProps.Add(orderItem);
 			OrderBy.HighLevelItems = newProps;
 		}
 	}

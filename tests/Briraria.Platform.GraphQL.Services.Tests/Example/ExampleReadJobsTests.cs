@@ -202,6 +202,8 @@ public sealed class ExampleReadJobsTests : IDisposable
     [InlineData("notesCr", "orderby: [{target: {order: {total: Desc}}}]", "text", "Gift wrap,Prefers e-mail")]
     [InlineData("customersCr", "orderby: [{address: {city: Asc}}], filter: {anything: {fullText: \"example.com stone\"}}",
         "name", "Bob Stone,Cleo Park,Ann Lee")]
+    [InlineData("customersCr", "orderby: [{id: Desc}], filter: {anything: {fullText: \"example.com stone\"}}",
+        "name", "Cleo Park,Bob Stone,Ann Lee")]
     public async Task CursoredPages_WalkTheRecordsOfOneLargePage(string connection, string arguments, string field, string values)
     {
         async Task<JsonElement> Page(string paging) => Json(await _backend.Executor.ExecuteAsync(
