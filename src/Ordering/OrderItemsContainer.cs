@@ -73,12 +73,6 @@ public class OrderItemsContainer
         {
             var orderItem = HighLevelItems[itemCounter];
 
-            // Full-text score terms have no column to compare and are left out of the condition.
-            if (orderItem.IsFtScore)
-            {
-                continue;
-            }
-
             var seriesAndEquality = new List<Expression>();
             //this is logic for one item (one row) comparison
             Expression? greaterThan;
@@ -104,12 +98,6 @@ public class OrderItemsContainer
                 foreach (var previousDifferentElement in previousDifferentElements)
                 {
                     orderItem = HighLevelItems[counter2];
-                    if (orderItem.IsFtScore)
-                    {
-                        counter2++;
-                        continue;
-                    }
-
                     value = values[counter2];
                     prop = GetMember(pe, orderItem);
 

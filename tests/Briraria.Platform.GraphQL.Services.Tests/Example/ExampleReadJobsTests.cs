@@ -204,6 +204,8 @@ public sealed class ExampleReadJobsTests : IDisposable
         "name", "Bob Stone,Cleo Park,Ann Lee")]
     [InlineData("customersCr", "orderby: [{id: Desc}], filter: {anything: {fullText: \"example.com stone\"}}",
         "name", "Cleo Park,Bob Stone,Ann Lee")]
+    [InlineData("customersCr", "orderby: [{card: {cardNumber: Desc}}], filter: {anything: {fullText: \"park example.com stone\"}}",
+        "name", "Ann Lee,Cleo Park,Bob Stone")]
     public async Task CursoredPages_WalkTheRecordsOfOneLargePage(string connection, string arguments, string field, string values)
     {
         async Task<JsonElement> Page(string paging) => Json(await _backend.Executor.ExecuteAsync(
