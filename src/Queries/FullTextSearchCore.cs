@@ -531,7 +531,9 @@ internal sealed class FullTextSearchCore<TEntity>
 		// True only when every requested order item was taken into the full-text container.
 		_onlyFullTextOrdering = fullTextOrderItems.Count == OrderBy.HighLevelItems.Count;
 
-		SortValues = ftSortValues?.ToArray();
+		// Searched after the leading terms alone, the index would drop the hits that tie on them;
+		// so when the database orders the page, it also applies the cursor, as above.
+		SortValues = _onlyFullTextOrdering ? ftSortValues?.ToArray() : null;
 	}
 
 	private OrderItemsContainer GetOrderWithFtScoreAndPkOrder(OrderItemsContainer sourceOrderItemsContainer) {

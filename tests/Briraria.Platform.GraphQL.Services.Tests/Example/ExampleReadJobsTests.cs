@@ -206,6 +206,8 @@ public sealed class ExampleReadJobsTests : IDisposable
         "name", "Cleo Park,Bob Stone,Ann Lee")]
     [InlineData("customersCr", "orderby: [{card: {cardNumber: Desc}}], filter: {anything: {fullText: \"park example.com stone\"}}",
         "name", "Ann Lee,Cleo Park,Bob Stone")]
+    [InlineData("customersCr", "orderby: [{_ftScore: Desc}, {loyaltyPoints: Asc}], filter: {anything: {fullText: \"example.com bob\"}}",
+        "name", "Bob Stone,Ann Lee,Cleo Park")]
     public async Task CursoredPages_WalkTheRecordsOfOneLargePage(string connection, string arguments, string field, string values)
     {
         async Task<JsonElement> Page(string paging) => Json(await _backend.Executor.ExecuteAsync(
