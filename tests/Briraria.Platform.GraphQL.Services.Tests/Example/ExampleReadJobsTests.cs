@@ -200,6 +200,14 @@ public sealed class ExampleReadJobsTests : IDisposable
     [InlineData("customersCr", "orderby: [{loyaltyPoints: Desc}], filter: {anything: {fullText: \"example.com stone\"}}",
         "name", "Cleo Park,Ann Lee,Bob Stone")]
     [InlineData("notesCr", "orderby: [{target: {order: {total: Desc}}}]", "text", "Gift wrap,Prefers e-mail")]
+    [InlineData("customersCr", "orderby: [{address: {city: Asc}}], filter: {anything: {fullText: \"example.com stone\"}}",
+        "name", "Bob Stone,Cleo Park,Ann Lee")]
+    [InlineData("customersCr", "orderby: [{id: Desc}], filter: {anything: {fullText: \"example.com stone\"}}",
+        "name", "Cleo Park,Bob Stone,Ann Lee")]
+    [InlineData("customersCr", "orderby: [{card: {cardNumber: Desc}}], filter: {anything: {fullText: \"park example.com stone\"}}",
+        "name", "Ann Lee,Cleo Park,Bob Stone")]
+    [InlineData("customersCr", "orderby: [{_ftScore: Desc}, {loyaltyPoints: Asc}], filter: {anything: {fullText: \"example.com bob\"}}",
+        "name", "Bob Stone,Ann Lee,Cleo Park")]
     public async Task CursoredPages_WalkTheRecordsOfOneLargePage(string connection, string arguments, string field, string values)
     {
         async Task<JsonElement> Page(string paging) => Json(await _backend.Executor.ExecuteAsync(
