@@ -62,12 +62,12 @@ public abstract class LinkedEntitiesResolvers
         {
             if (linkedPropertyExpression is not null)
             {
-                var backFooJobs = entityEntry.Collection(linkedPropertyExpression);
+                var collectionEntry = entityEntry.Collection(linkedPropertyExpression);
                 // An empty or null (not initialised) collection is treated as not loaded and falls
                 // through, so a truly empty relation still costs a loader call.
-                if (backFooJobs.CurrentValue?.Any() ?? false)
+                if (collectionEntry.CurrentValue?.Any() ?? false)
                 {
-                    return new DataLoaderResult<IEnumerable<TLinked>>(backFooJobs.CurrentValue);
+                    return new DataLoaderResult<IEnumerable<TLinked>>(collectionEntry.CurrentValue);
                 }
             }
 
@@ -151,10 +151,10 @@ public abstract class LinkedEntitiesResolvers
                 if (entityState != null
                     && (entityState.Value is EntityState.Unchanged or EntityState.Detached))
                 {
-                    var backFooJobs = entityEntry.Reference(linkedPropertyExpression);
-                    if (backFooJobs.CurrentValue != null)
+                    var referenceEntry = entityEntry.Reference(linkedPropertyExpression);
+                    if (referenceEntry.CurrentValue != null)
                     {
-                        return new DataLoaderResult<TLinked>(backFooJobs.CurrentValue);
+                        return new DataLoaderResult<TLinked>(referenceEntry.CurrentValue);
                     }
                 }
             }
