@@ -60,24 +60,24 @@ internal sealed class FullTextSearchCore<TEntity>
 	private bool _onlyFullTextOrdering;
 	private object[]? SortValues { get; set; }
 
-	public FullTextSearchCore(ConnectionQueryStrategy<TEntity> coreBase) {
+	public FullTextSearchCore(ConnectionQueryStrategy<TEntity> queryStrategy) {
 		// Resolving the index service here fails construction early when it is not registered.
-		_ftService = coreBase.ServiceProvider.GetService<IIndexedSearchService>()
+		_ftService = queryStrategy.ServiceProvider.GetService<IIndexedSearchService>()
 				?? throw new InvalidOperationException(string.Format(FTServiceNotRegistered, NotificationOwner));
 
-		_queryStrategy = coreBase;
+		_queryStrategy = queryStrategy;
 
-		_fullTextOption = coreBase.ServiceProvider.GetService<FullTextOption>() ?? new FullTextOption();
-		_logger = coreBase.ServiceProvider.GetService<ILogger<FullTextSearchCore<TEntity>>>();
-		_ftService = coreBase.ServiceProvider.GetService<IIndexedSearchService>();
+		_fullTextOption = queryStrategy.ServiceProvider.GetService<FullTextOption>() ?? new FullTextOption();
+		_logger = queryStrategy.ServiceProvider.GetService<ILogger<FullTextSearchCore<TEntity>>>();
+		_ftService = queryStrategy.ServiceProvider.GetService<IIndexedSearchService>();
 
 		// The constructor assumes a full-text comparison exists somewhere in the filter tree;
 		// First throws otherwise.
-		_fullTextFilterItem = coreBase.FilterItem.ChildrenDeep
+		_fullTextFilterItem = queryStrategy.FilterItem.ChildrenDeep
 				.OfType<ComparisonFilterItem>()
 				.First(x => x.IsFullText);
 
-		_scoreOrderItem = coreBase.OrderBy.HighLevelItems.FirstOrDefault(o => o.IsFtScore);
+		_scoreOrderItem = queryStrategy.OrderBy.HighLevelItems.FirstOrDefault(o => o.IsFtScore);
 
 		_fullTextFilter = new FullTextFilter {
 				EntityType = FilterItem.EntityType,
@@ -434,7 +434,7 @@ internal sealed class FullTextSearchCore<TEntity>
 				$"тип {_fullTextFilter.EntityType.Name}, {callIdText}.");
 	}
 
-	private async Task FillHighlightsIfNeededAsync(List<Tuple<TEntity, FullTextResultHit>> finalResults1,
+	private async Task FillHighlightsIfNeededAsync(List<Tuple<TEntity, FullTextResultHit>> finalResults,
 			string callIdText) {
 		if (HighlightsRequested && _fullTextOption.FillHighlightsSeparately) {
 			Stopwatch sw = new();
@@ -448,7 +448,7 @@ internal sealed class FullTextSearchCore<TEntity>
 
 		// Highlights can arrive inline with the search or through a separate fill call. Either
 		// way, any result still lacking them fails the request.
-		if (HighlightsRequested && finalResults1.Any(r => r.Item2.Highlights == null))
+		if (HighlightsRequested && finalResults.Any(r => r.Item2.Highlights == null))
 			throw new Exception(FTHighlightsNotFilled);
 	}
 
