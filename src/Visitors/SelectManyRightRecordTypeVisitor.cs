@@ -27,10 +27,10 @@ internal class SelectManyRightRecordTypeVisitor<TSource, TRecordType> : BaseOrde
             case nameof(Queryable.Skip):
             case nameof(EntityFrameworkQueryableExtensions.AsTracking):
             case nameof(EntityFrameworkQueryableExtensions.AsNoTracking):
-                var ars = node.Arguments.ToArray();
-                ars[0] = Visit(node.Arguments[0]);
+                var arguments = node.Arguments.ToArray();
+                arguments[0] = Visit(node.Arguments[0]);
                 return Expression.Call(node.Method.DeclaringType!, node.Method.Name,
-                    [ars[0].Type.GetGenericArguments()[0]], ars);
+                    [arguments[0].Type.GetGenericArguments()[0]], arguments);
             case nameof(Queryable.Select):
                 // A Select over a source already of the target join type is dropped, and its
                 // source is returned unchanged.
