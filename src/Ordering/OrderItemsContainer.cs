@@ -265,8 +265,8 @@ public class OrderItemsContainer
 
     public IQueryable<TEntity> IncludeUsedEntities<TEntity>(IQueryable<TEntity> query) where TEntity : class
     {
-        var pes = HighLevelItems.Where(x => !x.IsFtScore);
-        foreach (var orderItem in pes)
+        var orderItems = HighLevelItems.Where(x => !x.IsFtScore);
+        foreach (var orderItem in orderItems)
         {
             var orderPartsCount = orderItem.BuiltPathPartsStrings.Count;
             // Only nested paths need an include; the last part is the sorted field, so it is left
