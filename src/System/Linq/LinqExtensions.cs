@@ -113,9 +113,9 @@ public static class LinqExtensions
             }
         }
 
-        var lamdba = Expression.Lambda(memberExpression, parameterExpression);
+        var lambda = Expression.Lambda(memberExpression, parameterExpression);
 
-        return (lamdba, joinExpressions);
+        return (lambda, joinExpressions);
     }
 
     public static IQueryable<TEntity>
