@@ -362,8 +362,8 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 		{
 			// Runs only when a full-text filter is present. If the client already sorts by
 			// full-text score, its order is left exactly as given.
-			var ftScoreItem = OrderBy.HighLevelItems.Any(item => item.IsFtScore);
-			if (ftScoreItem)
+			var hasFtScoreItem = OrderBy.HighLevelItems.Any(item => item.IsFtScore);
+			if (hasFtScoreItem)
 				return;
 
 			// Builds a new order item of the container's own runtime type and sets its "_FtScore"
