@@ -42,7 +42,7 @@ public class ResolverArgs
         // The memory cache is optional; GetService returns null when none is registered.
         var memoryCache = ServiceProvider.GetService<IMemoryCache>();
 
-        BaseContext = ((IResolveFieldContext)resolveContext)!
+        BaseContext = resolveContext
             .GetBaseContextData(memoryCache);
 
         // The supplied database context overrides any context already held by the base context,
