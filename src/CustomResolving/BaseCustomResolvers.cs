@@ -36,7 +36,7 @@ public class BaseCustomResolvers
 	/// Returns null when no data context type is declared, or when GetService finds no registration
 	/// for it.
 	/// </summary>
-	protected static IDbContext? GetDbConext(MethodApiInfo apiInfo, IServiceProvider serviceProvider)
+	protected static IDbContext? GetDbContext(MethodApiInfo apiInfo, IServiceProvider serviceProvider)
 	{
 		if (apiInfo.DataContextType != null)
 		{

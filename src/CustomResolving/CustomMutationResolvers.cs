@@ -167,7 +167,7 @@ public class CustomMutationResolvers : BaseCustomResolvers
         var methodOwner = serviceProvider.GetRequiredService(typeForResolve);
         // The database context must be set before the arguments are built, because the same base
         // context object is handed to the handling method as an argument.
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
 
         var arguments = GetMethodArguments(
             apiInfo,
@@ -228,7 +228,7 @@ public class CustomMutationResolvers : BaseCustomResolvers
         var typeForResolve = method.DeclaringType!;
         var serviceProvider = resolverArgs.ServiceProvider;
         var methodOwner = serviceProvider.GetRequiredService(typeForResolve);
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
 
         var arguments = GetMethodArguments(
             apiInfo,
@@ -282,7 +282,7 @@ public class CustomMutationResolvers : BaseCustomResolvers
         var typeForResolve = method.DeclaringType!;
         var serviceProvider = resolverArgs.ServiceProvider;
         var methodOwner = serviceProvider.GetRequiredService(typeForResolve);
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
 
         var arguments = GetMethodArguments(
             apiInfo,
@@ -340,7 +340,7 @@ public class CustomMutationResolvers : BaseCustomResolvers
         var typeForResolve = method.DeclaringType!;
         var serviceProvider = resolverArgs.ServiceProvider;
         var methodOwner = serviceProvider.GetRequiredService(typeForResolve);
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
 
         var arguments = GetMethodArguments(
             apiInfo,

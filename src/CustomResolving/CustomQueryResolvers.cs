@@ -152,7 +152,7 @@ public class CustomQueryResolvers : BaseCustomResolvers
         var ownerData = ownerArgumentName.HasValue() ? resolveContext.Source : null;
         // Db must be set before the arguments are built, because the base context is passed by
         // reference into the method arguments.
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
         var methodArgs = GetMethodArguments(apiInfo, resolverArgs, ownerArgumentName, ownerData);
         var methodArgsValues = methodArgs.Select(a => a.Value).ToArray();
         var (loaderKey, configName) = GetLoaderKeyAndConfigName(apiInfo, methodArgs, resolverArgs);
@@ -204,7 +204,7 @@ public class CustomQueryResolvers : BaseCustomResolvers
         object methodOwner = serviceProvider.GetRequiredService(methodOwnerType);
 
         var ownerData = ownerArgumentName.HasValue() ? resolveContext.Source : null;
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
         var methodArgs = GetMethodArguments(apiInfo, resolverArgs, ownerArgumentName, ownerData);
 
         var orderByPKContainer = new OrderItemsContainer(orderItemType, resolverArgs.ServiceProvider, null);
@@ -259,7 +259,7 @@ public class CustomQueryResolvers : BaseCustomResolvers
         object methodOwner = serviceProvider.GetRequiredService(methodOwnerType);
 
         var ownerData = ownerArgumentName.HasValue() ? resolveContext.Source : null;
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
         var methodArgs = GetMethodArguments(apiInfo, resolverArgs, ownerArgumentName, ownerData);
 
         var methodArgsValues = methodArgs.Select(a => a.Value).ToArray();
@@ -311,7 +311,7 @@ public class CustomQueryResolvers : BaseCustomResolvers
 
         var ownerData = ownerArgumentName.HasValue() ? resolveContext.Source : null;
         // The same db context is stored on the base context and handed to the connection builder.
-        IDbContext dbContext = resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        IDbContext dbContext = resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
         var methodArgs = GetMethodArguments(apiInfo, resolverArgs, ownerArgumentName, ownerData);
         var methodArgsValues = methodArgs.Select(a => a.Value).ToArray();
         var (loaderKey, configName) = GetLoaderKeyAndConfigName(apiInfo, methodArgs, resolverArgs);
@@ -410,7 +410,7 @@ public class CustomQueryResolvers : BaseCustomResolvers
         object methodOwner = serviceProvider.GetRequiredService(methodOwnerType);
 
         var entityPK = (TKey)resolveContext.Source!;
-        resolverArgs.BaseContext.Db = GetDbConext(apiInfo, serviceProvider);
+        resolverArgs.BaseContext.Db = GetDbContext(apiInfo, serviceProvider);
         // The config name is not used, so batch loaders get the default configuration.
         var (loaderKey, _) = GetLoaderKeyAndConfigName(apiInfo, resolverArgs);
 
