@@ -36,7 +36,7 @@ public class ResolverArgs
         ResolveContext = resolveContext;
         // The request user context must carry the service provider under "ServiceProvider".
         // Without it the next line fails on a null provider.
-        ServiceProvider = ((IProvideUserContext)resolveContext).UserContext["ServiceProvider"] as IServiceProvider;
+        ServiceProvider = resolveContext.UserContext["ServiceProvider"] as IServiceProvider;
         DLContextAccessor = ServiceProvider.GetRequiredService<IPlatformDataLoaderContextAccessor>();
 
         // The memory cache is optional; GetService returns null when none is registered.
