@@ -36,13 +36,13 @@ public class ResolverArgs
         ResolveContext = resolveContext;
         // The request user context must carry the service provider under "ServiceProvider".
         // Without it the next line fails on a null provider.
-        ServiceProvider = ((IProvideUserContext)resolveContext).UserContext["ServiceProvider"] as IServiceProvider;
+        ServiceProvider = resolveContext.UserContext["ServiceProvider"] as IServiceProvider;
         DLContextAccessor = ServiceProvider.GetRequiredService<IPlatformDataLoaderContextAccessor>();
 
         // The memory cache is optional; GetService returns null when none is registered.
         var memoryCache = ServiceProvider.GetService<IMemoryCache>();
 
-        BaseContext = ((IResolveFieldContext)resolveContext)!
+        BaseContext = resolveContext
             .GetBaseContextData(memoryCache);
 
         // The supplied database context overrides any context already held by the base context,
