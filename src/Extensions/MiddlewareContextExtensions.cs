@@ -54,7 +54,7 @@ public static class MiddlewareContextExtensions
         return context.UserData.GetValueOrDefault<string, IReadOnlyList<ActionMutationNode>>(NotExistedEntitiesNodeKey) ?? Array.Empty<ActionMutationNode>();
     }
 
-    internal static void AddNotExistedEntities(this IMiddlewareContext context, ActionMutationNode NotExistedEntity)
+    internal static void AddNotExistedEntities(this IMiddlewareContext context, ActionMutationNode notExistedEntity)
     {
         // The list is created on first use; later calls append to it. If another value is stored
         // under this key, the cast gives null and Add throws.
@@ -63,7 +63,7 @@ public static class MiddlewareContextExtensions
             context.UserData.Add(NotExistedEntitiesNodeKey, new List<ActionMutationNode>());
         }
 
-        (context.UserData[NotExistedEntitiesNodeKey] as List<ActionMutationNode>).Add(NotExistedEntity);
+        (context.UserData[NotExistedEntitiesNodeKey] as List<ActionMutationNode>).Add(notExistedEntity);
     }
 
     /// <summary>
