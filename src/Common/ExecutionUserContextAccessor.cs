@@ -31,7 +31,7 @@ public class ExecutionUserContextAccessor
     /// </summary>
     /// <param name="context">The context whose execution <see cref="ObjectDictionary">UserContext</see> is accessed.</param>
     /// <exception cref="ArgumentNullException">The user context of <paramref name="context"/> is <see langword="null"/>.</exception>
-    public ExecutionUserContextAccessor(global::GraphQL.IResolveFieldContext context) : this((IDictionary<string, object?>)context.UserContext)
+    public ExecutionUserContextAccessor(global::GraphQL.IResolveFieldContext context) : this(context.UserContext)
     {
         
     }

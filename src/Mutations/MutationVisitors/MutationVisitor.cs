@@ -209,7 +209,7 @@ namespace Briraria.Platform.GraphQL.Services.Mutations.MutationVisitors
 					case MutationActionType.Update:
 					case MutationActionType.Attach:
 						{
-							var linkedEntity = node.GetRelatedEntity((IMutationEntityData<TLinkedEntity>)(object)actionNode.EntityData, (TEntity)currentEntity);
+							var linkedEntity = node.GetRelatedEntity((IMutationEntityData<TLinkedEntity>)actionNode.EntityData, (TEntity)currentEntity);
 							if (linkedEntity == null)
 							{
 								// Same rule as FindEntity: throw, or record the missing item and
