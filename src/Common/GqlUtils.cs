@@ -47,14 +47,14 @@ public static class GqlFieldNames
     /// <param name="entity"></param>
     /// <returns></returns>
     public static string GetEntitiesCursored(IGqlEntityTypeAdapter entity) =>
-        (entity.PluralName + "Cr").ToGqlFieldName();
+        (entity.PluralName + GqlRules.CursoredFieldEnding).ToGqlFieldName();
     
     /// <summary>
     /// Paged entities as collection GraphQL entry point.
     /// </summary>
     /// <param name="entity"></param>
     /// <returns></returns>
-    public static string GetEntitiesPaged(IGqlEntityTypeAdapter entity) => (entity.PluralName + "Pg").ToGqlFieldName();
+    public static string GetEntitiesPaged(IGqlEntityTypeAdapter entity) => (entity.PluralName + GqlRules.PagedFieldEnding).ToGqlFieldName();
     
     public static string GetEntitiesConnection(IGqlEntityTypeAdapter entity, ConnectionTypeEnum connectionType)
     {
@@ -70,7 +70,7 @@ public static class GqlFieldNames
     {
         // Suffixes "Pg" and "Cr" keep the paged and cursored relation fields apart from the plain
         // relation property.
-        return (connectionType == ConnectionTypeEnum.Paged ? propInfo.Name + "Pg" : propInfo.Name + "Cr").ToGqlFieldName(); 
+        return (connectionType == ConnectionTypeEnum.Paged ? propInfo.Name + GqlRules.PagedFieldEnding : propInfo.Name + GqlRules.CursoredFieldEnding).ToGqlFieldName(); 
     }
 
     public static string GetEntityByPK(IGqlInterfacedTypeAdapter entity) => ("Get" + entity.Name).ToGqlFieldName();
@@ -84,7 +84,7 @@ public static class GqlFieldNames
     /// <param name="propertyInfo"></param>
     /// <returns></returns>
     public static string CreateEntity(IGqlInterfacedTypeAdapter entity, EntityBasePropertyInfo propertyInfo) =>
-        ($"{"Create"}{(propertyInfo is EntityManyToAnyInfo ? entity.Name : "")}{propertyInfo.Name}Of{propertyInfo.Owner.Name}").ToGqlFieldName();
+        ($"{GqlRules.Create}{(propertyInfo is EntityManyToAnyInfo ? entity.Name : "")}{propertyInfo.Name}Of{propertyInfo.Owner.Name}").ToGqlFieldName();
 
     public static string UpdateEntity(IGqlInterfacedTypeAdapter entity) => ("Update" + entity.Name).ToGqlFieldName();
 
@@ -95,7 +95,7 @@ public static class GqlFieldNames
     /// <param name="propertyInfo"></param>
     /// <returns></returns>
     public static string MutateEntity(IGqlInterfacedTypeAdapter entity, EntityBasePropertyInfo propertyInfo) =>
-        ($"{"Mutate"}{(propertyInfo is EntityManyToAnyInfo ? entity.Name : "")}{propertyInfo.Name}Of{propertyInfo.Owner.Name}").ToGqlFieldName();
+        ($"{GqlRules.Mutate}{(propertyInfo is EntityManyToAnyInfo ? entity.Name : "")}{propertyInfo.Name}Of{propertyInfo.Owner.Name}").ToGqlFieldName();
 
     public static string DeleteEntity(IGqlInterfacedTypeAdapter entity) => ("Delete" + entity.Name).ToGqlFieldName();
 
