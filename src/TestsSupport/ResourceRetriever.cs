@@ -11,8 +11,8 @@ public class ResourceRetriever
     /// </summary>
     public static string GetText(string resourceName, Assembly assembly = null)
     {
-        var assambly = assembly ?? Assembly.GetCallingAssembly();
-        using (Stream stream = assambly.GetManifestResourceStream(resourceName))
+        var resourceAssembly = assembly ?? Assembly.GetCallingAssembly();
+        using (Stream stream = resourceAssembly.GetManifestResourceStream(resourceName))
         {
             // GetManifestResourceStream returns null for an unknown name, so this gives a clearer
             // error.
