@@ -12,7 +12,7 @@ namespace Briraria.Platform.GraphQL.Services.GqlTypeAdapters;
 // Содержит информацию для генерации GraphQL-типа по EntityAdapter.
 public abstract class GqlTypeWithPropertiesAdapter : GqlBaseAdapter, IGqlInterfacedTypeAdapter, IGqlRawTypeAndNamespace, IGqlInterfacedTypePartAdapter
 {
-  private readonly Lazy<List<GqlTypeWithPropertiesAdapter>> _сurrentAndBaseTypes;
+  private readonly Lazy<List<GqlTypeWithPropertiesAdapter>> _currentAndBaseTypes;
   private readonly Lazy<List<IGqlInterfacedTypePartAdapter>> _currentAndBaseTypesAndExtensions;
 
   [Obsolete]
@@ -48,7 +48,7 @@ public abstract class GqlTypeWithPropertiesAdapter : GqlBaseAdapter, IGqlInterfa
 
   public List<AltPKInfo> AlternativePKs => RawTypeWithProperties.AlternativePKs;
 
-  public List<GqlTypeWithPropertiesAdapter> CurrentAndBaseTypes => _сurrentAndBaseTypes.Value;
+  public List<GqlTypeWithPropertiesAdapter> CurrentAndBaseTypes => _currentAndBaseTypes.Value;
 
   public List<IGqlInterfacedTypePartAdapter> CurrentAndBaseTypesAndExtensions => _currentAndBaseTypesAndExtensions.Value;
 
@@ -76,7 +76,7 @@ public abstract class GqlTypeWithPropertiesAdapter : GqlBaseAdapter, IGqlInterfa
   public GqlTypeWithPropertiesAdapter(
     TypeWithPropertiesAdapter raw) : base(raw)
   {
-    _сurrentAndBaseTypes = new Lazy<List<GqlTypeWithPropertiesAdapter>>(() => GetBaseTypes(true).ToList());
+    _currentAndBaseTypes = new Lazy<List<GqlTypeWithPropertiesAdapter>>(() => GetBaseTypes(true).ToList());
     _currentAndBaseTypesAndExtensions = new Lazy<List<IGqlInterfacedTypePartAdapter>>(GetCurrentAndBaseTypesAndExtensions);
   }
 
