@@ -160,9 +160,9 @@ public class InterfaceGTBuilder : BaseGTBuilder
             case GqlComponentPropertyAdapter componentProp:
                 // The component interface must exist before its final interface can be used as the
                 // field type.
-                var tCGT = (GqlComponentClassAdapter)componentProp.ComponentClass.GqlComponentClass!;
-                EnsureInterface(tCGT);
-                interfaceGT.AddField(GetFinalInterfaceGT(tCGT), componentProp)
+                var componentClass = (GqlComponentClassAdapter)componentProp.ComponentClass.GqlComponentClass!;
+                EnsureInterface(componentClass);
+                interfaceGT.AddField(GetFinalInterfaceGT(componentClass), componentProp)
                     .AddDescription(GetResourceManager(owner), owner, propInfo);
                 return;
             case GqlSetPropertyAdapter setPropertyAdapter:
@@ -185,8 +185,8 @@ public class InterfaceGTBuilder : BaseGTBuilder
                         {
                             foreach (var connectionType in ConnectionTypeEnumManager.GetValues())
                             {
-                                var connectionArgType = AddConnectionField(owner, connectionType, interfaceGT, targetEntity, propInfo);
-                                AddCustomArgs(connectionArgType, ownersInterfaceNames);
+                                var connectionField = AddConnectionField(owner, connectionType, interfaceGT, targetEntity, propInfo);
+                                AddCustomArgs(connectionField, ownersInterfaceNames);
                             }
                         }
 
@@ -195,22 +195,22 @@ public class InterfaceGTBuilder : BaseGTBuilder
 
                 return;
             case GqlManyToOnePropertyAdapter manyToOne:
-                var refGT = GetEntityWithEnsuredInterface(manyToOne.Mto.Class, manyToOne.Namespace);
-                var fieldManyToOne = interfaceGT.AddField(GetFinalInterfaceGT(refGT), manyToOne);
+                var refEntity = GetEntityWithEnsuredInterface(manyToOne.Mto.Class, manyToOne.Namespace);
+                var fieldManyToOne = interfaceGT.AddField(GetFinalInterfaceGT(refEntity), manyToOne);
                 AddCustomArgs(fieldManyToOne, ownersInterfaceNames);
                 var propertiesNames = manyToOne.FKProperties.Select(prop => prop.Name).ToList();
-                fieldManyToOne.AddDescription(GetResourceManager(owner), owner, propInfo, refGT, propertiesNames);
+                fieldManyToOne.AddDescription(GetResourceManager(owner), owner, propInfo, refEntity, propertiesNames);
                 return;
             case GqlManyToAnyPropertyAdapter manyToAny:
                 // For a many-to-any on an extension, the field is skipped when a target already
                 // has a same-named many-to-any owned elsewhere, so it is not added twice. For a
                 // non-extension owner this is null, and the field is added.
-                var testData = (manyToAny.Owner as ExtensionAdapter)?.Targets
+                var targetHasSameManyToAny = (manyToAny.Owner as ExtensionAdapter)?.Targets
                     .SelectMany(t => t.ApiPropertiesIncludingBase)
                     .Any(p => p is EntityManyToAnyInfo &&
                               p.Owner != manyToAny.Owner && p.Name == manyToAny.Name);
 
-                if (testData == true)
+                if (targetHasSameManyToAny == true)
                     break;
 
                 var linkedEntityNames = manyToAny.LinkedEntities
@@ -238,21 +238,21 @@ public class InterfaceGTBuilder : BaseGTBuilder
 
             case GqlOneToOnePropertyAdapter oneToOne:
 
-                var oneToOneGT = GetEntityWithEnsuredInterface(oneToOne.Oto.Class, oneToOne.Namespace);
-                var fieldOneToOne = interfaceGT.AddField(GetFinalInterfaceGT(oneToOneGT), oneToOne);
+                var oneToOneEntity = GetEntityWithEnsuredInterface(oneToOne.Oto.Class, oneToOne.Namespace);
+                var fieldOneToOne = interfaceGT.AddField(GetFinalInterfaceGT(oneToOneEntity), oneToOne);
                 AddCustomArgs(fieldOneToOne, ownersInterfaceNames);
                 // Null when the one-to-one has no used key; the description call receives that
                 // null as is.
                 var usedKeyProperties = oneToOne.UsedKey?.Properties.Select(p => p.Name).ToList();
-                fieldOneToOne.AddDescription(GetResourceManager(owner), owner, propInfo, oneToOneGT, usedKeyProperties);
+                fieldOneToOne.AddDescription(GetResourceManager(owner), owner, propInfo, oneToOneEntity, usedKeyProperties);
                 return;
 
             case GqlHqlQueryPropertyAdapter hqlQuery:
 
                 if (!hqlQuery.SingleRow)
                 {
-                    var gt = GetEntityWithEnsuredInterface(hqlQuery.LinkedClass, hqlQuery.Namespace);
-                    var field = AddListField(owner, interfaceGT, gt, propInfo);
+                    var linkedEntity = GetEntityWithEnsuredInterface(hqlQuery.LinkedClass, hqlQuery.Namespace);
+                    var field = AddListField(owner, interfaceGT, linkedEntity, propInfo);
                     AddCustomArgs(field, ownersInterfaceNames, hqlQuery);
                     field.AddDescription(GetResourceManager(owner), owner, hqlQuery);
 
@@ -261,15 +261,15 @@ public class InterfaceGTBuilder : BaseGTBuilder
                     foreach (var connectionType in ConnectionTypeEnumManager.GetValues())
                     {
                         var connection = AddConnectionField(
-                            owner, connectionType, interfaceGT, gt, propInfo);
+                            owner, connectionType, interfaceGT, linkedEntity, propInfo);
                         AddCustomArgs(connection, ownersInterfaceNames, hqlQuery);
                     }
 
                     return;
                 }
 
-                var singleGT = GetEntityWithEnsuredInterface(hqlQuery.LinkedClass, hqlQuery.Namespace);
-                var fieldSingle = interfaceGT.AddField(GetFinalInterfaceGT(singleGT), propInfo);
+                var singleEntity = GetEntityWithEnsuredInterface(hqlQuery.LinkedClass, hqlQuery.Namespace);
+                var fieldSingle = interfaceGT.AddField(GetFinalInterfaceGT(singleEntity), propInfo);
                 AddCustomArgs(fieldSingle, ownersInterfaceNames, hqlQuery);
                 fieldSingle.AddDescription(GetResourceManager(owner), owner, hqlQuery);
                 return;
@@ -356,13 +356,13 @@ public class InterfaceGTBuilder : BaseGTBuilder
             return;
 
         var interfaceGT = CreateInterfaceFor(component);
-        var finalInterfaseGT = CreateFinalInterfaceFor(component);
+        var finalInterfaceGT = CreateFinalInterfaceFor(component);
         Schema.RegisterType(interfaceGT);
-        Schema.RegisterType(finalInterfaseGT);
+        Schema.RegisterType(finalInterfaceGT);
         foreach (var propInfo in component.GqlAvailableApiProperties)
         {
             AddProperty(component, propInfo, interfaceGT);
-            AddProperty(component, propInfo, finalInterfaseGT);
+            AddProperty(component, propInfo, finalInterfaceGT);
         }
     }
 
