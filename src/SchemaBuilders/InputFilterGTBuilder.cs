@@ -412,24 +412,24 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
 
         private Type? GetOperationSetGT( GqlSimplePropertyAdapter propInfo )
         {
-            var nullable = !propInfo.IsApiNullable;
+            var notNull = !propInfo.IsApiNullable;
             // The registry is asked with the flag computed above. Only when it has no entry and
             // the property is an enum is an enum operation set built.
-            var fieldBuilder = GqlStandardHbmTypeRegistry.GetHbmTypeInfo( propInfo.HbmType, nullable );
-            if (fieldBuilder is null && propInfo is not null)
+            var hbmTypeInfo = GqlStandardHbmTypeRegistry.GetHbmTypeInfo( propInfo.HbmType, notNull );
+            if (hbmTypeInfo is null && propInfo is not null)
             {
                 if (propInfo.BasePropertyInfo is EntityHbmPropertyInfo { IsEnum: true } info)
                 {
-                    var enumGT = ((GqlEnumAdapter) info.EnumAdapter.GqlEnum).GetEnumType( DataContextInterfaceAssemblies );
+                    var enumType = ((GqlEnumAdapter) info.EnumAdapter.GqlEnum).GetEnumType( DataContextInterfaceAssemblies );
                     // The enum operation set is made generic over the enum type taken from the
                     // data-context interface assemblies. The flag picks between the plain and the
                     // nullable variant.
-                    return nullable
-                        ? typeof( EnumOperationSetGraphType<> ).MakeGenericType( enumGT )
-                        : typeof( NullableEnumOperationSetGraphType<> ).MakeGenericType( enumGT );
+                    return notNull
+                        ? typeof( EnumOperationSetGraphType<> ).MakeGenericType( enumType )
+                        : typeof( NullableEnumOperationSetGraphType<> ).MakeGenericType( enumType );
                 }
             }
-            return fieldBuilder?.OperationSetGT;
+            return hbmTypeInfo?.OperationSetGT;
         }
     }
 }
