@@ -275,7 +275,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
             var filterInput = CreateFilterGT( filterType );
             filterInput.Name = GqlRules.FilterInputTypeName( type );
             // Registration comes before any field is added, so recursion through components, links
-            // or and/or can reach this filter. Line 244 then returns the half-built instance
+            // or and/or can reach this filter. The check above then returns the half-built instance
             // instead of building another.
             Schema.RegisterType( filterInput );
 

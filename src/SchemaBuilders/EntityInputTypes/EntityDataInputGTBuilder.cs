@@ -183,7 +183,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 
 			var resultType = new BrirariaInputObjectGraphType();
 			// The type is stored before its fields are built, so a property that leads back to
-			// this type, directly or through components and links, finds it at 168 and stops
+			// this type, directly or through components and links, finds it at the check above and stops
 			// instead of recursing forever.
 			SetResultGTFunction(type, resultType);
 
