@@ -198,8 +198,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 			{
 				// When MakePKNotNull is set the key fields get false, otherwise null, which leaves
 				// the nullability choice to AddPKFieldsToGT.
-				bool? MakePKAsNotNull = MakePKNotNull ? false : null;
-				AddPKFieldsToGT(entity, resultType, MakePKAsNotNull);
+				bool? isPKNullable = MakePKNotNull ? false : null;
+				AddPKFieldsToGT(entity, resultType, isPKNullable);
 			}
 
 			foreach (var property in type
@@ -223,8 +223,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 							// type on the next line.
 							EnsureType(componentClass);
 
-							var componenGT = GetResultGTFunction(componentClass) as IGraphType;
-							resultType.AddField(componenGT, componentProperty)
+							var componentGT = GetResultGTFunction(componentClass);
+							resultType.AddField(componentGT, componentProperty)
 							.AddDescription(GetResourceManager(type), type, componentProperty);
 							break;
 						}
