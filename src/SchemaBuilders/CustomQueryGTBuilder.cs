@@ -61,7 +61,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
             // it counts toward the one-entity-argument limit like a plain entity.
             if((entity = GetEntity(elementType, false)) != null)
             {
-                return ((IGraphType)GetFinalInterfaceGraphType(entity), entity);
+                return (GetFinalInterfaceGraphType(entity), entity);
             }
 
             // Non-entity element types are resolved recursively, so nested collections become
@@ -125,13 +125,13 @@ public class CustomQueryGTBuilder:CustomGTBuilder
         // Technical parameters are excluded here, so they never become GraphQL arguments.
         foreach(var param in method.GetParameters().Where(p=>!MethodArgument.IsTechnical(p)).ToArray())
         {
-            var (argGqlType, paramGqlEntityAdaper) = GetArgumentGqlType(param.ParameterType, method);
+            var (argGqlType, paramGqlEntityAdapter) = GetArgumentGqlType(param.ParameterType, method);
             // An entity parameter is not added as an argument; the field is instead attached to
             // that entity's types and the value comes from the parent object.
-            if(paramGqlEntityAdaper != null)
+            if(paramGqlEntityAdapter != null)
             {
                 ++entityArgCount;
-                paramEntity = paramGqlEntityAdaper;
+                paramEntity = paramGqlEntityAdapter;
                 sourceArgName = param.Name;
             }
             else
@@ -181,11 +181,11 @@ public class CustomQueryGTBuilder:CustomGTBuilder
 
         foreach(var param in method.GetParameters().Where(p=>!MethodArgument.IsTechnical(p)).ToArray())
         {
-            var (argGqlType, paramGqlEntityAdaper) = GetArgumentGqlType(param.ParameterType, method);
-            if(paramGqlEntityAdaper != null)
+            var (argGqlType, paramGqlEntityAdapter) = GetArgumentGqlType(param.ParameterType, method);
+            if(paramGqlEntityAdapter != null)
             {
                 ++entityArgCount;
-                paramEntity = paramGqlEntityAdaper;
+                paramEntity = paramGqlEntityAdapter;
                 sourceArgName = param.Name;
             }
             else
@@ -247,7 +247,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
         var paramName = genInfo.sourceArgName;
         // The order item class is looked up by name in the resolvers assembly; the result is null
         // if that class is absent.
-        var returnType = ResolversAssembly.GetType(CSNames.OrderItemClassFullName((ITypeWithPropertiesAdapter)returnGqlEntity.Entity));
+        var returnType = ResolversAssembly.GetType(CSNames.OrderItemClassFullName(returnGqlEntity.Entity));
 
         // Resolvers and adding fields. The field with different arguments is placed in interface also 
         if(paramEntity == null)
@@ -303,7 +303,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
         foreach(var gt in type.GetDerivedTypesFlat(true))
         {
             // Include into wide GTs also for sharing saame schema between Data and Edit APIs
-            ((ComplexGraphType<object>)gt.WideClassGT).AddField(field);
+            gt.WideClassGT.AddField(field);
         }
     }
 
@@ -312,7 +312,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
         // and now finally we can add fields
         foreach(var gt in type.GetDerivedTypesFlat(true))
         {
-            ((IComplexGraphType)GetFinalInterfaceGraphType(gt)).AddField(field);
+            GetFinalInterfaceGraphType(gt).AddField(field);
         }
     }
 
