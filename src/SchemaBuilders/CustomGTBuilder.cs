@@ -145,15 +145,15 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
         /// </summary>
         protected IGraphType GetComplexInputType(Type argType)
         {
-            (Type parent, Type child) = Schema.TypeMappings.LastOrDefault(instance => instance.clrType == argType);
-            if (parent != null || child != null)
+            (Type clrType, Type graphType) = Schema.TypeMappings.LastOrDefault(instance => instance.clrType == argType);
+            if (clrType != null || graphType != null)
             {
-                var additionalInstance = Schema.AdditionalTypeInstances.LastOrDefault(instance => instance.GetType() == child);
+                var additionalInstance = Schema.AdditionalTypeInstances.LastOrDefault(instance => instance.GetType() == graphType);
                 if (additionalInstance != null)
                     return additionalInstance;
             }
             var type = Schema.GetMappingInputType(argType);
-            return (IGraphType)((IServiceProvider)Schema).GetRequiredService(type);
+            return (IGraphType)Schema.GetRequiredService(type);
         }
 
         protected IGraphType GetComplexOutputType(Type argType)
@@ -180,12 +180,12 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
         /// </summary>
         protected void AddFieldIfNotExists(FieldType field, MethodApiInfo apiInfo)
         {
-            var alreadyAdded = ((IComplexGraphType)BaseGraphType).Fields.OfType<BrirariaFieldType>().FirstOrDefault(x => x.Name == field.Name);
+            var alreadyAdded = BaseGraphType.Fields.OfType<BrirariaFieldType>().FirstOrDefault(x => x.Name == field.Name);
             if (alreadyAdded != null)
             {
                 throw new InvalidOperationException(Resources.RegistrationDuplicateCustomMethod.F(alreadyAdded.ApiInfo.Method.DeclaringType.FullName, alreadyAdded.ApiInfo.Method, apiInfo.Method.DeclaringType.FullName, apiInfo.Method));
             }
-            ((IComplexGraphType)BaseGraphType).AddField(field);
+            BaseGraphType.AddField(field);
         }
         public void AddField(MethodApiInfo apiInfo)
         {
