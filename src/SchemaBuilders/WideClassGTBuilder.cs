@@ -295,17 +295,17 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
               var polymorphicInterface =
                   this.Registry.NameToPolymorphicInterface[GqlRules.PolymorphicInterfaceName(manyToAnyProp.BasePropertyInfo)];
 
-              foreach (var linkedEntitie in linkedEntities)
+              foreach (var linkedEntity in linkedEntities)
               {
                 // The tracking set stops the same polymorphic interface from being added twice to
                 // an entity's wide type when several properties share that interface.
-                if (!linkedEntitie.PolymorphicManyToAnyInterfacesImplementedByWideClass.Contains(polymorphicInterface))
+                if (!linkedEntity.PolymorphicManyToAnyInterfacesImplementedByWideClass.Contains(polymorphicInterface))
                 {
                   // The linked entity's wide type must exist before an interface can be attached
                   // to it, so it is created on demand here.
-                  this.EnsureWideClassGT(linkedEntitie);
-                  linkedEntitie.WideClassGT.AddResolvedInterface(polymorphicInterface);
-                  linkedEntitie.PolymorphicManyToAnyInterfacesImplementedByWideClass.Add(polymorphicInterface);
+                  this.EnsureWideClassGT(linkedEntity);
+                  linkedEntity.WideClassGT.AddResolvedInterface(polymorphicInterface);
+                  linkedEntity.PolymorphicManyToAnyInterfacesImplementedByWideClass.Add(polymorphicInterface);
                 }
               }
 
