@@ -45,7 +45,7 @@ public class GqlApiQueryAdapter : GqlTypeWithPropertiesAdapter, IGqlEntityTypeAd
 	}
 
 	public string PluralName
-		=> ((TypeWithPropertiesAdapter)QueryAdapter).PluralName;
+		=> QueryAdapter.PluralName;
 
 
 	/// <summary>
@@ -87,11 +87,11 @@ public class GqlApiQueryAdapter : GqlTypeWithPropertiesAdapter, IGqlEntityTypeAd
 		get => _gqlEntityAdapter.FTGroupsIncludingBase;
 	}
 
-	public GqlApiQueryAdapter(HqlQueryAdapter hqlQueryAdapter, GqlTypesRegistry gqlTypeWithPropertiesAdapter) : base(hqlQueryAdapter)
+	public GqlApiQueryAdapter(HqlQueryAdapter hqlQueryAdapter, GqlTypesRegistry registry) : base(hqlQueryAdapter)
 	{
 		// Throws if the registry holds no adapter for the base entity, so entities must be
 		// registered before their queries.
-		_gqlEntityAdapter = gqlTypeWithPropertiesAdapter.EntityToGqlEntity[hqlQueryAdapter.BaseEntityAdapter];
+		_gqlEntityAdapter = registry.EntityToGqlEntity[hqlQueryAdapter.BaseEntityAdapter];
 	}
 
 	public override Type GetFilterType(Assembly assembly)
