@@ -29,7 +29,7 @@ public class ByteArrayGraphType : ScalarGraphType
     /// <summary>
     /// Non-string input gives null. Invalid Base64 throws FormatException.
     /// </summary>
-    public override object? ParseValue(object? value) => (value as string) is string str ? Convert.FromBase64String(str) : null;
+    public override object? ParseValue(object? value) => value is string str ? Convert.FromBase64String(str) : null;
 
-    public override object? ParseLiteral(GraphQLValue value) => (value as GraphQLStringValue) is GraphQLStringValue str ? ParseValue(str.Value.ToString()) : null;
+    public override object? ParseLiteral(GraphQLValue value) => value is GraphQLStringValue str ? ParseValue(str.Value.ToString()) : null;
 }
