@@ -23,7 +23,7 @@ public class TimeSpanMicrosecondsGraphType : ScalarGraphType
     {
         return value switch
         {
-            TimeSpan timeSpan => timeSpan.Ticks / 10,
+            TimeSpan timeSpan => timeSpan.Ticks / TimeSpan.TicksPerMicrosecond,
             int i => i,
             long l => l,
             _ => null,
@@ -34,8 +34,8 @@ public class TimeSpanMicrosecondsGraphType : ScalarGraphType
     {
         return value switch
         {
-            int i => TimeSpan.FromTicks((long)i * 10),
-            long l => TimeSpan.FromTicks(l * 10),
+            int i => TimeSpan.FromTicks(i * TimeSpan.TicksPerMicrosecond),
+            long l => TimeSpan.FromTicks(l * TimeSpan.TicksPerMicrosecond),
             TimeSpan timeSpan => timeSpan,
             _ => null,
         };
@@ -50,7 +50,7 @@ public class TimeSpanMicrosecondsGraphType : ScalarGraphType
                 // long.MaxValue / 10 overflow when multiplied.
                 if (long.TryParse(intVal.Value, out var intValue))
                 {
-                    return TimeSpan.FromTicks((long)intValue * 10);
+                    return TimeSpan.FromTicks(intValue * TimeSpan.TicksPerMicrosecond);
                 }
                 break;
             case GraphQLNullValue:
