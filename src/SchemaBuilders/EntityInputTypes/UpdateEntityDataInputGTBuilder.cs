@@ -34,7 +34,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
         private Func<GqlEntityAdapter, EntityBasePropertyInfo, InputObjectGraphType> _ensureMutateEntityDataContainerInputType;
 
         [Obsolete]
-        private Func<EntityManyToAnyInfo, InputObjectGraphType> _ensureCreatePolymorphicEntitiesDataContainerInputType;
+        private Func<EntityManyToAnyInfo, InputObjectGraphType> _ensureMutatePolymorphicEntitiesDataContainerInputType;
 
         /// <summary>
         /// Set only by the adapter-based constructor. It supplies the input type for a 1:Many
@@ -46,7 +46,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
         /// Set only by the adapter-based constructor. It supplies the input type for a polymorphic
         /// many-to-any property.
         /// </summary>
-        private Func<GqlManyToAnyPropertyAdapter, InputObjectGraphType> _ensureCreatePolymorphicEntitiesDataContainerGqlInputType;
+        private Func<GqlManyToAnyPropertyAdapter, InputObjectGraphType> _ensureMutatePolymorphicEntitiesDataContainerGqlInputType;
 
         #region Абстрактные свойства базового класса
 
@@ -89,7 +89,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
         /// </summary>
         [Obsolete]
         protected override Func<EntityManyToAnyInfo, InputObjectGraphType> EnsurePolymorphicDataContainerInputTypeFunction =>
-            _ensureCreatePolymorphicEntitiesDataContainerInputType;
+            _ensureMutatePolymorphicEntitiesDataContainerInputType;
 
         /// <summary>
         /// Returns whatever the adapter-based constructor stored. If the older constructor was
@@ -99,7 +99,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
             _ensureMutateEntityDataContainerGqlInputType;
 
         protected override Func<GqlManyToAnyPropertyAdapter, InputObjectGraphType> EnsurePolymorphicDataContainerGqlInputTypeFunction =>
-            _ensureCreatePolymorphicEntitiesDataContainerGqlInputType;
+            _ensureMutatePolymorphicEntitiesDataContainerGqlInputType;
 
         /// <summary>
         /// Должны ли свойства быть необязательными
@@ -135,13 +135,13 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
         public UpdateEntityDataInputGTBuilder(
             BaseGTBuilderArgs args,
             Func<GqlEntityAdapter, EntityBasePropertyInfo, InputObjectGraphType> ensureMutateEntityDataContainerInputType,
-            Func<EntityManyToAnyInfo, InputObjectGraphType> ensureCreatePolymorphicEntitiesDataContainerInputType)
+            Func<EntityManyToAnyInfo, InputObjectGraphType> ensureMutatePolymorphicEntitiesDataContainerInputType)
             : base(args)
         {
             // Stored as given, without a null check. A null factory only shows up when the base
             // class calls it.
             _ensureMutateEntityDataContainerInputType = ensureMutateEntityDataContainerInputType;
-            _ensureCreatePolymorphicEntitiesDataContainerInputType = ensureCreatePolymorphicEntitiesDataContainerInputType;
+            _ensureMutatePolymorphicEntitiesDataContainerInputType = ensureMutatePolymorphicEntitiesDataContainerInputType;
 
         }
 
@@ -152,12 +152,12 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
         public UpdateEntityDataInputGTBuilder(
             BaseGTBuilderArgs args,
             Func<GqlEntityAdapter, IGqlBasePropertyAdapter<EntityBasePropertyInfo>, InputObjectGraphType> ensureMutateEntityDataContainerGqlInputType,
-            Func<GqlManyToAnyPropertyAdapter, InputObjectGraphType> ensureCreatePolymorphicEntitiesDataContainerGqlInputType)
+            Func<GqlManyToAnyPropertyAdapter, InputObjectGraphType> ensureMutatePolymorphicEntitiesDataContainerGqlInputType)
             : base(args)
         {
             // Stored as given, without a null check, the same as in the older constructor.
             _ensureMutateEntityDataContainerGqlInputType = ensureMutateEntityDataContainerGqlInputType;
-            _ensureCreatePolymorphicEntitiesDataContainerGqlInputType = ensureCreatePolymorphicEntitiesDataContainerGqlInputType;
+            _ensureMutatePolymorphicEntitiesDataContainerGqlInputType = ensureMutatePolymorphicEntitiesDataContainerGqlInputType;
         }
 
 
