@@ -154,10 +154,10 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 		/// </summary>
 		public CreateEntityDataInputGTBuilder(BaseGTBuilderArgs args,
 			Func<GqlEntityAdapter, IGqlBasePropertyAdapter<EntityBasePropertyInfo>, InputObjectGraphType> ensureCreateEntityDataContainerGqlInputType,
-			Func<GqlManyToAnyPropertyAdapter, InputObjectGraphType> ensureCreatePolymorphicEntitiesDataContainergqlInputType) : base(args)
+			Func<GqlManyToAnyPropertyAdapter, InputObjectGraphType> ensureCreatePolymorphicEntitiesDataContainerGqlInputType) : base(args)
 		{
 			_ensureCreateEntityDataContainerGqlInputType = ensureCreateEntityDataContainerGqlInputType;
-			_ensureCreatePolymorphicEntitiesDataContainerGqlInputType = ensureCreatePolymorphicEntitiesDataContainergqlInputType;
+			_ensureCreatePolymorphicEntitiesDataContainerGqlInputType = ensureCreatePolymorphicEntitiesDataContainerGqlInputType;
 		}
 	}
 }
