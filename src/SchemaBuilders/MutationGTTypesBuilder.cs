@@ -202,7 +202,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
         private InputObjectGraphType EnsurePolymorphicEntitiesDataContainerInputType(GqlManyToAnyPropertyAdapter propertyInfo, bool isCreation)
         {
             // Create one container type per entity
-            var oneCotainerPerEntity = propertyInfo.LinkedEntitiesWithMutationSupport.AsGqlEntities().SortedDistinct().ToList();
+            var linkedEntities = propertyInfo.LinkedEntitiesWithMutationSupport.AsGqlEntities().SortedDistinct().ToList();
 
             string name;
             if (isCreation)
@@ -225,7 +225,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                     Name = name
                 };
 
-                var entitiesString = string.Join(", ", oneCotainerPerEntity.Select(e => e.Name));
+                var entitiesString = string.Join(", ", linkedEntities.Select(e => e.Name));
                 if (isCreation)
                 {
                     gt.Description = Properties.Resources.PolymorphicCreationContainer.F(entitiesString);
@@ -235,7 +235,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                     gt.Description = Properties.Resources.PolymorphicMutationContainer.F(entitiesString);
                 }
 
-                foreach (var entity in oneCotainerPerEntity)
+                foreach (var entity in linkedEntities)
                 {
                     InputObjectGraphType itemGt;
                     if (isCreation)
