@@ -183,7 +183,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 
 			var resultType = new BrirariaInputObjectGraphType();
 			// The type is stored before its fields are built, so a property that leads back to
-			// this type, directly or through components and links, finds it at 168 and stops
+			// this type, directly or through components and links, finds it at the check above and stops
 			// instead of recursing forever.
 			SetResultGTFunction(type, resultType);
 
@@ -198,8 +198,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 			{
 				// When MakePKNotNull is set the key fields get false, otherwise null, which leaves
 				// the nullability choice to AddPKFieldsToGT.
-				bool? MakePKAsNotNull = MakePKNotNull ? false : null;
-				AddPKFieldsToGT(entity, resultType, MakePKAsNotNull);
+				bool? isPKNullable = MakePKNotNull ? false : null;
+				AddPKFieldsToGT(entity, resultType, isPKNullable);
 			}
 
 			foreach (var property in type
@@ -223,8 +223,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders.EntityInputTypes
 							// type on the next line.
 							EnsureType(componentClass);
 
-							var componenGT = GetResultGTFunction(componentClass) as IGraphType;
-							resultType.AddField(componenGT, componentProperty)
+							var componentGT = GetResultGTFunction(componentClass);
+							resultType.AddField(componentGT, componentProperty)
 							.AddDescription(GetResourceManager(type), type, componentProperty);
 							break;
 						}
