@@ -67,15 +67,15 @@ public static class LinqExtensions
     {
         var orderLinkExpressions = GetOrderExpression<TEntity>(orderItem, serviceProvider);
         var lambdaExpression = orderLinkExpressions.lambdaExpr;
-        var joinVisitors = orderLinkExpressions.joinExpressions;
+        var joinExpressions = orderLinkExpressions.joinExpressions;
 
         Expression newExpr;
         // Without linked path parts, a plain OrderBy is enough. Otherwise left joins to the linked
         // sets are added before ordering.
-        if (joinVisitors.Count == 0)
+        if (joinExpressions.Count == 0)
             newExpr = new OrderByVisitor<TEntity>(lambdaExpression, direction).SetOrderBy(source.Expression);
         else
-            newExpr = new LeftJoinAndOrderByVisitor<TEntity>(joinVisitors, lambdaExpression, direction)
+            newExpr = new LeftJoinAndOrderByVisitor<TEntity>(joinExpressions, lambdaExpression, direction)
                 .AddJoinAndOrderBy(source.Expression);
 
         return source.Provider.CreateQuery<TEntity>(newExpr);
@@ -153,8 +153,8 @@ public static class LinqExtensions
     public static IQueryable<TOwner> LeftJoinAndOrderBy<TOwner>(this IQueryable<TOwner> source,
         LambdaExpression expression, LambdaExpression order, SortDirection sortDirection)
     {
-        var expr = new LeftJoinAndOrderByVisitor<TOwner>(expression, order, sortDirection);
-        var newExpr = expr.AddJoinAndOrderBy(source.Expression);
+        var visitor = new LeftJoinAndOrderByVisitor<TOwner>(expression, order, sortDirection);
+        var newExpr = visitor.AddJoinAndOrderBy(source.Expression);
 
         return source.Provider.CreateQuery<TOwner>(
             newExpr);
@@ -164,8 +164,8 @@ public static class LinqExtensions
         List<(LambdaExpression innerKeySelector, LambdaExpression outerKeySelector)> expression,
         LambdaExpression order, SortDirection sortDirection)
     {
-        var expr = new LeftJoinAndOrderByVisitor<TOwner>(expression, order, sortDirection);
-        var newExpr = expr.AddJoinAndOrderBy(source.Expression);
+        var visitor = new LeftJoinAndOrderByVisitor<TOwner>(expression, order, sortDirection);
+        var newExpr = visitor.AddJoinAndOrderBy(source.Expression);
 
         return source.Provider.CreateQuery<TOwner>(
             newExpr);
@@ -174,8 +174,8 @@ public static class LinqExtensions
     public static IQueryable<TOwner> JoinAndOrderBy<TOwner>(this IQueryable<TOwner> source,
         LambdaExpression expression, LambdaExpression order, SortDirection sortDirection)
     {
-        var expr = new JoinAndOrderByVisitor<TOwner>(expression, order, sortDirection);
-        var newExpr = expr.AddJoinAndOrderBy(source.Expression);
+        var visitor = new JoinAndOrderByVisitor<TOwner>(expression, order, sortDirection);
+        var newExpr = visitor.AddJoinAndOrderBy(source.Expression);
 
         return source.Provider.CreateQuery<TOwner>(newExpr);
     }
@@ -338,7 +338,7 @@ public static class LinqExtensions
         (Expression<Func<TEntity, TKeyRecordType>> selectCounterExpression, Expression<Func<TKeyRecordType, bool>
             >
             whereCounterExpression) GetExpressions<TEntity, TKeyRecordType>(OrderItemsContainer orderItemsContainer,
-                Dictionary<string, object?> PKValuePairs, bool invertSorting)
+                Dictionary<string, object?> pkValuePairs, bool invertSorting)
     {
         var entityParameter = Expression.Parameter(typeof(TEntity), "x");
         var keyRecordParameter = Expression.Parameter(typeof(TKeyRecordType), "x");
@@ -348,13 +348,13 @@ public static class LinqExtensions
 
         // Incoming key names are matched case-insensitively and re-keyed to the exact BuiltPath,
         // so the lookup below can be case-sensitive. Unknown names throw.
-        foreach (var pk in PKValuePairs.Keys)
+        foreach (var pk in pkValuePairs.Keys)
         {
             var orderItem = orderItemsContainer.OrderPKItems.ToList().Find(x => x.BuiltPath.ToUpper() == pk.ToUpper());
             if (orderItem == null)
                 throw new ArgumentException("Invalid key " + pk);
 
-            convertedValuePairs.Add(pk != orderItem.BuiltPath ? orderItem.BuiltPath : pk, PKValuePairs[pk]);
+            convertedValuePairs.Add(pk != orderItem.BuiltPath ? orderItem.BuiltPath : pk, pkValuePairs[pk]);
         }
 
         var bindings = new List<MemberBinding>();
