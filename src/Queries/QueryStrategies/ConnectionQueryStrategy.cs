@@ -289,7 +289,7 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 		{
 			// Grouping and counting are passed as a delegate so the group query runs server-side.
 			// Only keys with at least one row come back.
-			Func<IQueryable<TEntity>, IQueryable<KeyCounter<TKey>>> selectManyCoreParams =
+			Func<IQueryable<TEntity>, IQueryable<KeyCounter<TKey>>> countPerKeyQuery =
 				entities => entities
 					.GroupBy(getKey)
 					.Select(gr => new KeyCounter<TKey>
@@ -299,7 +299,7 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 					});
 			var countPerKey = await query
 				.AsNoTracking()
-				.GroupCountAsync(selectManyCoreParams, _context.ServiceProvider, new QueryContext<TEntity>(_context.BaseContext!));
+				.GroupCountAsync(countPerKeyQuery, _context.ServiceProvider, new QueryContext<TEntity>(_context.BaseContext!));
 			foreach (var group in countPerKey)
 				result[group.Key].TotalCount = group.Count;
 		}
@@ -307,14 +307,14 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 		private async Task SetAnyGroupAsync<TKey>(Dictionary<TKey, PlatformConnection<TEntity>> result,
 			IQueryable<TEntity> query, Expression<Func<TEntity, TKey>> getKey) where TKey : class
 		{
-			Func<IQueryable<TEntity>, IQueryable<TKey>> selectManyCoreParams =
+			Func<IQueryable<TEntity>, IQueryable<TKey>> distinctKeysQuery =
 				entities => entities
 					.Select(getKey)
 					.Distinct();
 
 			var groupedKeys = await query
 				.AsNoTracking()
-				.ToListAsync(selectManyCoreParams, _context.ServiceProvider, new QueryContext<TEntity>(_context.BaseContext!));
+				.ToListAsync(distinctKeysQuery, _context.ServiceProvider, new QueryContext<TEntity>(_context.BaseContext!));
 			foreach (var key in groupedKeys)
 				result[key].Any = true;
 		}
@@ -326,14 +326,14 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 		{
 			// Counting is done in memory. One key is loaded per joined row, then grouped. For
 			// example, parent keys [A, A, B] give A = 2 and B = 1.
-			var entities = await query
+			var parentKeys = await query
 				.AsNoTracking()
 				.ToKeyRecordListForGroupAsync<TEntity, TKeyRecord>(entities => entities
 						.ModifySelectManyWithJoinResult<TKeyRecord, TOwner, TEntity>()
 						.Select(j => j.Left),
 					_context.ServiceProvider, new QueryContext<TEntity>(_context.BaseContext!));
-			var entityGroups = entities.GroupBy(k => k);
-			var countPerKey = entityGroups.Select(gr => new KeyCounter<TKeyRecord>
+			var keyGroups = parentKeys.GroupBy(k => k);
+			var countPerKey = keyGroups.Select(gr => new KeyCounter<TKeyRecord>
 			{
 				Key = gr.Key,
 				Count = gr.Count()
@@ -375,7 +375,7 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 				.SetValue(orderItem, SortDirection.Descending);
 
 			orderItem.EnsurePathAndDirection();
-			var newProps = new List<OrderItem>();
+			var newItems = new List<OrderItem>();
 			var firstFt = true;
 			// The score item is inserted once, just before the first high-level item whose path
 			// parts are the same reference as a primary-key order item. Score then ranks ahead of
@@ -385,14 +385,14 @@ namespace Briraria.Platform.GraphQL.Services.Queries.QueryStrategies
 			{
 				if (firstFt && OrderBy.OrderPKItems.Any(x => ReferenceEquals(x.BuiltPathParts, item.BuiltPathParts)))
 				{
-					newProps.Add(orderItem);
+					newItems.Add(orderItem);
 					firstFt = false;
 				}
-				newProps.Add(item);
+				newItems.Add(item);
 			}
 			if (firstFt)
-				newProps.Add(orderItem);
-			OrderBy.HighLevelItems = newProps;
+				newItems.Add(orderItem);
+			OrderBy.HighLevelItems = newItems;
 		}
 	}
 }
