@@ -205,15 +205,15 @@ internal class JoinAndOrderByVisitor<TOwner>: BaseOrderByExpressionVisitor
         {
             var (parentLambdaExpression, selectManyLambdaExpression) = tuple;
 
-            var result = selectManyLambdaExpression.Body.Type.GenericTypeArguments[0];
+            var rightType = selectManyLambdaExpression.Body.Type.GenericTypeArguments[0];
             // _selectManyType ends up as the outermost JoinResult type. Each later join nests the
             // previous row as Left.
-            var joinResultType = _selectManyType = typeof(JoinResult<,>).MakeGenericType(sourceType, result);
+            var joinResultType = _selectManyType = typeof(JoinResult<,>).MakeGenericType(sourceType, rightType);
 
             var leftProperty = joinResultType.GetProperty("Left");
             var rightProperty = joinResultType.GetProperty("Right");
 
-            var rightParameter = Expression.Parameter(result, "right");
+            var rightParameter = Expression.Parameter(rightType, "right");
             var leftParameter = Expression.Parameter(sourceType, "left");
 
             var newExpression = Expression.New(joinResultType);
@@ -225,7 +225,7 @@ internal class JoinAndOrderByVisitor<TOwner>: BaseOrderByExpressionVisitor
 
             var selectManyExpression = ReplaceSelectManyIfNeeded(leftParameter, selectManyLambdaExpression, parentLambdaExpression);
             newSourceExpression = Expression.Call(typeof(Queryable), "SelectMany",
-                new[] { sourceType, result, joinResultType },
+                new[] { sourceType, rightType, joinResultType },
                 newSourceExpression, selectManyExpression, resultLambda);
 
             // The IEnumerable converts are removed again after the call is built, leaving plain

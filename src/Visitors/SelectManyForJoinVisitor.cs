@@ -69,9 +69,9 @@ internal class SelectManyForJoinVisitor<TSource,TCollection>: BaseOrderByExpress
     {
         var leftProperty = JoinType.GetProperty("Left");
         var rightProperty = JoinType.GetProperty("Right");
-        var result = node.Type.GenericTypeArguments[0];
+        var rightType = node.Type.GenericTypeArguments[0];
 
-        var rightParameter = Expression.Parameter(result, "right");
+        var rightParameter = Expression.Parameter(rightType, "right");
         var leftParameter = Expression.Parameter(typeof(TSource), "left");
 
         var newExpression = Expression.New(JoinType);
@@ -81,6 +81,6 @@ internal class SelectManyForJoinVisitor<TSource,TCollection>: BaseOrderByExpress
             rightParameter);
 
         return Expression.Call(typeof(Queryable), "SelectMany",
-            new[] { typeof(TSource), result, JoinType }, node.Arguments[0], node.Arguments[1], resultLambda);
+            new[] { typeof(TSource), rightType, JoinType }, node.Arguments[0], node.Arguments[1], resultLambda);
     }
 }
