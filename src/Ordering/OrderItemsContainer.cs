@@ -94,18 +94,18 @@ public class OrderItemsContainer
             if (greaterThan != null)
             {
                 var previousDifferentElements = HighLevelItems.Take(itemCounter);
-                var counter2 = 0;
+                var previousIndex = 0;
                 foreach (var previousDifferentElement in previousDifferentElements)
                 {
-                    orderItem = HighLevelItems[counter2];
-                    value = values[counter2];
+                    orderItem = HighLevelItems[previousIndex];
+                    value = values[previousIndex];
                     prop = GetMember(pe, orderItem);
 
                     var singleEquality = Expression.Equal(prop, prop.ConvertedConstant(value));
 
                     seriesAndEquality.Add(singleEquality);
 
-                    counter2++;
+                    previousIndex++;
                 }
 
                 seriesAndEquality.Add(greaterThan);
