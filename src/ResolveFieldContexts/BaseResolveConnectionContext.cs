@@ -118,7 +118,7 @@ namespace Briraria.Platform.GraphQL.Services.ResolveFieldContexts
         /// </summary>
         public BaseResolveConnectionContext(ResolverArgs resolverArgs, ResolveConnectionContextArgs connectionArgs) : base(resolverArgs.ResolveContext)
         {
-            var iResolveFieldContext = resolverArgs.ResolveContext;
+            var resolveContext = resolverArgs.ResolveContext;
 
             ResolverArgs = resolverArgs;
 
@@ -135,10 +135,10 @@ namespace Briraria.Platform.GraphQL.Services.ResolveFieldContexts
 
             // These flags record which connection fields the query selected, letting strategies
             // skip work nobody asked for.
-            TotalCountRequested = iResolveFieldContext.HasField(GqlFieldNames.ConnectionType_TotalCount);
-            AnyRequested = iResolveFieldContext.HasField(GqlFieldNames.ConnectionType_Any);
-            ItemsOrEdgesRequested = iResolveFieldContext.HasField(GqlFieldNames.ConnectionType_Edges) || iResolveFieldContext.HasField(GqlFieldNames.ConnectionType_Items);
-            PageInfoRequested = iResolveFieldContext.HasField(GqlFieldNames.ConnectionType_PageInfo);
+            TotalCountRequested = resolveContext.HasField(GqlFieldNames.ConnectionType_TotalCount);
+            AnyRequested = resolveContext.HasField(GqlFieldNames.ConnectionType_Any);
+            ItemsOrEdgesRequested = resolveContext.HasField(GqlFieldNames.ConnectionType_Edges) || resolveContext.HasField(GqlFieldNames.ConnectionType_Items);
+            PageInfoRequested = resolveContext.HasField(GqlFieldNames.ConnectionType_PageInfo);
 
             OrderItemType = connectionArgs.OrderItemType;
             OrderItemArrayType = connectionArgs.OrderItemArrayType;
