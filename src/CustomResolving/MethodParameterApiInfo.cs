@@ -23,7 +23,7 @@ public class MethodParameterApiInfo
     /// <summary>
     /// Holds the types already visited, so recursion stops on cyclic or repeated property types.
     /// </summary>
-    private List<Type> listOfTypes = [];
+    private List<Type> visitedTypes = [];
 
     public Dictionary<Type, Type> MappedTypes { get; } = new Dictionary<Type, Type>();
 
@@ -44,9 +44,9 @@ public class MethodParameterApiInfo
     private void SetMappedTypes(Type type)
     {
         // Without this guard, a self-referencing property type would recurse without end.
-        if(listOfTypes.Contains(type))
+        if(visitedTypes.Contains(type))
             return;
-        listOfTypes.Add(type);
+        visitedTypes.Add(type);
         if (IsQueryFilterType(type, out var filterType))
         {
             // TryAdd keeps the first mapping found for a type during the depth-first walk.
