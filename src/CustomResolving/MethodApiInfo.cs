@@ -45,8 +45,7 @@ public class MethodApiInfo
         List<GqlEntityAdapter> allEntities, Assembly resolversAssembly)
     {
         this.Method = method;
-        string fieldName = attribute.FieldName?.Trim().ToGqlFieldName();
-        this.FieldName = fieldName;
+        this.FieldName = attribute.FieldName?.Trim().ToGqlFieldName();
         if (!this.FieldName.HasValue())
             this.FieldName = method.Name.ToGqlFieldName();
         this.Description = attribute.Description?.Trim();

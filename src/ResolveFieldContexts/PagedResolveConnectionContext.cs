@@ -42,9 +42,7 @@ namespace Briraria.Platform.GraphQL.Services.ResolveFieldContexts
         {
             if (cursor.HasValue())
             {
-                var value = _cursorConverter.ToOffset(cursor);
-
-                return value;
+                return _cursorConverter.ToOffset(cursor);
             }
 
             return null;

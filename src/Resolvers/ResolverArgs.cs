@@ -93,8 +93,7 @@ public class ResolverArgs
     {
         // For example, a key "orders" becomes "orders|valuesHash: " followed by the hash of the
         // current field arguments.
-        var key = $"{dataLoaderKey}|valuesHash: {ResolveContext.GetArgumentsHash()}";
-        return key;
+        return $"{dataLoaderKey}|valuesHash: {ResolveContext.GetArgumentsHash()}";
     }
 
     /// <summary>
