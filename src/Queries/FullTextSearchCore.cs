@@ -566,7 +566,7 @@ internal sealed class FullTextSearchCore<TEntity>
 		SeparateOrderItemsContainers(OrderBy, item => fullTextData.IsFullTextField(item.BuiltPath));
 	}
 
-	private static FullTextData GetFullTextDataWithCheck(FullTextFilter fullTextItem) => fullTextItem.FullTextData ??
+	private static FullTextData GetFullTextDataWithCheck(FullTextFilter fullTextFilter) => fullTextFilter.FullTextData ??
 			throw new Exception(NoFullTextData);
 
 	private IndexerSearchArgs CreateFtArgs(int ftSize, object?[]? sortValues = null, bool? shouldSearchAfter = null) {
