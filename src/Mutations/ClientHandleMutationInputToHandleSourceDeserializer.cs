@@ -30,13 +30,13 @@ internal class ClientHandleMutationInputToHandleSourceDeserializer : IMutationIn
     {
         // Parts are trimmed; exactly two are required, so a handle part holding another "#" is
         // rejected.
-        var array = source.Split(Delimiter, StringSplitOptions.TrimEntries);
-        if (array.Length != 2)
+        var parts = source.Split(Delimiter, StringSplitOptions.TrimEntries);
+        if (parts.Length != 2)
         {
             throw new InvalidOperationException("Wrong handle in mutation");
         }
 
-        var clientHandle = BlobLoadClientHandle.Deserialize(array[1]);
+        var clientHandle = BlobLoadClientHandle.Deserialize(parts[1]);
         // The stored file is looked up through the registered blob APIs, and its URI becomes the
         // source.
         var blobInfo = await _businessBlobApis.GetBlobInfoAsync(clientHandle, middlewareContext);
