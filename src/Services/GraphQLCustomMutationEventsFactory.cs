@@ -18,11 +18,11 @@ public class GraphQLCustomMutationEventsFactory
         _events = events.ToArray();
     }
 
-    public async Task StartOperationAsync(IMiddlewareContext middlewareContext, GraphQLCustomMutationEventsArgs standardOperationArgs)
+    public async Task StartOperationAsync(IMiddlewareContext middlewareContext, GraphQLCustomMutationEventsArgs customOperationArgs)
     {
         foreach (var processor in _events)
         {
-            await processor.StartOperationAsync(middlewareContext, standardOperationArgs);
+            await processor.StartOperationAsync(middlewareContext, customOperationArgs);
         }
     }
 
