@@ -146,9 +146,9 @@ public static class MiddlewareContextExtensions
             return null;
         }
 
-        var filterArg = rootResolveContext.Arguments;
+        var rootArguments = rootResolveContext.Arguments;
         // Only raw argument values are kept; the argument source information is dropped.
-        return filterArg?.ToDictionary(x => x.Key, x => x.Value.Value);
+        return rootArguments?.ToDictionary(x => x.Key, x => x.Value.Value);
     }
 
     internal static void SetResolveFieldContext(this IMiddlewareContext context, IResolveFieldContext value)
