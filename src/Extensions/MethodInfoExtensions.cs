@@ -19,12 +19,12 @@ public static class MethodInfoExtensions
         // type whose first type argument is the element type.
         var queryable = method.Invoke(null, [entity, dbContext]);
         var type = queryable.GetType().GetGenericArguments()[0];
-        var queryType = typeof(QueryContext<>).MakeGenericType(type);
+        var queryContextType = typeof(QueryContext<>).MakeGenericType(type);
         var firstOrDefaultMethod = typeof(QueryableExtension)
             .GetMethods(BindingFlags.Public | BindingFlags.Static)
             .Single(m => m.Name == "FirstOrDefaultAsync" && m.GetParameters().Length == 3);
         firstOrDefaultMethod = firstOrDefaultMethod.MakeGenericMethod(type);
-        var queryContext = queryType.GetConstructor([typeof(IMiddlewareContext)])
+        var queryContext = queryContextType.GetConstructor([typeof(IMiddlewareContext)])
                                     .Invoke([baseContext]);
         // The Task of an unknown generic type is turned into Task<object> so the result can be
         // awaited without knowing the type.
