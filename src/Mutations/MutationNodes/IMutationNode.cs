@@ -26,7 +26,7 @@ public interface IPropertyNode : IMutationNode
 /// <summary>
 /// Typed access to the property value carried by the node.
 /// </summary>
-public interface IPropertyNode<TEntity> : IPropertyNode
+public interface IPropertyNode<TProperty> : IPropertyNode
 {
-    TEntity PropertyValue { get; }
+    TProperty PropertyValue { get; }
 }
