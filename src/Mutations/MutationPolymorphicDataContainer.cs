@@ -14,7 +14,7 @@ namespace Briraria.Platform.GraphQL.Services.Mutations
 
         public Tuple<MutationEntityDataContainer, Action<TEntity>> LinkedContainer => _linkedContainer;
 
-        protected void AddPolymorphicDataContainer(MutationEntityDataContainer container, Action<TEntity> defValue)
+        protected void AddPolymorphicDataContainer(MutationEntityDataContainer container, Action<TEntity> setDefaultDiscriminatorValue)
         {
             // Only one polymorphic branch may be supplied; a second raises the same error as the
             // entity container.
@@ -23,7 +23,7 @@ namespace Briraria.Platform.GraphQL.Services.Mutations
                 throw new ArgumentException(Resources.OperationAndObjectNotSetInContainer.F(GetType().Name));
             }
 
-            _linkedContainer = new(container, defValue);
+            _linkedContainer = new(container, setDefaultDiscriminatorValue);
         }
     }
 }
