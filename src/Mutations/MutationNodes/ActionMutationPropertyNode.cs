@@ -25,12 +25,12 @@ namespace Briraria.Platform.GraphQL.Services.Mutations.MutationNodes
 
 		public PropertyInfo? PropertyInterfaceInfo { get; }
 
-		public ActionMutationPropertyNode(MutationEntityDataContainer containerMutationNodes, PropertyInfo? propertyInterfaceInfo, Action<TEntity, TLinkedEntity?> saveLinkedEntity)
+		public ActionMutationPropertyNode(MutationEntityDataContainer dataContainer, PropertyInfo? propertyInterfaceInfo, Action<TEntity, TLinkedEntity?> saveLinkedEntity)
 		{
 			PropertyInterfaceInfo = propertyInterfaceInfo;
 			// ContainerAction may be null when no container is given; the visitor then skips the
 			// property.
-			ContainerAction = containerMutationNodes?.ActionMutationNode;
+			ContainerAction = dataContainer?.ActionMutationNode;
 			_saveLinkedEntity = saveLinkedEntity;
 		}
 
