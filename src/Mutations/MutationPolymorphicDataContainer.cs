@@ -14,7 +14,7 @@ namespace Briraria.Platform.GraphQL.Services.Mutations
 
         public Tuple<MutationEntityDataContainer, Action<TEntity>> LinkedContainer => _linkedContainer;
 
-        protected void AddPolymorphicDataContainer(MutationEntityDataContainer container, Action<TEntity> setDefaultDiscriminatorValue)
+        protected void AddPolymorphicDataContainer(MutationEntityDataContainer container, Action<TEntity> setDefaultValue)
         {
             // Only one polymorphic branch may be supplied; a second raises the same error as the
             // entity container.
@@ -23,7 +23,7 @@ namespace Briraria.Platform.GraphQL.Services.Mutations
                 throw new ArgumentException(Resources.OperationAndObjectNotSetInContainer.F(GetType().Name));
             }
 
-            _linkedContainer = new(container, setDefaultDiscriminatorValue);
+            _linkedContainer = new(container, setDefaultValue);
         }
     }
 }
