@@ -100,10 +100,10 @@ public class CustomQueryGTBuilder:CustomGTBuilder
     /// <param name="returnGqlType"></param>
     /// <returns>3 items:
     /// field: the field with its arguments
-    /// returnEntity: the entity of the entity argument or null
+    /// paramEntity: the entity of the entity argument or null
     /// sourceArgName: the name of the entity argument or null
     /// </returns>
-    private (FieldType field, GqlEntityAdapter returnEntity, string sourceArgName) GetGeneralField(MethodApiInfo apiInfo, IGraphType returnGqlType)
+    private (FieldType field, GqlEntityAdapter paramEntity, string sourceArgName) GetGeneralField(MethodApiInfo apiInfo, IGraphType returnGqlType)
     {
         var method = apiInfo.Method;
 
@@ -155,7 +155,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
         return (field, paramEntity, sourceArgName);
     }
 
-    private (FieldType field, GqlEntityAdapter returnEntity, string sourceArgName) GetQueryableField(MethodApiInfo apiInfo, IGraphType returnGqlType, GqlEntityAdapter returnEntity, ConnectionTypeEnum connectionType)
+    private (FieldType field, GqlEntityAdapter paramEntity, string sourceArgName) GetQueryableField(MethodApiInfo apiInfo, IGraphType returnGqlType, GqlEntityAdapter returnEntity, ConnectionTypeEnum connectionType)
     {
         var method = apiInfo.Method;
 
@@ -243,7 +243,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
 
         var genInfo = GetGeneralField(apiInfo, returnGqlType);
         var field = genInfo.field;
-        var paramEntity = genInfo.returnEntity;
+        var paramEntity = genInfo.paramEntity;
         var paramName = genInfo.sourceArgName;
         // The order item class is looked up by name in the resolvers assembly; the result is null
         // if that class is absent.
@@ -277,7 +277,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
 
         var genInfo = GetGeneralField(apiInfo, returnGqlType);
         var field = genInfo.field;
-        var paramEntity = genInfo.returnEntity;
+        var paramEntity = genInfo.paramEntity;
         var paramName = genInfo.sourceArgName;
 
         if(paramEntity == null)
@@ -322,7 +322,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
 
         var genInfo = GetGeneralField(apiInfo, returnGqlType);
         var field = genInfo.field;
-        var paramEntity = genInfo.returnEntity;
+        var paramEntity = genInfo.paramEntity;
         string paramName = genInfo.sourceArgName;
         // Batching methods are expected to take an entity argument; this path does not handle a
         // null paramEntity.
@@ -342,7 +342,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
 
         var genInfo = GetGeneralField(apiInfo, returnGqlType);
         var field = genInfo.field;
-        var paramEntity = genInfo.returnEntity;
+        var paramEntity = genInfo.paramEntity;
         string paramName = genInfo.sourceArgName;
         AddFieldToCurrentAndDerivedInterfaceGTs(paramEntity, field);
 
@@ -372,7 +372,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
 
         var genInfo = GetGeneralField(apiInfo, returnGqlType);
         var field = genInfo.field;
-        var paramEntity = genInfo.returnEntity;
+        var paramEntity = genInfo.paramEntity;
         var paramName = genInfo.sourceArgName;
 
         if(paramEntity == null)
@@ -417,7 +417,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
             }
             var genInfo = GetQueryableField(apiInfo, returnConnGqlType, returnEntity, connectionType);
             var field = genInfo.field;
-            var paramEntity = genInfo.returnEntity;
+            var paramEntity = genInfo.paramEntity;
             string paramName = genInfo.sourceArgName;
 
             if(paramEntity == null)
