@@ -223,8 +223,8 @@ public class InterfaceGTBuilder : BaseGTBuilder
                 // Targets may repeat in LinkedEntities. Distinct keeps the description from
                 // listing one twice.
                 var distinctLinkedEntities = manyToAny.LinkedEntities.AsGqlEntities().Distinct().ToList();
-                var interfaceGt = EnsurePolymorphicInterface(manyToAny, distinctLinkedEntities);
-                var fieldManyToAny = interfaceGT.AddField(interfaceGt, manyToAny);
+                var polymorphicInterfaceGT = EnsurePolymorphicInterface(manyToAny, distinctLinkedEntities);
+                var fieldManyToAny = interfaceGT.AddField(polymorphicInterfaceGT, manyToAny);
                 AddCustomArgs(fieldManyToAny, ownersInterfaceNames);
                 // The list holds a null entry when the property has no foreign key property.
                 var fkPropertyNames = new List<string> { manyToAny.FKProperty?.Name };
