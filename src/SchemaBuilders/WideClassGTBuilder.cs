@@ -269,8 +269,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                   this.GetFinalInterfaceGT(gqlMtoClass),
                   manyToOneProp);
 
-              var kfNames = manyToOneProp.FKProperties.Select(prop => prop.Name).ToList();
-              field.AddDescription(this.GetResourceManager(customType), customType, prop, gqlMtoClass, kfNames);
+              var fkPropertyNames = manyToOneProp.FKProperties.Select(prop => prop.Name).ToList();
+              field.AddDescription(this.GetResourceManager(customType), customType, prop, gqlMtoClass, fkPropertyNames);
 
               // An unmapped target keeps its field and description but gets no resolver.
               if (!gqlMtoClass.Mapped)
