@@ -111,8 +111,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
                     else if( GqlNavigationPropertyFilterOperations.CountOperations.FirstOrDefault( op => op.OperationType == operationType ) is not null )
                     {
                         //счетчики
-                        var handleFilterInterface = linkedType.GetFilterType( ResolversAssembly );
-                        var targetType = typeof( CountOperationSetGraphType<> ).MakeGenericType( handleFilterInterface );
+                        var filterType = linkedType.GetFilterType( ResolversAssembly );
+                        var targetType = typeof( CountOperationSetGraphType<> ).MakeGenericType( filterType );
 
                         AddField( collectionFilter, property.Name, targetType, Resources.OperationCount );
                     }
@@ -388,8 +388,8 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
 
         private Type GetFilterGT( IGqlInterfacedTypeAdapter interfacedTypeAdapter )
         {
-            var handleFilterInterface = interfacedTypeAdapter.GetFilterType( ResolversAssembly );
-            return GetFilterGT( handleFilterInterface );
+            var filterType = interfacedTypeAdapter.GetFilterType( ResolversAssembly );
+            return GetFilterGT( filterType );
         }
         private Type GetFilterGT( Type filterType )
         {
@@ -397,10 +397,10 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
         }
         private Type GetCollectionFilterGT( IGqlInterfacedTypeAdapter interfacedTypeAdapter )
         {
-            var handleFilterInterface = interfacedTypeAdapter.GetFilterType( ResolversAssembly );
+            var filterType = interfacedTypeAdapter.GetFilterType( ResolversAssembly );
             // For a filter interface X this yields
             // ListGraphType<NonNullGraphType<FilterGraphType<X>>>, that is [XFilter!] in GraphQL.
-            return typeof( ListGraphType<> ).MakeGenericType( typeof( NonNullGraphType<> ).MakeGenericType( typeof( FilterGraphType<> ).MakeGenericType( handleFilterInterface ) ) );
+            return typeof( ListGraphType<> ).MakeGenericType( typeof( NonNullGraphType<> ).MakeGenericType( typeof( FilterGraphType<> ).MakeGenericType( filterType ) ) );
         }
         private IInputObjectGraphType CreateFilterGT( Type filterType )
         {
