@@ -50,8 +50,7 @@ namespace Briraria.Platform.GraphQL.Services.SchemaBuilders
         // A handle whose source is a HandleSource points to another handle. It is unwrapped once,
         // and the owning entity changes to that handle's entity, so the null check and the key
         // values below apply to the target and not to the referencing entity.
-        if (handle.GetSource() is Briraria.Platform.Storage.Blob.HandleSources.HandleSource handleSource
-            && handleSource != null)
+        if (handle.GetSource() is Briraria.Platform.Storage.Blob.HandleSources.HandleSource handleSource)
         {
           handle = handleSource.Value;
           currentEntityInstance = handleSource.Value.Entity;
