@@ -247,12 +247,12 @@ public class CustomQueryGTBuilder:CustomGTBuilder
         var paramName = genInfo.sourceArgName;
         // The order item class is looked up by name in the resolvers assembly; the result is null
         // if that class is absent.
-        var returnType = ResolversAssembly.GetType(CSNames.OrderItemClassFullName(returnGqlEntity.Entity));
+        var orderItemType = ResolversAssembly.GetType(CSNames.OrderItemClassFullName(returnGqlEntity.Entity));
 
         // Resolvers and adding fields. The field with different arguments is placed in interface also 
         if(paramEntity == null)
         {
-            field.Resolver = CustomQueryResolvers.CreateResolverToReturnList<TEntity>(apiInfo, returnType, paramName);
+            field.Resolver = CustomQueryResolvers.CreateResolverToReturnList<TEntity>(apiInfo, orderItemType, paramName);
 
             AddFieldIfNotExists(field, apiInfo);
         }
@@ -263,7 +263,7 @@ public class CustomQueryGTBuilder:CustomGTBuilder
             AddFieldToCurrentAndDerivedInterfaceGTs(paramEntity, field);
 
             field = GetGeneralField(apiInfo, returnGqlType).field;
-            field.Resolver = CustomQueryResolvers.CreateResolverToReturnList<TEntity>(apiInfo, returnType, paramName);
+            field.Resolver = CustomQueryResolvers.CreateResolverToReturnList<TEntity>(apiInfo, orderItemType, paramName);
 
             AddFieldToCurrentAndDerivedWideGTs(paramEntity, field);
         }
