@@ -19,12 +19,12 @@ namespace Briraria.Platform.GraphQL.Services.GqlTypeAdapters
 		
 		public List<GqlEntityAdapter> Targets { get; set; }
 
-		public GqlExtensionAdapter(ExtensionAdapter raw, GqlTypesRegistry gqlEntities) : base(raw)
+		public GqlExtensionAdapter(ExtensionAdapter raw, GqlTypesRegistry registry) : base(raw)
 		{
 			raw.GqlExtension = this;
 			// Every target entity must already be in the registry, or the dictionary lookup
 			// throws, so entities are registered before extensions.
-			Targets = raw.Targets.Select(x => gqlEntities.EntityToGqlEntity[x]).ToList();
+			Targets = raw.Targets.Select(x => registry.EntityToGqlEntity[x]).ToList();
 		}
 	}
 }
